@@ -1,0 +1,12 @@
+using UnityEngine;
+
+public class InfiniteRotation: MonoBehaviour {
+	[SerializeField]
+	private Vector3 rotationSpeed;
+	// Update is called once per frame
+	void Update () {
+		// Speed is degrees per second per axis; (0,90,0) makes a quarter turn each second.
+		transform.localEulerAngles += 
+			this.rotationSpeed * Time.deltaTime;
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+
+public class OrderTileParts : MonoBehaviour
+{
+    public Image resourceImage;
+    public TextMeshProUGUI amountText;
+}
