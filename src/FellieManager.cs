@@ -2,9 +2,7 @@ using ConfigSchemes;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using Alvario.Modules.Analytics;
 using UnityEngine;
-using CielaSpike;
 using System.Linq;
 
 public class FellieManager : MonoBehaviour

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Alvario.Common;
 
 /// <summary>
 /// this is quest window. 

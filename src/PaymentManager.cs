@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ConfigSchemes;
-using Lean.Touch;
 using Newtonsoft.Json;
 using TuneSDK;
 using UnityEngine;
@@ -10,8 +9,6 @@ using UnityEngine.Purchasing;
 using Alvario.Modules.Core;
 using Alvario.Modules.Payment;
 using Alvario.Modules.SaveLoad;
-using Yummy_Island.UI.Loader.Core;
-using Yummy_Island.UI.Loader.Core.Behaviours;
 using Action = System.Action;
 
 /// <summary>

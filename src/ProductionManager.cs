@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using Alvario.Modules.Util;
 
 /// <summary>
 /// This class handles the calculation of the running production timers.

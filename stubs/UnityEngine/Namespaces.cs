@@ -1,0 +1,17 @@
+namespace UnityEngine { internal class NsUnityEngine {} }
+namespace UnityEngine.UI { internal class NsUI {} }
+namespace UnityEngine.Events { internal class NsEvents {} }
+namespace UnityEngine.EventSystems { internal class NsES {} }
+namespace UnityEngine.SceneManagement { internal class NsSM {} }
+namespace UnityEngine.Networking { internal class NsNet {} }
+namespace UnityEngine.Audio { internal class NsAudio {} }
+namespace UnityEngine.Analytics { internal class NsAn {} }
+namespace UnityEngine.SocialPlatforms { internal class NsSoc {} }
+namespace UnityEngine.Purchasing { internal class NsPur {} }
+namespace UnityEngine.Purchasing.Extension { internal class NsPurEx {} }
+namespace UnityEngine.Advertisements { internal class NsAds {} }
+namespace TMPro { internal class NsTmp {} }
+namespace CodeStage.AntiCheat.ObscuredTypes { internal class NsAc {} }
+namespace TuneSDK { internal class NsTune {} }
+namespace Alvario.Modules.Core { internal class X1 {} }
+namespace Alvario.Modules.SaveLoad2 { internal class X1 {} }
