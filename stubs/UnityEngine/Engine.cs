@@ -588,6 +588,7 @@ namespace UnityEngine
         internal bool done;
         internal Coroutines.Phase phase;
         internal float resumeAt;
+        internal int yieldFrame;
         internal object waitingOn;
     }
 
@@ -640,6 +641,7 @@ namespace UnityEngine
                 object y = top.Current;
                 co.waitingOn = null;
                 co.resumeAt = 0f;
+                co.yieldFrame = Time.frameCount;
                 co.phase = Phase.Update;
                 switch (y)
                 {
@@ -692,6 +694,7 @@ namespace UnityEngine
             foreach (Coroutine co in running.ToArray())
             {
                 if (co.done || co.phase != phase) continue;
+                if (phase == Phase.Update && co.yieldFrame >= Time.frameCount) continue;
                 if (co.owner.destroyed || !co.owner.gameObject.activeInHierarchy) { Finish(co); continue; }
                 if (Ready(co)) Advance(co);
             }

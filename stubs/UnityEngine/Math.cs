@@ -22,6 +22,13 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
 
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+        public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
+
+        public float this[int index]
+        {
+            get => index == 0 ? x : index == 1 ? y : throw new IndexOutOfRangeException("Invalid Vector2 index!");
+            set { if (index == 0) x = value; else if (index == 1) y = value; else throw new IndexOutOfRangeException("Invalid Vector2 index!"); }
+        }
 
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
         {
@@ -167,10 +174,7 @@ namespace UnityEngine
             return output;
         }
 
-        // Time.deltaTime lives in the stand-in's Time file; it is looked up by name so this file
-        // builds on its own.
-        static float FrameDeltaTime() =>
-            (float)typeof(Vector3).Assembly.GetType("UnityEngine.Time").GetProperty("deltaTime").GetValue(null);
+        static float FrameDeltaTime() => Time.deltaTime;
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -265,6 +269,19 @@ namespace UnityEngine
         }
 
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
+
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            Vector3 from = fromDirection.normalized, to = toDirection.normalized;
+            float dot = Mathf.Clamp(Vector3.Dot(from, to), -1f, 1f);
+            Vector3 axis = Vector3.Cross(from, to);
+            if (axis.sqrMagnitude < 1e-12f)
+            {
+                if (dot > 0f) return identity;
+                axis = Vector3.Cross(from, Mathf.Abs(from.x) < 0.9f ? Vector3.right : Vector3.up);
+            }
+            return AngleAxis((float)Math.Acos(dot) * Mathf.Rad2Deg, axis);
+        }
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
