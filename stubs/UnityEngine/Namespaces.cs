@@ -13,5 +13,3 @@ namespace UnityEngine.Advertisements { internal class NsAds {} }
 namespace TMPro { internal class NsTmp {} }
 namespace CodeStage.AntiCheat.ObscuredTypes { internal class NsAc {} }
 namespace TuneSDK { internal class NsTune {} }
-namespace Alvario.Modules.Core { internal class X1 {} }
-namespace Alvario.Modules.SaveLoad2 { internal class X1 {} }
