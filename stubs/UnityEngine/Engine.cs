@@ -100,7 +100,7 @@ namespace UnityEngine
 
         private static void Wake(MonoBehaviour mb)
         {
-            if (mb.destroyed) return;
+            if (mb.destroyed || !mb.gameObject.activeInHierarchy) return;
             if (!mb.awakeCalled)
             {
                 mb.awakeCalled = true;

@@ -327,16 +327,22 @@ namespace UnityEngine
 
     public static class Resources
     {
-        private static readonly List<(Regex pattern, Func<Match, GameObject> factory)> prefabs = new List<(Regex, Func<Match, GameObject>)>();
+        private static readonly List<(Regex pattern, Func<Match, Type, GameObject> factory)> prefabs = new List<(Regex, Func<Match, Type, GameObject>)>();
         private static readonly Dictionary<string, Object> cache = new Dictionary<string, Object>();
 
         /// <summary>The folder of the game's Resources: "Resources" beside the program.</summary>
         public static string Folder { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        /// <summary>Adds a prefab to the table: a path pattern (a regular expression for the whole path) and its factory.</summary>
-        public static void AddPrefab(string pattern, Func<Match, GameObject> factory)
+        /// <summary>Adds a prefab to the table: a path pattern (a regular expression for the whole path) and its
+        /// factory, which gets the match and the type asked for (GameObject, Object or a component type).</summary>
+        public static void AddPrefab(string pattern, Func<Match, Type, GameObject> factory)
         {
             prefabs.Add((new Regex("^" + pattern + "$"), factory));
+        }
+
+        public static void AddPrefab(string pattern, Func<Match, GameObject> factory)
+        {
+            AddPrefab(pattern, (m, t) => factory(m));
         }
 
         internal static void ClearCache() { cache.Clear(); }
@@ -369,7 +375,7 @@ namespace UnityEngine
                 {
                     Match m = pattern.Match(path);
                     if (!m.Success) continue;
-                    GameObject prefab = Engine.CreateAsset(() => factory(m));
+                    GameObject prefab = Engine.CreateAsset(() => factory(m, type));
                     if (prefab == null) return null;
                     prefab.name = name;
                     if (typeof(Component).IsAssignableFrom(type)) return prefab.GetComponent(type);
