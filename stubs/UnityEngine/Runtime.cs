@@ -769,6 +769,11 @@ namespace UnityEngine.SceneManagement
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
         public bool isLoaded { get { return true; } }
+
+        public GameObject[] GetRootGameObjects()
+        {
+            return Engine.SceneObjects().Where(g => g.transform.parent == null).ToArray();
+        }
     }
 
     public enum LoadSceneMode { Single, Additive }
