@@ -22,6 +22,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<(Object target, float time)> pendingDestroys = new List<(Object, float)>();
         private static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
+        private static readonly List<(int frame, Action action)> nextFrameActions = new List<(int, Action)>();
         private static int assetDepth;
         private static int deferDepth;
         private static float fixedAccumulator;
@@ -65,6 +66,7 @@ namespace UnityEngine
             behaviours.Clear();
             pendingDestroys.Clear();
             invokes.Clear();
+            lock (nextFrameActions) nextFrameActions.Clear();
             Coroutines.Clear();
             sceneLoadPending = false;
             QuitRequested = false;
@@ -283,6 +285,27 @@ namespace UnityEngine
 
         internal static void RequestSceneLoad() { sceneLoadPending = true; }
 
+        /// <summary>Runs an action on the main thread in a later frame, after Update (callable from any thread).</summary>
+        internal static void RunNextFrame(Action action)
+        {
+            lock (nextFrameActions) nextFrameActions.Add((Time.frameCount, action));
+        }
+
+        private static void RunDeferredActions()
+        {
+            List<Action> due;
+            lock (nextFrameActions)
+            {
+                due = nextFrameActions.Where(a => a.frame < Time.frameCount).Select(a => a.action).ToList();
+                nextFrameActions.RemoveAll(a => a.frame < Time.frameCount);
+            }
+            foreach (Action action in due)
+            {
+                try { action(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
         /// <summary>Runs one frame of the player loop, deltaTime seconds long.</summary>
         public static void Step(float deltaTime)
         {
@@ -334,6 +357,8 @@ namespace UnityEngine
                 }
                 Messages.Send(inv.Target, inv.Method);
             }
+
+            RunDeferredActions();
 
             Coroutines.Resume(Coroutines.Phase.Update);
 
