@@ -828,6 +828,13 @@ namespace UnityEngine
         public Vector3 min => m_Center - m_Extents;
         public Vector3 max => m_Center + m_Extents;
 
+        public void Encapsulate(Vector3 point)
+        {
+            Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
+            m_Center = (lo + hi) * 0.5f;
+            m_Extents = (hi - lo) * 0.5f;
+        }
+
         public bool Contains(Vector3 point)
         {
             Vector3 lo = min, hi = max;

@@ -146,10 +146,7 @@ namespace UnityEngine
         }
     }
 
-    public class ParticleSystemRenderer : Component
-    {
-        public Material material { get; set; }
-    }
+    public class ParticleSystemRenderer : Renderer { }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 

@@ -339,6 +339,8 @@ namespace UnityEngine
         }
 
         internal virtual Bounds WorldBounds() { return new Bounds(transform.position, Vector3.zero); }
+
+        public Bounds bounds { get { return WorldBounds(); } }
     }
 
     public class BoxCollider : Collider
@@ -639,6 +641,24 @@ namespace UnityEngine
         [NonSerialized] private Material ownMaterial;
 
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
+
+        public Bounds bounds
+        {
+            get
+            {
+                MeshFilter filter = GetComponent<MeshFilter>();
+                Mesh mesh = filter == null ? null : filter.sharedMesh;
+                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
+                Bounds local = mesh.bounds;
+                var world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                {
+                    world.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents,
+                        new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f))));
+                }
+                return world;
+            }
+        }
 
         public Material sharedMaterial { get { return m_Material; } set { m_Material = value; } }
 
