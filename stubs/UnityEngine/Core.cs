@@ -226,6 +226,7 @@ namespace UnityEngine
             c.Attach(this);
             components.Add(c);
             Inspector.Fill(c);
+            (c as IEngineAdded)?.Added();
             Engine.ComponentAdded(c);
             return c;
         }
@@ -533,6 +534,7 @@ namespace UnityEngine
             Quaternion rot = rotation;
             Vector3 scale = lossyScale;
             bool wasActive = gameObject.activeInHierarchy;
+            Vector2 anchored = !worldPositionStays && this is RectTransform rt ? rt.anchoredPosition : Vector2.zero;
             if (parentValue != null) parentValue.children.Remove(this);
             parentValue = p;
             if (p != null) p.children.Add(this);
@@ -542,6 +544,10 @@ namespace UnityEngine
                 rotation = rot;
                 Vector3 ps = p == null ? Vector3.one : p.lossyScale;
                 m_LocalScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+            else if (this is RectTransform moved)
+            {
+                moved.anchoredPosition = anchored;
             }
             if (gameObject.activeInHierarchy != wasActive) Engine.RefreshActivation(gameObject);
         }
@@ -711,6 +717,8 @@ namespace UnityEngine
         }
     }
 
+    // localPosition is stored; anchoredPosition is the pivot's offset from the anchor reference point
+    // (where the pivot sits between the anchors in the parent's rect), as in the engine.
     public sealed partial class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
@@ -721,27 +729,54 @@ namespace UnityEngine
         [SerializeField] private Vector2 m_SizeDelta = new Vector2(100f, 100f);
         [SerializeField] private Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
-        public Vector2 anchorMin { get { return m_AnchorMin; } set { m_AnchorMin = value; } }
-        public Vector2 anchorMax { get { return m_AnchorMax; } set { m_AnchorMax = value; } }
+        public Vector2 anchorMin
+        {
+            get { return m_AnchorMin; }
+            set { Vector2 ap = anchoredPosition; m_AnchorMin = value; anchoredPosition = ap; }
+        }
+
+        public Vector2 anchorMax
+        {
+            get { return m_AnchorMax; }
+            set { Vector2 ap = anchoredPosition; m_AnchorMax = value; anchoredPosition = ap; }
+        }
+
+        public Vector2 pivot
+        {
+            get { return m_Pivot; }
+            set { Vector2 ap = anchoredPosition; m_Pivot = value; anchoredPosition = ap; }
+        }
+
         public Vector2 sizeDelta { get { return m_SizeDelta; } set { m_SizeDelta = value; } }
-        public Vector2 pivot { get { return m_Pivot; } set { m_Pivot = value; } }
+
+        // A RectTransform without a RectTransform parent has a zero parent rect (a root canvas is
+        // sized by its sizeDelta).
+        private Rect ParentRect()
+        {
+            return parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
+        }
+
+        private Vector2 AnchorReference()
+        {
+            Rect pr = ParentRect();
+            Vector2 a = new Vector2(Mathf.Lerp(m_AnchorMin.x, m_AnchorMax.x, m_Pivot.x), Mathf.Lerp(m_AnchorMin.y, m_AnchorMax.y, m_Pivot.y));
+            return pr.position + Vector2.Scale(pr.size, a);
+        }
 
         public Vector2 anchoredPosition
         {
-            get { return new Vector2(localPosition.x, localPosition.y); }
-            set { localPosition = new Vector3(value.x, value.y, localPosition.z); }
+            get { return (Vector2)localPosition - AnchorReference(); }
+            set
+            {
+                Vector2 p = AnchorReference() + value;
+                localPosition = new Vector3(p.x, p.y, localPosition.z);
+            }
         }
 
         public Vector3 anchoredPosition3D
         {
-            get { return localPosition; }
-            set { localPosition = value; }
-        }
-
-        private Rect ParentRect()
-        {
-            if (parent is RectTransform p) return p.rect;
-            return new Rect(0f, 0f, Screen.width, Screen.height);
+            get { Vector2 ap = anchoredPosition; return new Vector3(ap.x, ap.y, localPosition.z); }
+            set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); }
         }
 
         public Rect rect
@@ -761,8 +796,9 @@ namespace UnityEngine
             set
             {
                 Vector2 offset = value - offsetMin;
+                Vector2 ap = anchoredPosition;
                 m_SizeDelta -= offset;
-                anchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
+                anchoredPosition = ap + Vector2.Scale(offset, Vector2.one - m_Pivot);
             }
         }
 
@@ -772,8 +808,9 @@ namespace UnityEngine
             set
             {
                 Vector2 offset = value - offsetMax;
+                Vector2 ap = anchoredPosition;
                 m_SizeDelta += offset;
-                anchoredPosition += Vector2.Scale(offset, m_Pivot);
+                anchoredPosition = ap + Vector2.Scale(offset, m_Pivot);
             }
         }
 
@@ -809,6 +846,18 @@ namespace UnityEngine
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
             fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+        }
+
+        // Set by a root canvas, which covers the screen (or its camera's view).
+        internal void DriveAsRoot(Vector2 size, Vector3 position, Quaternion rotation, float scale)
+        {
+            m_AnchorMin = Vector2.zero;
+            m_AnchorMax = Vector2.zero;
+            m_Pivot = new Vector2(0.5f, 0.5f);
+            m_SizeDelta = size;
+            m_LocalPosition = position;
+            m_LocalRotation = rotation;
+            m_LocalScale = new Vector3(scale, scale, scale);
         }
     }
 

@@ -16,6 +16,9 @@ namespace UnityEngine
 
     internal interface IEngineFrameStep { void FrameStep(float dt); }
 
+    // Stand-in components that set themselves up once added to an object (a root canvas sizes itself).
+    internal interface IEngineAdded { void Added(); }
+
     public static class Engine
     {
         private static readonly List<GameObject> sceneObjects = new List<GameObject>();
@@ -436,6 +439,7 @@ namespace UnityEngine
                     root.transform.rotation = source.transform.rotation;
                 }
                 root.transform.SetParent(parent, worldPositionStays);
+                if (!worldPositionStays && root.transform is RectTransform rt) rt.anchoredPosition = ((RectTransform)source.transform).anchoredPosition;
             }
             else if (source.transform.parent != null)
             {
