@@ -52,16 +52,7 @@ namespace Player
         /// <summary>The screen point (pixels) of an object: the centre of a UI rectangle, else of its collider or renderer.</summary>
         public static Vector2 ScreenPoint(GameObject go)
         {
-            if (go.transform is RectTransform rt)
-            {
-                var corners = new Vector3[4];
-                rt.GetWorldCorners(corners);
-                Vector3 centre = (corners[0] + corners[2]) * 0.5f;
-                Canvas canvas = go.GetComponentInParent<Canvas>();
-                Canvas root = canvas == null ? null : canvas.rootCanvas;
-                if (root == null || root.renderMode == RenderMode.ScreenSpaceOverlay) return centre;
-                return Camera.main.WorldToScreenPoint(centre);
-            }
+            if (go.transform is RectTransform rt) return rt.GetScreenCenter();
             Vector3 world = go.transform.position;
             Collider collider = go.GetComponentInChildren<Collider>();
             Renderer renderer = go.GetComponentInChildren<Renderer>();
