@@ -346,6 +346,27 @@ public class BuildingManager : MonoBehaviour
         return -1;
     }
 
+    /// <summary>
+    /// The first field building with an empty slot (state 0), for the advice bubble.
+    /// </summary>
+    public static bool IsThereANonProducingField(out Vector3 position)
+    {
+        BaseBuilding building = GetBuildingsOfType("field").Find(b => Array.IndexOf(b.ProductionSlots, (byte)0) != -1);
+        position = building != null ? building.transform.position : Vector3.zero;
+        return building != null;
+    }
+
+    /// <summary>
+    /// The first production building with an empty slot and the ingredients for one of its
+    /// products in stock, for the advice bubble.
+    /// </summary>
+    public static bool IsThereANonProducingBuilding(out Vector3 position)
+    {
+        BaseBuilding building = GetBuildingsOfType("production").Find(b => Array.IndexOf(b.ProductionSlots, (byte)0) != -1 && Instance.EnoughResourcesForProduction(b));
+        position = building != null ? building.transform.position : Vector3.zero;
+        return building != null;
+    }
+
     public BaseBuilding GetUniqueBuilding(uint uniqueID)
     {
         for (int i = 0; i < buildings.Count; i++)

@@ -47,6 +47,19 @@ public class DecoManager : MonoBehaviour {
         return DecoManager.Instance.runningProductions.Count;
     }
 
+    public static bool IsADecoActivatable(out Vector3 position) {
+        return GetFirstBuildingPosition(Instance.activatableProductions, out position);
+    }
+
+    public static bool IsADecoCollectable(out Vector3 position) {
+        return GetFirstBuildingPosition(Instance.finishedProductions, out position);
+    }
+
+    static bool GetFirstBuildingPosition(List<BasicProduction> productions, out Vector3 position) {
+        position = productions.Count > 0 ? productions[0].ReferenceBuilding.transform.position : Vector3.zero;
+        return productions.Count > 0;
+    }
+
     void CheckProductions(BasicProduction productionToCheck) {
 
         BaseBuilding building = BuildingManager.Instance.GetUniqueBuilding(productionToCheck.ProductionBuildingID);
