@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ConfigSchemes;
+using static ConfigSchemes;
 using Newtonsoft.Json;
 using Alvario.Modules.SaveLoad;
 using UnityEngine;

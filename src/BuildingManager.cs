@@ -261,7 +261,7 @@ public class BuildingManager : MonoBehaviour
     /// Each entry goes through the same removal steps as the single version, and null entries are
     /// skipped. The sound plays once for the whole batch.
     /// </summary>
-    public void DestroyBuilding(BaseBuilding[] buildingsToRemove)
+    public void DestroyBuilding(params BaseBuilding[] buildingsToRemove)
     {
         for (int i = 0; i < buildingsToRemove.Length; i++)
         {

@@ -314,7 +314,7 @@ public class CustomerManager : MonoBehaviour
         int[] rewards = new int[2];
         for (int i = 0; i < customer.Order.Length; i++)
         {
-            ConfigSchemes.DataItems item = ConfigManager.GetItem(customer.Order[i][0]);
+            ConfigSchemes.DataItem item = ConfigManager.GetItem(customer.Order[i][0]);
             // Rewards are truncated to int. They are later cast to short for the flying effect, so
             // values above 32767 wrap around there.
             rewards[0] += (int)((float)item.HARVEST_XP * (float)customer.Order[i][1] * customer.ExpReward);

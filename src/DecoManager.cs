@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using ConfigSchemes;
+using static ConfigSchemes;
 
 using Random = UnityEngine.Random;
 

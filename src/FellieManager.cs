@@ -1,4 +1,4 @@
-using ConfigSchemes;
+using static ConfigSchemes;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -53,7 +53,7 @@ public class GUIHUDWindow : GUIBaseWindow
 		{
 			WindowManager.OpenWindow<GUISettingsWindow>(true, false, true, false, false, true);
 		});
-		if (PinManager.Instance != null && BuildingManager.Instance.CurrentState == BuildingManager.BuildingState.Normal)
+		if (PinManager.Instance != null && BuildingManager.Instance.CurrentState == BuildingManager.BuildingManagerState.free)
 		{
 			PinManager.ShowAllPins();
 		}

@@ -808,7 +808,7 @@ public class GUIProductionWindow : GUIBaseWindow
     }
 
     //sets resource buy pop up for missing resources of the recipe
-    public void OpenResourceBuyPopUp(Dictionary<int, int> resourcesNeeded, int premiumPrice, UnityAction[] methodsAfterValidation)
+    public void OpenResourceBuyPopUp(Dictionary<int, int> resourcesNeeded, int premiumPrice, params UnityAction[] methodsAfterValidation)
     {
         WindowManager.OpenWindow<MissingResourcePopUp>().SetResourceBuyPopUp(resourcesNeeded, premiumPrice, methodsAfterValidation);
     }

@@ -1,4 +1,4 @@
-using ConfigSchemes;
+using static ConfigSchemes;
 using System;
 using TMPro;
 using UnityEngine;

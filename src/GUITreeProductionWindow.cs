@@ -383,6 +383,6 @@ public class GUITreeProductionWindow : GUIBaseWindow
         base.OnClickClose();
         BuildingManager.Instance.SetBoxColliderSize(selectedBuilding, 0.1f);
         BuildingManager.Instance.EnableDisableBuildingAnimation(selectedBuilding, false);
-        CameraManager.MoveToStoredPosition();
+        CameraManager.MoveToStoredPosition(1);
     }
 }

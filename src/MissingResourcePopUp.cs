@@ -18,7 +18,7 @@ public class MissingResourcePopUp : PremiumPayPopUp
     /// Missing amounts are stored as negative numbers, and only entries below zero get an icon. If
     /// either argument is null, the pop-up closes.
     /// </summary>
-    public void SetResourceBuyPopUp(Dictionary<int, int> neededResources, int premiumPrice, UnityAction[] methodsAfterValidation, bool foodOrFellie)
+    public void SetResourceBuyPopUp(Dictionary<int, int> neededResources, int premiumPrice, UnityAction[] methodsAfterValidation, bool foodOrFellie = true)
     {
         if (neededResources == null || methodsAfterValidation == null)
         {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ConfigSchemes;
+using static ConfigSchemes;
 using Newtonsoft.Json;
 using TuneSDK;
 using UnityEngine;

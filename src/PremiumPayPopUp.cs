@@ -141,6 +141,15 @@ public class PremiumPayPopUp : GUIBaseWindow
     }
 
     /// <summary>
+    /// Money price without a description, on the right button of a single-button pop-up or, with
+    /// isNotDefaultMoneyWindow, on the left button of a money-or-premium pop-up.
+    /// </summary>
+    internal void SetButtonAsMoneyButton(string resource, bool isNotDefaultMoneyWindow = false)
+    {
+        SetButtonAsMoneyButton(isNotDefaultMoneyWindow, string.Empty, resource);
+    }
+
+    /// <summary>
     /// Shows the button as a premium (yellow) price. The blue fields are blanked so only one style
     /// is visible.
     /// </summary>
@@ -212,6 +221,15 @@ public class PremiumPayPopUp : GUIBaseWindow
                 YellowRightAmount.transform.localPosition = new Vector3(35, 0, 0);
             }
         }
+    }
+
+    /// <summary>
+    /// Premium price without a description on the right button, the one a single-button pop-up
+    /// shows.
+    /// </summary>
+    internal void SetButtonAsPremiumButton(string resource)
+    {
+        SetButtonAsPremiumButton(false, string.Empty, resource);
     }
 
     /// <summary>
@@ -519,7 +537,7 @@ public class PremiumPayPopUp : GUIBaseWindow
                 oneLevelPrice, new UnityEngine.Events.UnityAction[] { delegate { PlayerManager.AddPremium(-oneLevelPrice); },
                 delegate { FellieManager.LevelFellie(fellie, 1); },
                 delegate { infos.RefreshInfos(false); },
-                OnClickClose }, buttonText: "level_fellie"); });
+                OnClickClose }, action: "level_fellie"); });
         }
     }
 

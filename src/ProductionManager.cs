@@ -574,7 +574,7 @@ public class ProductionManager : MonoBehaviour
         }
     }
 
-    public void CheckStorageFullness(bool foodOrFellie, int producedAmount)
+    public void CheckStorageFullness(bool foodOrFellie, int producedAmount = 0)
     {
         // Starts from the incoming amount, so the check asks whether the storage can hold the
         // stock plus this harvest.
@@ -1454,7 +1454,7 @@ public class ProductionManager : MonoBehaviour
         {
             if (production.ProductionBuildingID == BuildingManager.Instance.selectedProductionBuilding.UniqueBuildingID)
             {
-                WindowManager.GetActiveWindow<GUITreeProductionWindow>().SetProductionSlot(2);
+                WindowManager.GetActiveWindow<GUITreeProductionWindow>().SetProductionSlot(2, 0);
             }
             if (WindowManager.IsWindowOpen<PremiumPayPopUp>() && WindowManager.GetActiveWindow<PremiumPayPopUp>().checkList.Contains(production))
             {

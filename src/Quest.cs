@@ -1,15 +1,16 @@
 using UnityEngine.UI;
 
 /// <summary>
-/// Underlying values run from 0 for EASY to 4 for PHENOMENAL.
+/// Underlying values are ten times the factor on a quest's experience share: 10 for Easy pays
+/// the share once, 20 for Hard pays it twice (QuestManager.CalculateExpReward).
 /// </summary>
 public enum Questdifficulty
 {
-	EASY,
-	NORMAL,
-	HARD,
-	VERY_HARD,
-	PHENOMENAL
+	Easy = 10,
+	Medium = 15,
+	Hard = 20,
+	VERY_HARD = 25,
+	PHENOMENAL = 30
 }
 
 public class Quest{

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ConfigSchemes;
+using static ConfigSchemes;
 using UnityEngine;
 using Newtonsoft.Json;
 

@@ -1016,7 +1016,7 @@ public class TutorialManager : MonoBehaviour, IPointerDownHandler, IPointerUpHan
         newBuilding.y = CameraManager.Instance.transform.position.y;
         Quaternion newOrientation = CameraManager.Instance.transform.rotation;
 
-        CameraManager.MoveToPoint(newBuilding, newOrientation, 1.0f, true, useCameraCurve: true);
+        CameraManager.MoveToPoint(newBuilding, newOrientation, 1.0f, true);
 
         noInput = false;
     }

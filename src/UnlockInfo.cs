@@ -342,9 +342,9 @@ public class UnlockInfo : MonoBehaviour
     /// <summary>
     /// Calling with false stops only the coroutine stored last.
     /// </summary>
-    public static void LetItShine(bool shining)
+    public static void LetItShine(bool TheShine)
     {
-        if (shining)
+        if (TheShine)
         {
             Instance.shinyRoutine = Instance.StartCoroutine(ShinyAnimation());
         }

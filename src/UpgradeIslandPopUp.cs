@@ -7,7 +7,7 @@ public class UpgradeIslandPopUp : PremiumPayPopUp {
     /// premium on the right. Existing listeners are cleared first so reopening does not stack
     /// purchases.
     /// </summary>
-    public void SetExtentIslandPopUp (int extensionLevel, UnityAction[] methods) {
+    public void SetExtentIslandPopUp (int extensionLevel, params UnityAction[] methods) {
         ChangeableImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/PopUpParts/ExtendIsland");
         CloseButton.onClick.RemoveAllListeners();
         CloseButton.onClick.AddListener(OnClickClose);
