@@ -1,7 +1,8 @@
 // Stand-in for the host services and plug-ins the scripts call: Unity Ads (never ready), Unity
 // Analytics and the Tune SDK (they log what they get), RemoteSettings (read from the setting
 // GAME_REMOTE_SETTINGS, e.g. "Version=3;foo=bar"; a missing key gives the default) and the
-// anti-cheat ObscuredInt (holds its value under a changing key).
+// anti-cheat ObscuredInt (holds its value under a changing key), and the Social sign-in, which
+// always fails.
 using System;
 using System.Collections.Generic;
 
@@ -124,5 +125,33 @@ namespace CodeStage.AntiCheat.ObscuredTypes
         public override bool Equals(object obj) { return obj is ObscuredInt o && Equals(o); }
         public override int GetHashCode() { return Value.GetHashCode(); }
         public override string ToString() { return Value.ToString(); }
+    }
+}
+
+namespace UnityEngine.SocialPlatforms
+{
+    public interface ILocalUser
+    {
+        bool authenticated { get; }
+        void Authenticate(Action<bool> callback);
+    }
+}
+
+namespace UnityEngine
+{
+    public static class Social
+    {
+        private sealed class LocalUser : SocialPlatforms.ILocalUser
+        {
+            public bool authenticated { get { return false; } }
+
+            public void Authenticate(Action<bool> callback)
+            {
+                Debug.Log("Social: sign-in is not available");
+                Engine.RunNextFrame(() => callback(false));
+            }
+        }
+
+        public static SocialPlatforms.ILocalUser localUser { get; } = new LocalUser();
     }
 }
