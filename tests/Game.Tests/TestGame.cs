@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using Player;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// The game as the player program starts it: the scene built by the player, in a data folder of
+    /// its own, driven by the player's typed commands with frames stepped unpaced.
+    /// </summary>
+    public sealed class TestGame : IDisposable
+    {
+        public readonly string DataPath;
+        public readonly StringWriter Log = new StringWriter();
+        public readonly Commands Commands;
+
+        public TestGame(string dataPath = null)
+        {
+            DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataPath);
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
+            Debug.Output = Log;
+            Boot.Start();
+            Commands = new Commands(Log, paced: false);
+            Commands.RunFrames(1);
+        }
+
+        /// <summary>Runs typed commands, one per argument.</summary>
+        public TestGame Run(params string[] lines)
+        {
+            foreach (string line in lines) Commands.Execute(line);
+            return this;
+        }
+
+        /// <summary>The player's screen listing.</summary>
+        public string Screen()
+        {
+            var output = new StringWriter();
+            UiScreen.Print(output);
+            return output.ToString();
+        }
+
+        /// <summary>Runs frames until the condition holds or the game time runs out.</summary>
+        public bool RunUntil(Func<bool> condition, float seconds = 30f)
+        {
+            for (float t = 0f; t < seconds; t += 1f / 30f)
+            {
+                if (condition()) return true;
+                Commands.RunFrames(1);
+            }
+            return condition();
+        }
+
+        /// <summary>Quits as the player does, so the game saves, and leaves the data folder in place.</summary>
+        public void Quit()
+        {
+            Commands.Execute("quit");
+        }
+
+        public void Dispose()
+        {
+            Engine.Reset();
+            Debug.Output = Console.Out;
+        }
+    }
+}
