@@ -284,17 +284,22 @@ namespace UnityEngine
             result.AddRange(GetComponentsInChildren<T>(includeInactive));
         }
 
+        // The object searched from always counts; below it, inactive objects are skipped unless asked
+        // for. A window that deactivates itself in Awake still finds its own children there, as the
+        // scripts rely on.
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
         {
-            var result = new List<Component>();
-            CollectInChildren(this, type, includeInactive, result);
+            var result = new List<Component>(GetComponents(type));
+            foreach (Transform child in transform.children.ToArray())
+            {
+                CollectInChildren(child.gameObject, type, includeInactive, result);
+            }
             return result.ToArray();
         }
 
         private static void CollectInChildren(GameObject go, Type type, bool includeInactive, List<Component> result)
         {
-            if (!includeInactive && !go.activeInHierarchy && !go.isAsset) return;
-            if (!includeInactive && go.isAsset && !go.activeSelfValue) return;
+            if (!includeInactive && !go.activeSelfValue) return;
             result.AddRange(go.GetComponents(type));
             foreach (Transform child in go.transform.children.ToArray())
             {
