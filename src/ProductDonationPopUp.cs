@@ -71,6 +71,8 @@ public class ProductDonationPopUp : GUIBaseWindow {
         // CurrentResourceAmount starts at 0, so there is nothing to subtract until the plus button
         // raises it.
         minusButton.interactable = false;
+        plusButton.onClick.AddListener(() => { CurrentResourceAmount++; SetCurrentExchange(); });
+        minusButton.onClick.AddListener(() => { CurrentResourceAmount--; SetCurrentExchange(); });
     }
 
     public override void OnClickClose () {
