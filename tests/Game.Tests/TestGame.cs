@@ -18,15 +18,43 @@ namespace Game.Tests
         public readonly StringWriter Log = new StringWriter();
         public readonly Commands Commands;
 
-        public TestGame(string dataPath = null)
+        public TestGame(string dataPath = null, bool paced = false)
         {
             DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
             Debug.Output = Log;
             Boot.Start();
-            Commands = new Commands(Log, paced: false);
+            Commands = new Commands(Log, paced);
             Commands.RunFrames(1);
+        }
+
+        private static string afterTutorial;
+
+        /// <summary>
+        /// A game right after its tutorial: the first call plays tutorial.commands through in real time
+        /// (the tutorial waits on the clock) and keeps that data folder; each call starts from a copy.
+        /// </summary>
+        public static TestGame AfterTutorial()
+        {
+            if (afterTutorial == null)
+            {
+                string folder = Path.Combine(Path.GetTempPath(), "game-test-tutorial-" + Guid.NewGuid().ToString("N"));
+                using (var game = new TestGame(folder, paced: true))
+                {
+                    foreach (string line in File.ReadLines(Path.Combine(AppContext.BaseDirectory, "tutorial.commands")))
+                    {
+                        if (line.Trim() != "quit") game.Commands.Execute(line);
+                    }
+                    Assert.False(TutorialManager.tutorialRunning, "the tutorial did not end:\n" + game.Log);
+                    game.Quit();
+                }
+                afterTutorial = folder;
+            }
+            string copy = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(copy);
+            foreach (string file in Directory.GetFiles(afterTutorial)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+            return new TestGame(copy);
         }
 
         /// <summary>Runs typed commands, one per argument.</summary>
