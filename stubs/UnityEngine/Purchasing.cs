@@ -1,6 +1,6 @@
 // Stand-in for Unity IAP (UnityEngine.Purchasing and UnityEngine.Purchasing.Extension): a plain app
 // store. Initialize answers OnInitialized in a later frame with the configured products at a
-// placeholder price (0.99 USD). Every purchase is answered as not paid (OnPurchaseFailed with
+// placeholder price (0.99 USD); offline (GAME_INTERNET=none) it never answers, as the real store waits. Every purchase is answered as not paid (OnPurchaseFailed with
 // PaymentDeclined in a later frame); only a test's own call to
 // StandardPurchasingModule.MarkNextPurchasePaid() makes the next one paid (ProcessPurchase with a
 // receipt and transaction id). ConfirmPendingPurchase records the confirmation.
@@ -153,6 +153,7 @@ namespace UnityEngine.Purchasing
     {
         public static void Initialize(IStoreListener listener, ConfigurationBuilder builder)
         {
+            if (Application.internetReachability == NetworkReachability.NotReachable) return;
             var store = new StandInStore(listener, builder.products);
             Engine.RunNextFrame(() => listener.OnInitialized(store, store));
         }
