@@ -264,6 +264,7 @@ public class GUISettingsWindow : GUIBaseWindow
     /// </summary>
     void SetAvatarImage(int avatarIndex)
     {
+        settingsSection.currentAvatar = avatarIndex;
         settingsSection.CharacterImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/Avatars/avatar_" + avatarIndex);
     }
 

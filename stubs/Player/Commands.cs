@@ -212,18 +212,26 @@ namespace Player
             RunFrames(2);
         }
 
-        /// <summary>Finds a visible object by name or by a path that its hierarchy path ends with; the one drawn last wins.</summary>
+        /// <summary>Finds a visible object by name or by a path that its hierarchy path ends with; the one drawn last wins,
+        /// or with "#N" after the name the N-th of that name in hierarchy order.</summary>
         public static GameObject Find(string nameOrPath, bool ui)
         {
+            int hash = nameOrPath.LastIndexOf('#');
+            int nth = 0;
+            if (hash > 0 && int.TryParse(nameOrPath.Substring(hash + 1), out nth)) nameOrPath = nameOrPath.Substring(0, hash);
             GameObject found = null;
             foreach (GameObject go in UiScreen.Walk())
             {
                 bool isUi = go.GetComponent<RectTransform>() != null;
                 if (isUi != ui || !UiScreen.Visible(go)) continue;
                 string path = UiScreen.PathOf(go);
-                if (go.name == nameOrPath || path == nameOrPath || path.EndsWith("/" + nameOrPath)) found = go;
+                if (go.name == nameOrPath || path == nameOrPath || path.EndsWith("/" + nameOrPath))
+                {
+                    found = go;
+                    if (--nth == 0) return go;
+                }
             }
-            return found;
+            return nth > 0 ? null : found;
         }
     }
 }

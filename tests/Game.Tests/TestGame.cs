@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Player;
 using UnityEngine;
 using Xunit;
@@ -24,6 +25,10 @@ namespace Game.Tests
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
             Debug.Output = Log;
+            // A new process starts with these statics as declared; earlier games of this test process may have changed them.
+            TutorialManager.tutorialRunning = false;
+            AdviceManager.adviceNeeded = true;
+            typeof(SaveManager).GetField("module", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, null);
             Boot.Start();
             Commands = new Commands(Log, paced: false);
             Commands.RunFrames(1);
