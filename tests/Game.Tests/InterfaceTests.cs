@@ -1,13 +1,10 @@
 using System;
-using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Alvario.Modules.Payment;
 using Player;
 using TMPro;
@@ -16,72 +13,27 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>The tutorial played once from a new game with tutorial.commands; its data folder is kept after the quit.</summary>
-    public sealed class PlayedTutorial
+    public class InterfaceTests
     {
-        public readonly string DataPath;
-        public readonly string Log;
-        public readonly string EndScreen;
-        public readonly bool RunningAtEnd;
-
-        public PlayedTutorial()
+        /// <summary>A game right after its tutorial, loaded, with the windows that a start opens closed.</summary>
+        private static TestGame AfterTutorial(bool online = true)
         {
-            string file = null;
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); file == null || !File.Exists(file); dir = dir.Parent)
-            {
-                file = Path.Combine(dir.FullName, "tutorial.commands");
-            }
-            string[] lines = File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#") && l != "quit").ToArray();
-            using (var game = new TestGame())
-            {
-                DataPath = game.DataPath;
-                for (int i = 0; i < lines.Length; i++)
-                {
-                    game.Run(lines[i]);
-                    // Some steps are timed with the clock (the fellie's sweets): before a click on what such a step
-                    // brings, wait in real time, at most the command's seconds, until it shows.
-                    string next = i + 1 < lines.Length ? lines[i + 1] : "";
-                    if (!lines[i].StartsWith("wait ") || !next.StartsWith("click ")) continue;
-                    var clock = Stopwatch.StartNew();
-                    double limit = double.Parse(lines[i].Substring(5), CultureInfo.InvariantCulture);
-                    while (Commands.Find(next.Substring(6), true) == null && clock.Elapsed.TotalSeconds < limit)
-                    {
-                        Thread.Sleep(20);
-                        game.Commands.RunFrames(1);
-                    }
-                }
-                RunningAtEnd = TutorialManager.tutorialRunning;
-                EndScreen = game.Screen();
-                game.Quit();
-                Log = game.Log.ToString();
-            }
-        }
-    }
-
-    public class InterfaceTests : IClassFixture<PlayedTutorial>
-    {
-        private readonly PlayedTutorial tutorial;
-
-        public InterfaceTests(PlayedTutorial tutorial)
-        {
-            this.tutorial = tutorial;
+            if (online) return CloseStartWindows(TestGame.AfterTutorial(), true);
+            string dir;
+            using (TestGame copy = TestGame.AfterTutorial()) dir = copy.DataPath;
+            return Load(dir, false);
         }
 
-        /// <summary>A copy of the data saved after the tutorial, loaded.</summary>
-        private TestGame AfterTutorial(bool online = true)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            foreach (string f in Directory.GetFiles(tutorial.DataPath)) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-            return Load(dir, online);
-        }
-
-        /// <summary>Loads a saved game and closes the windows that a start opens, topmost first: the starter package,
-        /// the day's reward (collected when online) and the time challenge.</summary>
         private static TestGame Load(string dir, bool online = true)
         {
             Environment.SetEnvironmentVariable("GAME_INTERNET", online ? null : "none");
-            var game = new TestGame(dir).Run("wait 6");
+            return CloseStartWindows(new TestGame(dir), online);
+        }
+
+        /// <summary>Closes the starter package, the day's reward (collected when online) and the time challenge, topmost first.</summary>
+        private static TestGame CloseStartWindows(TestGame game, bool online)
+        {
+            game.Run("wait 6");
             for (int i = 0; i < 5 && WindowManager.IsAnyWindowOpen(); i++)
             {
                 string top = WindowManager.Instance.ActiveWindows.Last().GetType().Name + "(Clone)/";
@@ -133,16 +85,14 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Tutorial_ItsEndMarksItDone_MeasuresIt_ShowsTheOfferIcons_AndTheGameSaves()
+        public void Tutorial_ItsEndMeasuresIt_ShowsTheOfferIcons_AndALoadDoesNotStartItAgain()
         {
-            Assert.False(tutorial.RunningAtEnd);
-            Assert.Contains("Tune: MeasureEvent TutorialComplete", tutorial.Log);
-            Assert.Contains("[Icon_0(Clone)]", tutorial.EndScreen);
-            Assert.Contains("[Icon_1(Clone)]", tutorial.EndScreen);
-            Assert.True(File.Exists(Path.Combine(tutorial.DataPath, "gameState.dat")));
-
             using (TestGame game = AfterTutorial())
             {
+                Assert.Contains("Tune: MeasureEvent TutorialComplete", TestGame.TutorialLog);
+                string endScreen = TestGame.TutorialLog.Substring(TestGame.TutorialLog.LastIndexOf("windows:"));
+                Assert.Contains("[Icon_0(Clone)]", endScreen);
+                Assert.Contains("[Icon_1(Clone)]", endScreen);
                 Assert.False(TutorialManager.tutorialRunning);
                 Assert.Null(GameObject.Find("GUITutorialOverlay(Clone)"));
             }

@@ -36,6 +36,9 @@ namespace Game.Tests
 
         private static string afterTutorial;
 
+        /// <summary>The log of the tutorial that AfterTutorial played, with the screen at its end.</summary>
+        public static string TutorialLog;
+
         /// <summary>
         /// A game right after its tutorial: the first call plays tutorial.commands through in real time
         /// (the tutorial waits on the clock) and keeps that data folder; each call starts from a copy.
@@ -52,6 +55,7 @@ namespace Game.Tests
                         if (line.Trim() != "quit") game.Commands.Execute(line);
                     }
                     Assert.False(TutorialManager.tutorialRunning, "the tutorial did not end:\n" + game.Log);
+                    TutorialLog = game.Log + game.Screen();
                     game.Quit();
                 }
                 afterTutorial = folder;
