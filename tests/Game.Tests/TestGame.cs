@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Player;
 using UnityEngine;
 using Xunit;
@@ -24,9 +25,28 @@ namespace Game.Tests
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
             Debug.Output = Log;
+            ResetProcessState();
             Boot.Start();
             Commands = new Commands(Log, paced: false);
             Commands.RunFrames(1);
+        }
+
+        /// <summary>
+        /// Game state that outlives a scene, as it outlives the engine's scene loads, put back as a new
+        /// start of the program finds it: what GameManager.RestartGame clears (modules and GameManager's
+        /// events, which hold the last game's handlers), the save module cached by SaveManager, the
+        /// tutorial flag and ExceptionManager's stop on saving.
+        /// </summary>
+        private static void ResetProcessState()
+        {
+            const BindingFlags statics = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
+            Alvario.Modules.Core.ModuleManager.UnregisterAllModules();
+            foreach (string gameEvent in new[] { "OnSave", "OnLoad", "OnInitialized" }) typeof(GameManager).GetField(gameEvent, statics).SetValue(null, null);
+            typeof(SaveManager).GetField("module", statics).SetValue(null, null);
+            typeof(ExceptionManager).GetProperty("SavingAllowed", statics).SetValue(null, true);
+            typeof(ExceptionManager).GetField("pendingException", statics).SetValue(null, null);
+            TutorialManager.tutorialRunning = false;
+            GameManager.ThreadSaving = false;
         }
 
         /// <summary>Runs typed commands, one per argument.</summary>
