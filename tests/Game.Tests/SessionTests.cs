@@ -10,28 +10,15 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>A session of play (issue 10), from a game saved as its tutorial ended.</summary>
+    /// <summary>A session of play (issue 10), from a game saved after its tutorial.</summary>
     public class SessionTests
     {
-        private static string afterTutorial;
         private static readonly AdvancedEncryptionModule Crypt = new AdvancedEncryptionModule(GameManager.SecretKey, AdvancedEncryptionModule.Cryptors.AES);
 
-        /// <summary>A copy of a data folder saved as the tutorial ended (its last step, ForceEndTutorial).</summary>
+        /// <summary>A data folder of its own, saved after the tutorial was played through.</summary>
         private static string AfterTutorial()
         {
-            if (afterTutorial == null)
-            {
-                using (TestGame game = Start())
-                {
-                    TutorialManager.Instance.ForceEndTutorial();
-                    game.Quit();
-                    afterTutorial = game.DataPath;
-                }
-            }
-            string copy = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(copy);
-            foreach (string file in Directory.GetFiles(afterTutorial)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
-            return copy;
+            using (TestGame game = TestGame.AfterTutorial()) return game.DataPath;
         }
 
         private static TestGame Start(string dataPath = null)
@@ -349,13 +336,13 @@ namespace Game.Tests
             {
                 Assert.True(WindowManager.IsWindowOpen<GUITimeChallenge>());
                 Assert.True(UIMainRight.IsIconPresent(eIngameIcon.Time));
-                PlayerManager.AddExperience(ConfigManager.GetLevel(2).EXPERIENCE);
-                game.Run("key escape", "key escape");
+                Assert.Equal(3, PlayerManager.Level);
+                game.Run("key escape");
                 int premium = PlayerManager.Premium;
-                PlayerManager.AddExperience(ConfigManager.GetLevel(3).EXPERIENCE - PlayerManager.Experience);
+                PlayerManager.AddExperience(ConfigManager.GetLevel(4).EXPERIENCE - PlayerManager.Experience);
                 game.Run("wait 1", "click GUILevelUp(Clone)/Close Button", "wait 1");
                 Assert.True(WindowManager.IsWindowOpen<GUITimeChallenge>());
-                Assert.Equal(premium + ConfigManager.GetLevel(3).REWARD_PREMIUM + 40, PlayerManager.Premium);
+                Assert.Equal(premium + ConfigManager.GetLevel(4).REWARD_PREMIUM + 60, PlayerManager.Premium);
 
                 WindowManager.GetActiveWindow<GUITimeChallenge>().RewardLevel(6);
                 Assert.Contains(PresentManager.Presents, p => p.Type == presentType.Building && p.ID == 119);
@@ -388,25 +375,26 @@ namespace Game.Tests
         {
             using (TestGame game = Start(AfterTutorial()))
             {
-                ConfigSchemes.DataLevel level2 = ConfigManager.GetLevel(2);
-                int money = PlayerManager.Money, premium = PlayerManager.Premium;
-                PlayerManager.AddExperience(level2.EXPERIENCE - 1);
-                Assert.Equal(1, PlayerManager.Level);
+                int level = PlayerManager.Level + 1, money = PlayerManager.Money, premium = PlayerManager.Premium;
+                ConfigSchemes.DataLevel next = ConfigManager.GetLevel(level);
+                PlayerManager.AddExperience(next.EXPERIENCE - PlayerManager.Experience - 1);
+                Assert.Equal(level - 1, PlayerManager.Level);
                 PlayerManager.AddExperience(1);
-                Assert.Equal(2, PlayerManager.Level);
-                Assert.Equal(money + level2.REWARD_MONEY, PlayerManager.Money);
-                Assert.Equal(premium + level2.REWARD_PREMIUM, PlayerManager.Premium);
+                Assert.Equal(level, PlayerManager.Level);
+                Assert.Equal(money + next.REWARD_MONEY, PlayerManager.Money);
+                Assert.Equal(premium + next.REWARD_PREMIUM, PlayerManager.Premium);
 
                 game.Run("wait 3");
                 Assert.True(WindowManager.IsWindowOpen<GUILevelUp>());
-                Assert.Contains("You have reached level 2!", game.Screen());
-                int unlocks = ConfigManager.GetBuildings().Count(b => b.MINIMUM_LEVEL[0] == 2 && b.IN_SHOP) + ConfigManager.GetItems().Count(i => i.MINIMUM_LEVEL == 2);
+                Assert.Contains("You have reached level " + level + "!", game.Screen());
+                int unlocks = ConfigManager.GetBuildings().Count(b => b.MINIMUM_LEVEL[0] == level && b.IN_SHOP) + ConfigManager.GetItems().Count(i => i.MINIMUM_LEVEL == level);
                 Assert.Equal(unlocks, game.Screen().Split("\"New\"").Length - 1);
 
+                game.Run("key escape", "key escape");
                 money = PlayerManager.Money;
-                PlayerManager.SetLevel(1);
-                PlayerManager.AddExperience(level2.EXPERIENCE);
-                Assert.Equal(2, PlayerManager.Level);
+                PlayerManager.SetLevel(level - 1);
+                PlayerManager.AddExperience(next.EXPERIENCE - PlayerManager.Experience);
+                Assert.Equal(level, PlayerManager.Level);
                 Assert.Equal(money, PlayerManager.Money);
             }
         }
