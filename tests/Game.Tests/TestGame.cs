@@ -25,13 +25,29 @@ namespace Game.Tests
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
             Debug.Output = Log;
-            // A new process starts with these statics as declared; earlier games of this test process may have changed them.
-            TutorialManager.tutorialRunning = false;
-            AdviceManager.adviceNeeded = true;
-            typeof(SaveManager).GetField("module", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, null);
+            ResetProcessState();
             Boot.Start();
             Commands = new Commands(Log, paced);
             Commands.RunFrames(1);
+        }
+
+        /// <summary>
+        /// Game state that outlives a scene, as it outlives the engine's scene loads, put back as a new
+        /// start of the program finds it: what GameManager.RestartGame clears (modules and GameManager's
+        /// events, which hold the last game's handlers), the save module cached by SaveManager, the
+        /// tutorial and advice flags and ExceptionManager's stop on saving.
+        /// </summary>
+        private static void ResetProcessState()
+        {
+            const BindingFlags statics = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
+            Alvario.Modules.Core.ModuleManager.UnregisterAllModules();
+            foreach (string gameEvent in new[] { "OnSave", "OnLoad", "OnInitialized" }) typeof(GameManager).GetField(gameEvent, statics).SetValue(null, null);
+            typeof(SaveManager).GetField("module", statics).SetValue(null, null);
+            typeof(ExceptionManager).GetProperty("SavingAllowed", statics).SetValue(null, true);
+            typeof(ExceptionManager).GetField("pendingException", statics).SetValue(null, null);
+            TutorialManager.tutorialRunning = false;
+            AdviceManager.adviceNeeded = true;
+            GameManager.ThreadSaving = false;
         }
 
         private static string afterTutorial;
