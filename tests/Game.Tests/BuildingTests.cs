@@ -1,7 +1,4 @@
-using System;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -14,31 +11,12 @@ namespace Game.Tests
     /// </summary>
     public class BuildingTests
     {
-        private static string afterTutorial;
-
         /// <summary>The game after the tutorial (or the given save), its greeting windows closed.</summary>
         private static TestGame Start(string dataPath = null)
         {
-            if (dataPath == null)
-            {
-                if (afterTutorial == null)
-                {
-                    using (TestGame tutorial = TestGame.AfterTutorial()) afterTutorial = tutorial.DataPath;
-                }
-                dataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(dataPath);
-                foreach (string file in Directory.GetFiles(afterTutorial)) File.Copy(file, Path.Combine(dataPath, Path.GetFileName(file)));
-            }
-            // What a new process starts without but an earlier game of this one left (once its background
-            // save has ended): the save module that SaveManager caches, GameManager's events holding that
-            // game's handlers, the stop on saving.
+            // The last game's background save must end before the next game puts back what it uses.
             System.Threading.SpinWait.SpinUntil(() => !GameManager.ThreadSaving, 5000);
-            const BindingFlags statics = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
-            typeof(SaveManager).GetField("module", statics).SetValue(null, null);
-            foreach (string name in new[] { "OnSave", "OnLoad", "OnInitialized" }) typeof(GameManager).GetField(name, statics).SetValue(null, null);
-            typeof(ExceptionManager).GetProperty("SavingAllowed", statics).SetValue(null, true);
-
-            var game = new TestGame(dataPath);
+            TestGame game = dataPath == null ? TestGame.AfterTutorial() : new TestGame(dataPath);
             game.Run("wait 8");
             // The start package may come twice (on loading and once the store is ready).
             for (int i = 0; i < 4 && WindowManager.IsAnyWindowOpen(); i++)
