@@ -439,11 +439,11 @@ public class FellieManager : MonoBehaviour
         int neededPrice = GetFullFastForwardPrice();
         if (neededPrice <= PlayerManager.Premium)
         {
-            // Every active fellie is passed on, not only running ones. A fellie that is not
-            // running has an end time in the past, so its price comes out zero or negative.
-            for (int index = 0; index < Instance.SelectedEnclosure.ActiveFellies.Count; index++)
+            // Only running fellies are passed on: one that is not running has an end time in the
+            // past, which would price it at zero or below and pay out premium.
+            foreach (Fellie runningFellie in GetAllCurrentEnclosureFellies())
             {
-                FellieSkipProductionWaitingTime(Instance.SelectedEnclosure.ActiveFellies[index]);
+                FellieSkipProductionWaitingTime(runningFellie);
             }
         }
         else
