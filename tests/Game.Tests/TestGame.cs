@@ -24,6 +24,8 @@ namespace Game.Tests
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
             Debug.Output = Log;
+            // As in a new process: SaveManager would keep handing out the save module of the game before.
+            typeof(SaveManager).GetField("module", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             Boot.Start();
             Commands = new Commands(Log, paced);
             Commands.RunFrames(1);
@@ -91,6 +93,8 @@ namespace Game.Tests
 
         public void Dispose()
         {
+            // A background save (GameManager.SaveGame(false)) would otherwise write into the next game's folder.
+            while (GameManager.ThreadSaving) System.Threading.Thread.Sleep(10);
             Engine.Reset();
             Debug.Output = Console.Out;
         }
