@@ -47,6 +47,9 @@ namespace Game.Tests
             typeof(ExceptionManager).GetField("pendingException", statics).SetValue(null, null);
             TutorialManager.tutorialRunning = false;
             AdviceManager.adviceNeeded = true;
+            FellieManager.Summoning = false;
+            FellieManager.CurrentFellieSpawning = null;
+            FellieManager.oneOrange = false;
             GameManager.ThreadSaving = false;
         }
 
@@ -116,6 +119,8 @@ namespace Game.Tests
 
         public void Dispose()
         {
+            // A background save (GameManager.SaveGame(false)) would otherwise write into the next game's folder.
+            while (GameManager.ThreadSaving) System.Threading.Thread.Sleep(10);
             Engine.Reset();
             Debug.Output = Console.Out;
         }
