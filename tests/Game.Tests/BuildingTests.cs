@@ -14,8 +14,6 @@ namespace Game.Tests
         /// <summary>The game after the tutorial (or the given save), its greeting windows closed.</summary>
         private static TestGame Start(string dataPath = null)
         {
-            // The last game's background save must end before the next game puts back what it uses.
-            System.Threading.SpinWait.SpinUntil(() => !GameManager.ThreadSaving, 5000);
             TestGame game = dataPath == null ? TestGame.AfterTutorial() : new TestGame(dataPath);
             game.Run("wait 8");
             // The start package may come twice (on loading and once the store is ready).
