@@ -281,7 +281,7 @@ public class GUICustomerWindow : GUIBaseWindow
                     SetResourceBuyPopUp(popUpNumbers, -price,
                     new UnityAction[] { new UnityAction(() => {
                         CustomerManager.Instance.FinishOrder(customer, rewards);
-                    })});
+                    })}, false);
                 });
         }
 
