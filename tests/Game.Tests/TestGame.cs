@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Player;
 using UnityEngine;
 using Xunit;
@@ -18,15 +19,70 @@ namespace Game.Tests
         public readonly StringWriter Log = new StringWriter();
         public readonly Commands Commands;
 
-        public TestGame(string dataPath = null)
+        public TestGame(string dataPath = null, bool paced = false)
         {
             DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
             Debug.Output = Log;
+            ResetProcessState();
             Boot.Start();
-            Commands = new Commands(Log, paced: false);
+            Commands = new Commands(Log, paced);
             Commands.RunFrames(1);
+        }
+
+        /// <summary>
+        /// Game state that outlives a scene, as it outlives the engine's scene loads, put back as a new
+        /// start of the program finds it: what GameManager.RestartGame clears (modules and GameManager's
+        /// events, which hold the last game's handlers), the save module cached by SaveManager, the
+        /// tutorial and advice flags and ExceptionManager's stop on saving.
+        /// </summary>
+        private static void ResetProcessState()
+        {
+            const BindingFlags statics = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
+            Alvario.Modules.Core.ModuleManager.UnregisterAllModules();
+            foreach (string gameEvent in new[] { "OnSave", "OnLoad", "OnInitialized" }) typeof(GameManager).GetField(gameEvent, statics).SetValue(null, null);
+            typeof(SaveManager).GetField("module", statics).SetValue(null, null);
+            typeof(ExceptionManager).GetProperty("SavingAllowed", statics).SetValue(null, true);
+            typeof(ExceptionManager).GetField("pendingException", statics).SetValue(null, null);
+            TutorialManager.tutorialRunning = false;
+            AdviceManager.adviceNeeded = true;
+            FellieManager.Summoning = false;
+            FellieManager.CurrentFellieSpawning = null;
+            FellieManager.oneOrange = false;
+            GameManager.ThreadSaving = false;
+        }
+
+        private static string afterTutorial;
+
+        /// <summary>The log of the tutorial that AfterTutorial played, with the screen at its end.</summary>
+        public static string TutorialLog;
+
+        /// <summary>
+        /// A game right after its tutorial: the first call plays tutorial.commands through in real time
+        /// (the tutorial waits on the clock) and keeps that data folder; each call starts from a copy.
+        /// </summary>
+        public static TestGame AfterTutorial()
+        {
+            if (afterTutorial == null)
+            {
+                string folder = Path.Combine(Path.GetTempPath(), "game-test-tutorial-" + Guid.NewGuid().ToString("N"));
+                using (var game = new TestGame(folder, paced: true))
+                {
+                    foreach (string line in File.ReadLines(Path.Combine(AppContext.BaseDirectory, "tutorial.commands")))
+                    {
+                        if (line.Trim() != "quit") game.Commands.Execute(line);
+                    }
+                    Assert.False(TutorialManager.tutorialRunning, "the tutorial did not end:\n" + game.Log);
+                    TutorialLog = game.Log + game.Screen();
+                    game.Quit();
+                }
+                afterTutorial = folder;
+            }
+            string copy = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(copy);
+            foreach (string file in Directory.GetFiles(afterTutorial)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+            return new TestGame(copy);
         }
 
         /// <summary>Runs typed commands, one per argument.</summary>
@@ -63,6 +119,8 @@ namespace Game.Tests
 
         public void Dispose()
         {
+            // A background save (GameManager.SaveGame(false)) would otherwise write into the next game's folder.
+            while (GameManager.ThreadSaving) System.Threading.Thread.Sleep(10);
             Engine.Reset();
             Debug.Output = Console.Out;
         }
