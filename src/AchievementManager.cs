@@ -118,7 +118,7 @@ public class AchievementManager : MonoBehaviour
 		// not under 1, so it stays silent. This guard stops the reward being paid again.
 		if (achievement.CurrentAmount >= achievement.TargetAmount && Mathf.Abs(achievement.TargetAmount - achievement.CurrentAmount) < amount)
 		{
-			WindowManager.OpenWindow<GUIAchievement>().SetAchievementWindow(achievement.Name, achievement.Level);
+			WindowManager.OpenWindow<GUIAchievement>(false).SetAchievementWindow(achievement.Name, achievement.Level);
 			Instance.GiveAchievementReward(achievement);
 			// Runs after the reward is paid, so the reward uses the level just reached.
 			// CurrentAmount is kept, so progress carries over into the next level's target.
