@@ -33,6 +33,7 @@ public class FelliePortal : BaseBuilding
     /// </summary>
     public void DeactivatePortal(bool resetCamera = true)
     {
+        UIMainRight.SetIconVisibility(true);
         if (resetCamera)
         {
             CameraManager.MoveToStoredPosition(1f, false);
