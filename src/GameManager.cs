@@ -566,7 +566,7 @@ public class GameManager : MonoBehaviour {
         {
             return;
         }
-        if(OnSave != null && ExceptionManager.SavingAllowed) {
+        if(OnSave != null && ExceptionManager.SavingAllowed && (closingApp || !ThreadSaving)) {
             OnSave();
             if (closingApp) {
                 if (ThreadSaving) {

@@ -17,41 +17,10 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>A game whose tutorial has been played through and saved, once for the class.</summary>
-    public sealed class PlayedTutorial : IDisposable
-    {
-        public readonly string DataPath;
-        public readonly string ScreenAtEnd;
-
-        public PlayedTutorial()
-        {
-            using (TestGame game = ServiceTests.Start(null))
-            {
-                // The fellie's ice cream is timed with the clock: that wait runs in real time.
-                var paced = new Player.Commands(game.Log, paced: true);
-                foreach (string line in File.ReadAllLines(ServiceTests.RepoFile("tests/Game.Tests/tutorial.commands")))
-                {
-                    if (line.StartsWith("#") || line.Trim().Length == 0 || line == "quit") continue;
-                    if (line == "wait 22") paced.Execute(line); else game.Run(line);
-                }
-                if (TutorialManager.tutorialRunning) throw new InvalidOperationException("tutorial not finished:\n" + game.Log);
-                ScreenAtEnd = game.Screen();
-                game.Quit();
-                DataPath = game.DataPath;
-            }
-        }
-
-        public void Dispose() { Directory.Delete(DataPath, true); }
-    }
-
     /// <summary>Premium shop and purchases, starter and first-payment offers, video ads, notifications, coupons, translations.</summary>
-    public class ServiceTests : IClassFixture<PlayedTutorial>, IDisposable
+    public class ServiceTests : IDisposable
     {
-        private const BindingFlags Statics = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
         private const string Validated = "Payment server validated the user's purchase";
-        private readonly PlayedTutorial tutorial;
-
-        public ServiceTests(PlayedTutorial tutorial) { this.tutorial = tutorial; }
 
         public void Dispose() { Environment.SetEnvironmentVariable("GAME_HOSTS", null); }
 
@@ -62,32 +31,10 @@ namespace Game.Tests
             return Path.Combine(dir, path);
         }
 
-        /// <summary>A new start of the program: what outlives a scene in this process is put back first.</summary>
-        public static TestGame Start(string dataPath)
+        /// <summary>The game loaded from a save (by default the one after the tutorial), the store ready and the windows of the load closed.</summary>
+        private static TestGame Load(string dataPath = null)
         {
-            ModuleManager.UnregisterAllModules();
-            foreach (string e in new[] { "OnSave", "OnLoad", "OnInitialized" }) typeof(GameManager).GetField(e, Statics).SetValue(null, null);
-            typeof(SaveManager).GetField("module", Statics).SetValue(null, null);
-            typeof(ExceptionManager).GetProperty("SavingAllowed", Statics).SetValue(null, true);
-            typeof(ExceptionManager).GetField("pendingException", Statics).SetValue(null, null);
-            typeof(PaymentModule).GetField("MyStoreController", Statics).SetValue(null, null);
-            typeof(PaymentModule).GetField("MyStoreExtensionProvider", Statics).SetValue(null, null);
-            TutorialManager.tutorialRunning = false;
-            GameManager.ThreadSaving = false;
-            InputManager.NoZooming = false;
-            return new TestGame(dataPath);
-        }
-
-        /// <summary>The game loaded from a save (by default a copy of the tutorial's), the store ready and the windows of the load closed.</summary>
-        private TestGame Load(string dataPath = null)
-        {
-            if (dataPath == null)
-            {
-                dataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(dataPath);
-                foreach (string f in Directory.GetFiles(tutorial.DataPath)) File.Copy(f, Path.Combine(dataPath, Path.GetFileName(f)));
-            }
-            TestGame game = Start(dataPath);
+            TestGame game = dataPath == null ? TestGame.AfterTutorial() : new TestGame(dataPath);
             Assert.True(Until(game, () => GameManager.Instance.Initialized && ModuleManager.GetModule<IPaymentModule>().AreProductsReady()));
             return game.Run("wait 1", "key escape", "wait 1");
         }
@@ -259,8 +206,6 @@ namespace Game.Tests
         [Fact]
         public void Offers_IconsAfterTheTutorial_OpenTheStarterPackageAndTheFirstPaymentWindows()
         {
-            Assert.Contains("[Icon_0(Clone)]", tutorial.ScreenAtEnd);
-            Assert.Contains("[Icon_1(Clone)]", tutorial.ScreenAtEnd);
             using (TestGame game = Load())
             {
                 game.Run("click Icon_1(Clone)", "wait 1");
@@ -277,6 +222,10 @@ namespace Game.Tests
                 game.Run("click openPremiumShopButton", "wait 1");
                 Assert.True(WindowManager.IsWindowOpen<GUIPremiumShop>());
             }
+            // Right at the tutorial's end (after its visit to the portal, which hides them) the icons show.
+            string end = TestGame.TutorialLog.Substring(TestGame.TutorialLog.LastIndexOf("windows:"));
+            Assert.Contains("[Icon_0(Clone)]", end);
+            Assert.Contains("[Icon_1(Clone)]", end);
         }
 
         [Fact]
@@ -291,7 +240,7 @@ namespace Game.Tests
                 typeof(PaymentManager).GetField("twoDaysReference", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(PaymentManager.Instance, (DateTime?)end);
                 game.Quit();
             }
-            using (TestGame game = Start(dataPath))
+            using (TestGame game = new TestGame(dataPath))
             {
                 Assert.True(Until(game, () => WindowManager.IsWindowOpen<GUIStartPackage>()));
                 game.Run("frames 2");
@@ -409,7 +358,7 @@ namespace Game.Tests
         {
             string dataPath;
             using (new Services())
-            using (TestGame game = Start(null))
+            using (TestGame game = new TestGame())
             {
                 dataPath = game.DataPath;
                 string file = Path.Combine(dataPath, "translationData.txt");
@@ -420,13 +369,13 @@ namespace Game.Tests
             }
             Environment.SetEnvironmentVariable("GAME_HOSTS", null);
             // The service down: the kept data is used.
-            using (TestGame game = Start(dataPath))
+            using (TestGame game = new TestGame(dataPath))
             {
                 Assert.True(Until(game, () => GameManager.Instance.Initialized));
                 Assert.Equal("Settings (from server)", Text("settings"));
             }
             // A new game with the service down: the bundled data, nothing kept.
-            using (TestGame game = Start(null))
+            using (TestGame game = new TestGame())
             {
                 Assert.True(Until(game, () => GameManager.Instance.Initialized));
                 Assert.Equal("Settings", Text("settings"));
