@@ -157,6 +157,7 @@ namespace Game.Tests
                 game.Run("wait 1");
                 Assert.False(UIMainRight.IsIconPresent(IconTypes.FIRST_PAYMENT));
                 Assert.True(Until(game, () => !GameManager.ThreadSaving));
+                Assert.True(ExceptionManager.SavingAllowed, game.Log.ToString());
             }
             // Not quit: the next start finds what the purchase saved.
             using (TestGame game = Load(dataPath))
@@ -171,6 +172,16 @@ namespace Game.Tests
                 game.Run("click Premium", "wait 1", "click Premium Button(Clone)/Button");
                 Assert.True(Until(game, () => PlayerManager.Premium == before[1] + 2400));
                 Assert.Equal(new[] { 147 + PaymentManager.RotationIndex }, PresentManager.Presents.Skip(presents).Select(p => p.ID));
+
+                // A purchase asks for two saves in a row: while the first still writes in the background,
+                // the second leaves the save data alone.
+                Assert.True(Until(game, () => !GameManager.ThreadSaving));
+                int saves = 0;
+                GameManager.OnSave += () => saves++;
+                GameManager.ThreadSaving = true;
+                GameManager.Instance.SaveGame(false);
+                GameManager.ThreadSaving = false;
+                Assert.Equal(0, saves);
             }
         }
 
@@ -276,6 +287,8 @@ namespace Game.Tests
                 Assert.False(WindowManager.IsWindowOpen<GUIStartPackage>());
                 Assert.False(UIMainRight.IsIconPresent(IconTypes.START_PACKAGE));
                 Assert.False(UIMainRight.IsIconPresent(IconTypes.FIRST_PAYMENT));
+                Assert.True(Until(game, () => !GameManager.ThreadSaving));
+                Assert.True(ExceptionManager.SavingAllowed, game.Log.ToString());
             }
         }
 

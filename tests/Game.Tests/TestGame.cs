@@ -35,7 +35,7 @@ namespace Game.Tests
         /// Game state that outlives a scene, as it outlives the engine's scene loads, put back as a new
         /// start of the program finds it: what GameManager.RestartGame clears (modules and GameManager's
         /// events, which hold the last game's handlers), the save module cached by SaveManager, the
-        /// tutorial, advice and pin-hover flags, ExceptionManager's stop on saving and the store.
+        /// tutorial, advice and pin-hover flags, the pointer, ExceptionManager's stop on saving and the store.
         /// </summary>
         private static void ResetProcessState()
         {
@@ -49,6 +49,7 @@ namespace Game.Tests
             AdviceManager.adviceNeeded = true;
             GameManager.ThreadSaving = false;
             InputManager.NoZooming = false;
+            Input.SetPointer(Vector2.zero);
             // The store PaymentModule keeps, whose listener is the last game's module.
             typeof(Alvario.Modules.Payment.PaymentModule).GetField("MyStoreController", statics).SetValue(null, null);
             typeof(Alvario.Modules.Payment.PaymentModule).GetField("MyStoreExtensionProvider", statics).SetValue(null, null);
