@@ -1,9 +1,10 @@
 // Small working replacement of the two outside services the scripts ask, loopback only: the
 // translation service (TranslationModule: versions and all translations of a project) and the coupon
 // server (the coupon SDK stand-in's POST /redeem). Both serve their own data files, translations.json
-// and coupons.json. It listens on http://127.0.0.1:PORT/ (PORT from the first argument or
+// and coupons.json. Beside them, a plain stand-in of the payment server (PaymentModule's POST to
+// /mobile/) that answers every purchase as not paid. It listens on http://127.0.0.1:PORT/ (PORT from the first argument or
 // GAME_SERVICES_PORT, default 5080); the player reaches it through the engine stand-in's host map,
-// GAME_HOSTS=translation-service.example=127.0.0.1:5080,coupon-service.example=127.0.0.1:5080
+// GAME_HOSTS=translation-service.example=127.0.0.1:5080,coupon-service.example=127.0.0.1:5080,payment.example=127.0.0.1:5080
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,6 +77,12 @@ namespace Services
                 string form;
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) form = reader.ReadToEnd();
                 Redeem(HttpUtility.ParseQueryString(form), out status, out body);
+                return;
+            }
+            if (request.HttpMethod == "POST" && path.StartsWith("/mobile/"))
+            {
+                status = 200;
+                body = JsonConvert.SerializeObject(new { Result = "ERROR", ErrorCode = "NOT-PAID", Message = "not paid" });
                 return;
             }
             if (request.HttpMethod == "GET" && parts.Length == 4 && parts[0] == "api" && parts[1] == "project" && parts[3] == "versions")
