@@ -120,6 +120,9 @@ public class GUIProductionWindow : GUIBaseWindow
 
 		slots[slotIndex].ResourceImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_" + producedResource.ToString());
 
+        slots[slotIndex].MainButton.onClick.RemoveAllListeners();
+        slots[slotIndex].AbortButton.onClick.RemoveAllListeners();
+        slots[slotIndex].ProgressBar.onClick.RemoveAllListeners();
         slots[slotIndex].MainButton.onClick.AddListener(() =>
         {
             SoundManager.PlayUISound("button_02", 1);

@@ -1325,7 +1325,7 @@ public class ProductionManager : MonoBehaviour
             }
             // While a window is open, the pin spawn is stored and replayed when the last window
             // closes.
-            if (WindowManager.IsAnyWindowOpen() && !pinMethodReferences.ContainsKey(finishedProduction.ProductionBuildingID))
+            if (WindowManager.IsAnyWindowOpen() && !pinMethodReferences.ContainsKey(finishedProduction.ProductionBuildingID + (uint)finishedProduction.productionSlot * 10000))
             {
                 UnityEngine.Events.UnityAction pinMethodReference = delegate { SpawnPin(referenceBuilding, finishedProduction); };
                 // Stored under ID + slot * 10000, so several slots of one building each keep their

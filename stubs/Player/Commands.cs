@@ -20,6 +20,7 @@ namespace Player
         private readonly bool paced;
         private readonly Stopwatch clock = Stopwatch.StartNew();
         private double lastFrame;
+        private bool paused;
 
         public Commands(TextWriter output, bool paced)
         {
@@ -48,10 +49,12 @@ namespace Player
                 case "up": Up(words.Skip(1).ToArray()); break;
                 case "key": Key(rest); break;
                 case "pause":
+                    paused = true;
                     Engine.SendApplicationMessage("OnApplicationFocus", false);
                     Engine.SendApplicationMessage("OnApplicationPause", true);
                     break;
                 case "resume":
+                    paused = false;
                     Engine.SendApplicationMessage("OnApplicationPause", false);
                     Engine.SendApplicationMessage("OnApplicationFocus", true);
                     RunFrames(1);
@@ -68,6 +71,13 @@ namespace Player
 
         public void RunFor(float seconds)
         {
+            // A paused app runs no frames: only real time passes.
+            if (paused)
+            {
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(seconds));
+                lastFrame = clock.Elapsed.TotalSeconds;
+                return;
+            }
             if (!paced)
             {
                 RunFrames(Mathf.Max(1, Mathf.CeilToInt(seconds / FrameTime)));

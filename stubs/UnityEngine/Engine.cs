@@ -30,6 +30,7 @@ namespace UnityEngine
         private static int deferDepth;
         private static float fixedAccumulator;
         private static bool sceneLoadPending;
+        private static bool launchFocusSent;
         private static Action sceneBuilder;
 
         /// <summary>Builds the scene (the player's part); called again by SceneManager.LoadScene.</summary>
@@ -72,6 +73,7 @@ namespace UnityEngine
             lock (nextFrameActions) nextFrameActions.Clear();
             Coroutines.Clear();
             sceneLoadPending = false;
+            launchFocusSent = false;
             QuitRequested = false;
             fixedAccumulator = 0f;
             Time.Reset();
@@ -343,6 +345,13 @@ namespace UnityEngine
                     mb.startCalled = true;
                     Messages.Send(mb, "Start");
                 }
+            }
+
+            // The application gains focus once, as it starts.
+            if (!launchFocusSent)
+            {
+                launchFocusSent = true;
+                SendApplicationMessage("OnApplicationFocus", true);
             }
 
             ForEachActive(mb => Messages.Send(mb, "Update"), needsStart: true, message: "Update");
