@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Player;
 using UnityEngine;
 using Xunit;
@@ -24,12 +25,43 @@ namespace Game.Tests
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", DataPath);
             Debug.Output = Log;
+            ResetProcessState();
             Boot.Start();
             Commands = new Commands(Log, paced);
             Commands.RunFrames(1);
         }
 
+        /// <summary>
+        /// Game state that outlives a scene, as it outlives the engine's scene loads, put back as a new
+        /// start of the program finds it: what GameManager.RestartGame clears (modules and GameManager's
+        /// events, which hold the last game's handlers), the save module cached by SaveManager, the
+        /// tutorial, advice and pin-hover flags, the pointer, ExceptionManager's stop on saving and the store.
+        /// </summary>
+        private static void ResetProcessState()
+        {
+            const BindingFlags statics = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
+            Alvario.Modules.Core.ModuleManager.UnregisterAllModules();
+            foreach (string gameEvent in new[] { "OnSave", "OnLoad", "OnInitialized" }) typeof(GameManager).GetField(gameEvent, statics).SetValue(null, null);
+            typeof(SaveManager).GetField("module", statics).SetValue(null, null);
+            typeof(ExceptionManager).GetProperty("SavingAllowed", statics).SetValue(null, true);
+            typeof(ExceptionManager).GetField("pendingException", statics).SetValue(null, null);
+            TutorialManager.tutorialRunning = false;
+            AdviceManager.adviceNeeded = true;
+            FellieManager.Summoning = false;
+            FellieManager.CurrentFellieSpawning = null;
+            FellieManager.oneOrange = false;
+            GameManager.ThreadSaving = false;
+            InputManager.NoZooming = false;
+            Input.SetPointer(Vector2.zero);
+            // The store PaymentModule keeps, whose listener is the last game's module.
+            typeof(Alvario.Modules.Payment.PaymentModule).GetField("MyStoreController", statics).SetValue(null, null);
+            typeof(Alvario.Modules.Payment.PaymentModule).GetField("MyStoreExtensionProvider", statics).SetValue(null, null);
+        }
+
         private static string afterTutorial;
+
+        /// <summary>The log of the tutorial that AfterTutorial played, with the screen at its end.</summary>
+        public static string TutorialLog;
 
         /// <summary>
         /// A game right after its tutorial: the first call plays tutorial.commands through in real time
@@ -47,6 +79,7 @@ namespace Game.Tests
                         if (line.Trim() != "quit") game.Commands.Execute(line);
                     }
                     Assert.False(TutorialManager.tutorialRunning, "the tutorial did not end:\n" + game.Log);
+                    TutorialLog = game.Log + game.Screen();
                     game.Quit();
                 }
                 afterTutorial = folder;
@@ -91,6 +124,8 @@ namespace Game.Tests
 
         public void Dispose()
         {
+            // A background save (GameManager.SaveGame(false)) would otherwise write into the next game's folder.
+            while (GameManager.ThreadSaving) System.Threading.Thread.Sleep(10);
             Engine.Reset();
             Debug.Output = Console.Out;
         }
