@@ -340,7 +340,9 @@ namespace Game.Tests
                 game.Quit();
                 folder = game.DataPath;
             }
-            System.Threading.Thread.Sleep(2000);
+            // Closed for 4 s. The load counts from the start's wall clock, which the unpaced frames of the
+            // first "wait 1" ran ahead of by about a second, so at least 2 s of it must show.
+            System.Threading.Thread.Sleep(4000);
             using (TestGame game = new TestGame(folder))
             {
                 game.Run("wait 3");
