@@ -303,8 +303,8 @@ namespace Game.Tests
                 game.Run("key escape", "wait 1", "tap Building22(Clone)", "wait 1");
                 Assert.Contains("== GUIProductionWindow(Clone) ==", game.Screen());
                 Assert.DoesNotContain("[VideoButton]", game.Screen());
-                // No field is free: the pay pop-up that opens offers no video either.
-                game.Run("click Production 0", "wait 1");
+                // Once no field is free, the pay pop-up that opens offers no video either.
+                game.Run("click Production 0", "click Production 0", "click Production 0", "click Production 0", "click Production 0", "wait 1");
                 PremiumPayPopUp popUp = WindowManager.GetActiveWindow<OneButtonPopUp>();
                 Assert.DoesNotContain(popUp.GetComponentsInChildren<Button>(), b => b.name.Contains("video"));
             }
