@@ -115,8 +115,7 @@ public class FellieInfoButton : MonoBehaviour
                 // from that moment even if data changes later.
                 int allLevelPrice = FellieManager.CalculateMaxFellieLevelPrice(f, out levelAmount);
 
-                // AddListener adds to existing listeners, so each call adds another handler to the
-                // same button.
+                infos[f.Data.ID - 1].LevelButton.onClick.RemoveAllListeners();
                 infos[f.Data.ID - 1].LevelButton.onClick.AddListener(() =>
                 {
                     WindowManager.OpenWindow<PremiumPayPopUp>(true, false, true, false, false, true).SetAsLevelFelliePopUp(f, nextLevelPrice, levelAmount, allLevelPrice, this);
@@ -237,6 +236,7 @@ public class FellieInfoButton : MonoBehaviour
                 int nextLevelPrice = FellieManager.GetNextLevelPrice(f);
                 int allLevelPrice = FellieManager.CalculateMaxFellieLevelPrice(f, out levelAmount);
 
+                infos[f.Data.ID - 1].LevelButton.onClick.RemoveAllListeners();
                 infos[f.Data.ID - 1].LevelButton.onClick.AddListener(() =>
                 {
                     WindowManager.OpenWindow<PremiumPayPopUp>(true, false, true, false, false, true).SetAsLevelFelliePopUp(f, nextLevelPrice, levelAmount, allLevelPrice, this);

@@ -132,11 +132,13 @@ namespace Game.Tests
                 game.Run("click Close Button", "wait 2");
                 FellieManager.FellieAddExperience(fellie);
                 AchievementManager.Achievements.Find(a => a.Task == AchievementManager.TaskType.levelXFellies).CurrentAmount = 1;
-                game.Run("tap enclosure_9(Clone)", "wait 3", "click Info Button", "wait 1");
+                // The info shown a second time: its level button still opens one pop-up.
+                game.Run("tap enclosure_9(Clone)", "wait 3", "click Info Button", "wait 1", "click Info Button", "click Info Button", "wait 1");
                 Assert.Contains("\"10/10\"", game.Screen());
                 int money = PlayerManager.Money;
                 game.Run("click LevelButton", "wait 1");
                 Assert.True(WindowManager.IsWindowOpen<PremiumPayPopUp>());
+                Assert.True(ExceptionManager.SavingAllowed, game.Log.ToString());
                 game.Run("click Right Button", "wait 1");
                 Assert.Equal(2, fellie.Data.Level);
                 Assert.Equal(0, fellie.Data.Experience);
