@@ -17,14 +17,10 @@ namespace Game.Tests
         // A returning player meets the starter package, the daily login and the time challenge.
         private static TestGame Start() => CloseWindows(TestGame.AfterTutorial().Run("wait 3"));
 
-        /// <summary>Closes the open windows topmost first (the daily login by collecting).</summary>
+        /// <summary>Closes the open windows; none may be left.</summary>
         private static TestGame CloseWindows(TestGame game)
         {
-            for (int i = 0; i < 6 && WindowManager.IsAnyWindowOpen(); i++)
-            {
-                GUIBaseWindow top = WindowManager.Instance.ActiveWindows.Last();
-                game.Run(top is GUIDailyLogin ? "click GUIDailyLogin(Clone)/button" : "click " + top.name + "/Close Button", "wait 1");
-            }
+            game.CloseWindows();
             Assert.Equal("", string.Join(",", WindowManager.Instance.ActiveWindows.Select(w => w.name)));
             return game;
         }

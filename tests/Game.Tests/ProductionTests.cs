@@ -14,18 +14,8 @@ namespace Game.Tests
     {
         private static TestGame Play()
         {
-            TestGame game = TestGame.AfterTutorial();
-            game.Run("wait 5");
-            // The start's windows (starter package, daily reward, time challenge), the topmost first.
-            for (int i = 0; i < 5 && WindowManager.IsAnyWindowOpen(); i++)
-            {
-                GUIBaseWindow top = WindowManager.Instance.ActiveWindows.Last();
-                game.Run("click " + top.name + (top is GUIDailyLogin ? "/button" : "/Close Button"), "wait 1");
-            }
-            game.Run("wait 1");
-            // A static that an earlier game in this process may have left set; a started app has it clear.
-            InputManager.NoZooming = false;
-            return game;
+            // The start's windows (starter package, daily reward, time challenge) closed.
+            return TestGame.AfterTutorial().Run("wait 5").CloseWindows().Run("wait 1");
         }
 
         private static void Buy(TestGame game, string tab)

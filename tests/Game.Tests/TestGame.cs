@@ -105,6 +105,17 @@ namespace Game.Tests
             return output.ToString();
         }
 
+        /// <summary>Closes the open windows, the topmost first (only it takes the click); the daily login by collecting.</summary>
+        public TestGame CloseWindows()
+        {
+            for (int i = 0; i < 6 && WindowManager.IsAnyWindowOpen(); i++)
+            {
+                GUIBaseWindow top = WindowManager.Instance.ActiveWindows[WindowManager.Instance.ActiveWindows.Count - 1];
+                Run("click " + top.name + (top is GUIDailyLogin ? "/button" : "/Close Button"), "wait 1");
+            }
+            return this;
+        }
+
         /// <summary>Runs frames until the condition holds or the game time runs out.</summary>
         public bool RunUntil(Func<bool> condition, float seconds = 30f)
         {
