@@ -112,22 +112,30 @@ public class BuildingManager : MonoBehaviour
             if (hit.collider.tag == "Obstacle")
             {
                 SoundManager.PlayUISound("unusable", 1f);
-                BaseBuilding obstacle = hit.collider.GetComponent<BaseBuilding>();
-                // The config value is parsed as a float with the current culture.
-                float pricePerField = float.Parse(ConfigManager.GetGlobalValue("obstacleprice_per_field"));
-                // Each obstacle is rounded up on its own, so the total is a sum of rounded prices.
-                // At 1.3 per field, two 1x1 obstacles cost 2 each and 4 in total, not ceil(2.6) =
-                // 3.
-                int obstaclePrice = Mathf.CeilToInt(pricePerField * obstacle.Size.x * obstacle.Size.y);
-                var list = GetAllBuildingsOfType("obstacle");
-                int totalPrice = 0;
-                for (int i = 0; i < list.Count; i++)
-                {
-                    totalPrice += Mathf.CeilToInt(pricePerField * list[i].Size.x * list[i].Size.y);
-                }
-                WindowManager.OpenWindow<PremiumPayPopUp>(true, false, true, false, false, true).SetAsRemoveObstaclePopUp(obstacle, list, obstaclePrice, totalPrice);
+                OpenObstacleDestructionWindow(hit.collider.GetComponent<BaseBuilding>());
             }
         }
+    }
+
+    /// <summary>
+    /// Opens the premium pop-up that removes this obstacle or all of them; the building mode
+    /// overlay's destroy button opens it too.
+    /// </summary>
+    public void OpenObstacleDestructionWindow(BaseBuilding obstacle)
+    {
+        // The config value is parsed as a float with the current culture.
+        float pricePerField = float.Parse(ConfigManager.GetGlobalValue("obstacleprice_per_field"));
+        // Each obstacle is rounded up on its own, so the total is a sum of rounded prices.
+        // At 1.3 per field, two 1x1 obstacles cost 2 each and 4 in total, not ceil(2.6) =
+        // 3.
+        int obstaclePrice = Mathf.CeilToInt(pricePerField * obstacle.Size.x * obstacle.Size.y);
+        var list = GetAllBuildingsOfType("obstacle");
+        int totalPrice = 0;
+        for (int i = 0; i < list.Count; i++)
+        {
+            totalPrice += Mathf.CeilToInt(pricePerField * list[i].Size.x * list[i].Size.y);
+        }
+        WindowManager.OpenWindow<PremiumPayPopUp>(true, false, true, false, false, true).SetAsRemoveObstaclePopUp(obstacle, list, obstaclePrice, totalPrice);
     }
 
     private List<BaseBuilding> GetAllBuildingsOfType(string type)

@@ -84,6 +84,8 @@ public class GUIBuildingModusOverlay : GUIBaseWindow
 
     public void SetDestructionBuyButton()
     {
+        destroyBuildingButton.onClick.RemoveAllListeners();
+        destroyBuildingButton.onClick.AddListener(delegate { BuildingManager.Instance.OpenObstacleDestructionWindow(BuildingManager.SelectedBuilding); });
     }
 
     public override IEnumerator FadeIn()

@@ -274,6 +274,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void APickedUpObstaclesDestroyButtonOpensTheDiamondRemovalAndNeedsItsPrice()
+        {
+            using (TestGame game = Start())
+            {
+                Buy(game, "FoodBuildingsButton", "apple_tree");
+                game.Run("click deactivateBuildingModusButton", "wait 16", "click Simple Pin(Clone)", "wait 16", "click Simple Pin(Clone)", "wait 1");
+                // The tap picks the obstacle up and opens the offer; closed, the destroy button opens it again.
+                PlayerManager.AddPremium(3 - PlayerManager.Premium);
+                game.Run("click buildingModusButton", "wait 1", "tap Obstacle(Clone)", "wait 1", "click CloseButton", "wait 1", "click destroyBuildingButton", "wait 1");
+                Assert.Contains("\"This one\"", game.Screen());
+                game.Run("click Left Button", "wait 1");
+                Assert.Contains("\"Not enough diamonds\"", game.Screen());
+                Assert.Equal(1, Count(105));
+
+                game.Run("click CloseButton", "wait 1", "click PremiumPayPopUp(Clone)/CloseButton", "wait 1");
+                PlayerManager.AddPremium(1);
+                game.Run("click destroyBuildingButton", "wait 1", "click Left Button", "wait 1");
+                Assert.Equal(0, PlayerManager.Premium);
+                Assert.Equal(0, Count(105));
+            }
+        }
+
+        [Fact]
         public void AnExtensionArrowOffersTheNextExtensionAndPayingAddsItsCells()
         {
             using (TestGame game = Start())
