@@ -725,10 +725,10 @@ public class CustomerManager : MonoBehaviour
         expUIPosition = UIMainTop.TransformExperience.position;
         fellieData = ConfigManager.GetFellies();
 
-        LoadCustomers();
-
-        //set fellie order chances
+        //set fellie order chances; LoadCustomers may make a new customer, whose orders read them
         GetTypeChances();
+
+        LoadCustomers();
 
         LoadSatisfactionSystemData();
 

@@ -189,6 +189,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACustomerWhoseSpaceWasDestroyedIsReplacedOnTheNextStart()
+        {
+            TestGame game = Start();
+            WaitForCustomer(game);
+            game.Run("click shopButton", "wait 1", "click parking_space", "wait 1", "click Right Button", "wait 2", "click deactivateBuildingModusButton", "wait 2",
+                "click buildingModusButton", "wait 1", "tap parkingSpace(Clone)/customer(Clone)", "wait 1", "click destroyBuildingButton", "wait 1", "click Right Button", "wait 1");
+            Assert.Null(GameObject.Find("parkingSpace(Clone)/customer(Clone)"));
+            game.Quit();
+            game.Dispose();
+
+            using var again = new TestGame(game.DataPath);
+            Assert.True(again.RunUntil(() => CustomerManager.GetCustomerListForSmoothCameraMovement().Count == 1, 20f), again.Log.ToString());
+            Assert.Same(GameObject.Find("parkingSpace(Clone)").GetComponent<BaseBuilding>(), CustomerManager.GetCustomerListForSmoothCameraMovement()[0].ReferenceBuilding);
+            Assert.True(ExceptionManager.SavingAllowed);
+        }
+
+        [Fact]
         public void QuestBoardCountsProducingActivatingAndBuyingAndPaysTheCollectedQuest()
         {
             using TestGame game = Start();
