@@ -531,10 +531,10 @@ public class PremiumPayPopUp : GUIBaseWindow
             oneLevelPrice = Mathf.CeilToInt(oneLevelPrice / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
             Dictionary<int, int> neededResource = new Dictionary<int, int>();
             neededResource.Add((int)ResourceOrderValues.Money, oneLevelPrice - PlayerManager.Money);
-            // The buy window gets its own action list. Premium is paid first, and this popup is
-            // closed last.
+            // The buy window gets its own action list; it takes the premium itself, and this popup
+            // is closed last.
             RightButton.onClick.AddListener(delegate { WindowManager.OpenWindow<OneButtonPopUp>(onClickClose: true, noFaderClick: false, bigPicture: true, openPremiumWindow: false, asHighestPriority: false, startFadein: true).SetAsCurrencyBuyPopUp(neededResource,
-                oneLevelPrice, new UnityEngine.Events.UnityAction[] { delegate { PlayerManager.AddPremium(-oneLevelPrice); },
+                oneLevelPrice, new UnityEngine.Events.UnityAction[] {
                 delegate { FellieManager.LevelFellie(fellie, 1); },
                 delegate { infos.RefreshInfos(false); },
                 OnClickClose }, action: "level_fellie"); });

@@ -147,6 +147,27 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ALevelShortOfMoneyCostsTheShownPremiumOnce()
+        {
+            using (TestGame game = Start())
+            {
+                Fellie fellie = FellieOf(1);
+                FellieManager.FellieAddExperience(fellie);
+                AchievementManager.Achievements.Find(a => a.Task == AchievementManager.TaskType.levelXFellies).CurrentAmount = 1;
+                PlayerManager.AddMoney(10 - PlayerManager.Money);
+                game.Run("tap enclosure_9(Clone)", "wait 3", "click Info Button", "wait 1", "click LevelButton", "wait 1", "click Right Button", "wait 1");
+                string offer = game.Screen();
+                Assert.Contains("\"Not enough coins\"", offer);
+                Assert.Contains("to level up the fellie", offer);
+                Assert.Contains("\"5\"", offer); // 50 coins at 10 per diamond
+                int premium = PlayerManager.Premium;
+                game.Run("click OneButtonPopUp(Clone)/Right Button", "wait 1");
+                Assert.Equal(2, fellie.Data.Level);
+                Assert.Equal(premium - 5, PlayerManager.Premium);
+            }
+        }
+
+        [Fact]
         public void SpinningPaysTheRoundsItemsAndSummonsTheChosenSlotsNewFellie()
         {
             using (TestGame game = Start())
