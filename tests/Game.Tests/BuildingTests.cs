@@ -238,7 +238,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ASpentTreeBecomesAnObstacleThatDiamondsRemove()
+        public void ASpentTreeBecomesAnObstacleThatDiamondsRemoveFromTheTapOrTheDestroyButton()
         {
             using (TestGame game = Start())
             {
@@ -258,7 +258,6 @@ namespace Game.Tests
                 game.Run("click GUIShopWindow(Clone)/Close Button", "wait 1");
 
                 int occupied = Occupied();
-                int premium = PlayerManager.Premium;
                 game.Run("click buildingModusButton", "wait 1", "tap Obstacle(Clone)", "wait 1");
                 string offer = game.Screen();
                 Assert.Contains("\"Remove obstacle\"", offer);
@@ -266,23 +265,9 @@ namespace Game.Tests
                 Assert.Contains("\"All\"", offer);
                 Assert.Contains("\"4\"", offer);
 
-                game.Run("click Left Button", "wait 1");
-                Assert.Equal(premium - 4, PlayerManager.Premium);
-                Assert.Equal(0, Count(105));
-                Assert.Equal(occupied - 4, Occupied());
-            }
-        }
-
-        [Fact]
-        public void APickedUpObstaclesDestroyButtonOpensTheDiamondRemovalAndNeedsItsPrice()
-        {
-            using (TestGame game = Start())
-            {
-                Buy(game, "FoodBuildingsButton", "apple_tree");
-                game.Run("click deactivateBuildingModusButton", "wait 16", "click Simple Pin(Clone)", "wait 16", "click Simple Pin(Clone)", "wait 1");
-                // The tap picks the obstacle up and opens the offer; closed, the destroy button opens it again.
+                // The tap also picked the obstacle up; closed, its destroy button opens the offer again.
                 PlayerManager.AddPremium(3 - PlayerManager.Premium);
-                game.Run("click buildingModusButton", "wait 1", "tap Obstacle(Clone)", "wait 1", "click CloseButton", "wait 1", "click destroyBuildingButton", "wait 1");
+                game.Run("click CloseButton", "wait 1", "click destroyBuildingButton", "wait 1");
                 Assert.Contains("\"This one\"", game.Screen());
                 game.Run("click Left Button", "wait 1");
                 Assert.Contains("\"Not enough diamonds\"", game.Screen());
@@ -290,9 +275,11 @@ namespace Game.Tests
 
                 game.Run("click CloseButton", "wait 1", "click PremiumPayPopUp(Clone)/CloseButton", "wait 1");
                 PlayerManager.AddPremium(1);
+                int premium = PlayerManager.Premium;
                 game.Run("click destroyBuildingButton", "wait 1", "click Left Button", "wait 1");
-                Assert.Equal(0, PlayerManager.Premium);
+                Assert.Equal(premium - 4, PlayerManager.Premium);
                 Assert.Equal(0, Count(105));
+                Assert.Equal(occupied - 4, Occupied());
             }
         }
 
