@@ -109,9 +109,13 @@ public class AchievementManager : MonoBehaviour
 
 	public static void CountUpAchievementAndCheckOnFullfillment(TaskType type, int amount = 1)
 	{
-		// Find returns null when no achievement has this task, and the next line would then throw.
+		// Find returns null when no achievement has this task, and then nothing is counted.
 		// At most the first achievement with the task is counted.
 		Achievement achievement = Instance.achievements.Find((Achievement obj) => obj.Task == type);
+		if (achievement == null)
+		{
+			return;
+		}
 		achievement.CurrentAmount += amount;
 		// Fires only on the update that crosses the target: with target 10, going from 8 to 12 by
 		// 4 gives a gap of 2, under 4, so it fires. A later count from 12 to 13 gives a gap of 3,
