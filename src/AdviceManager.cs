@@ -2,6 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 using Newtonsoft.Json;
+using System.Globalization;
 using TMPro;
 
 /// <summary>
@@ -133,6 +134,10 @@ public class AdviceManager : MonoBehaviour
     public static void GiveAnotherAdvice(string translatedAdvice, float adviceTime)
     {
         Instance.speechbubbleParent.SetActive(true);
+        Instance.StopFading();
+        Instance.anotherAdviceRoutine = null;
+        Instance.goToButton.interactable = true;
+        Instance.dismissButton.interactable = true;
         Instance.dismissButton.onClick.RemoveAllListeners();
         Instance.dismissButton.onClick.AddListener(delegate { Instance.GetAdvice(); });
         Instance.goToButton.gameObject.SetActive(false);
@@ -252,7 +257,15 @@ public class AdviceManager : MonoBehaviour
             AdviceSettings = load.AdviceSettings;
             adviceCDs = load.AdviceCDs;
 
-            CalculateOfflineChanges(System.DateTime.Parse(load.TimeSave));
+            System.DateTime timeSave;
+            // TimeSave is in the culture of the device at saving. If neither the current nor the
+            // invariant culture reads it, no offline time is taken off the cooldowns.
+            if (!System.DateTime.TryParse(load.TimeSave, out timeSave)
+                && !System.DateTime.TryParse(load.TimeSave, CultureInfo.InvariantCulture, DateTimeStyles.None, out timeSave))
+            {
+                timeSave = System.DateTime.UtcNow;
+            }
+            CalculateOfflineChanges(timeSave);
 
             CheckAdviceSettings();
         }
