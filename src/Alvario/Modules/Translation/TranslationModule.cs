@@ -98,8 +98,9 @@ namespace Alvario.Modules.Translation
             // Unknown codes are ignored and the current language stays as it was.
             if (allData.content.ContainsKey(languageCode))
             {
-                // Throws if no language has been loaded yet, because currentLanguage is only
-                // created by LoadCurrentLanguage.
+                // Creates the table here when no language has been loaded yet.
+                if (currentLanguage == null)
+                    currentLanguage = new Dictionary<string, string>();
                 currentLanguage.Clear();
                 foreach (var trans in allData.content[languageCode])
                     currentLanguage.Add(trans.Key.ToLower(), trans.Value);
