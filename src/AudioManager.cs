@@ -130,6 +130,8 @@ public class AudioManager : MonoBehaviour
 		volumeMusic = PlayerPrefs.GetFloat(playerPrefsSaveIndexMusic, 1f);
 		volumeSound = PlayerPrefs.GetFloat(playerPrefsSaveIndexSound, 1f);
 		ChangeMusicVolume(volumeMusic);
+		// Music saved as off rescales from full volume when it is turned back on, not from 0.
+		volumeMusic = (volumeMusic > 0f) ? volumeMusic : 1f;
 		ChangeSoundVolume(volumeSound);
 	}
 
@@ -204,7 +206,7 @@ public class AudioManager : MonoBehaviour
                     audioManagerSources[i].Source.volume = audioManagerSources[i].VolumeValue;
                 }
             }
-            else if (audioManagerSources[i].Source.volume > audioManagerSources[i].VolumeValue)
+            else if (audioManagerSources[i].Source.volume > audioManagerSources[i].VolumeValue || audioManagerSources[i].DestroyAfterFading)
             {
                 audioManagerSources[i].Source.volume -= Time.deltaTime * (1f / FadeTime) * volumeMusic;
                 if (audioManagerSources[i].Source.volume <= audioManagerSources[i].VolumeValue || FadeTime <= 0f)
@@ -248,8 +250,8 @@ public class AudioManager : MonoBehaviour
 
     /// <summary>
     /// Starts the looping clip at volume 0 and lets ChangeFadeVolume raise it; the returned id is
-    /// needed to fade or cross-fade it later. When music is off the target is 0, so it stays
-    /// silent.
+    /// needed to fade or cross-fade it later. When music is off the source is disabled until music
+    /// is turned back on.
     /// </summary>
     public static int FadeInMusic(AudioClip audioClip, float volumeModification = 1f)
 	{
@@ -259,10 +261,11 @@ public class AudioManager : MonoBehaviour
 		audioSource.volume = 0f;
 		audioSource.priority = 0;
 		audioSource.Play();
+		audioSource.enabled = musicActive;
 		AudioManagerSource audioManagerSource = new AudioManagerSource();
 		audioManagerSource.Id = Instance.newId;
 		audioManagerSource.Source = audioSource;
-		audioManagerSource.VolumeValue = (musicActive ? (volumeModification * volumeMusic) : 0f);
+		audioManagerSource.VolumeValue = volumeModification * volumeMusic;
 		audioManagerSource.DestroyAfterFading = false;
 		Instance.audioManagerSources.Add(audioManagerSource);
 		Instance.newId++;
