@@ -216,6 +216,9 @@ public class CameraManager : MonoBehaviour {
 
     public static void RotateAround(float speed, Vector3 position) {
         StopFollowing();
+        if (Instance.actualRotationCoroutine != null) {
+            Instance.StopCoroutine(Instance.actualRotationCoroutine);
+        }
         Instance.actualRotationCoroutine = Instance.RotateAroundCoroutine(speed, position);
         Instance.StartCoroutine(Instance.actualRotationCoroutine);
     }
@@ -260,6 +263,12 @@ public class CameraManager : MonoBehaviour {
         Instance.StopAllCoroutines();
         if (Instance.actualMoveCoroutine != null) {
             Instance.StopCoroutine(Instance.actualMoveCoroutine);
+            if (MoveRoutineRuns) {
+                // An interrupted glide never reaches its own end, so restore input and state here.
+                SetActive(true);
+                Instance.isInAction = false;
+                MoveRoutineRuns = false;
+            }
         }
         if (Instance.actualRotationCoroutine != null) {
             Instance.StopCoroutine(Instance.actualRotationCoroutine);
