@@ -4,6 +4,7 @@ using UnityEngine;
 using System.Linq;
 using System;
 using Newtonsoft.Json;
+using System.Globalization;
 
 public class CustomerManager : MonoBehaviour
 {
@@ -74,9 +75,9 @@ public class CustomerManager : MonoBehaviour
 
         if (newCustomers > 0)
         {
-            // The timer becomes the leftover part of the last interval. Example: 1000 s offline
-            // with a 300 s interval gives 3 customers and a timer of 100.
-            nextCustomerTimer = timeDif % CalculateNewCustomerTimer();
+            // The timer becomes the remaining part of the current interval. Example: 1000 s offline
+            // with a 300 s interval gives 3 customers and a timer of 200.
+            nextCustomerTimer = currentCustomerTimer - timeDif % currentCustomerTimer;
         }
         else
         {
@@ -199,7 +200,7 @@ public class CustomerManager : MonoBehaviour
         {
             attempts++;
             // Bounded because every pool chance may already be zero, or the chances may add up to
-            // less than 1. The remaining slots then keep item 0 with amount 0.
+            // less than 1. The slots left unfilled are cut off after the loop.
             if (attempts > 50)
             {
                 UnityEngine.Debug.Log("it would run forever");
@@ -236,6 +237,11 @@ public class CustomerManager : MonoBehaviour
                     break;
                 }
             }
+        }
+        // Item 0 is no config item, so an order never keeps slots that were not filled.
+        if (filledSlots < orderSize)
+        {
+            Array.Resize(ref order, filledSlots);
         }
         return order;
     }
@@ -704,7 +710,7 @@ public class CustomerManager : MonoBehaviour
             string[] chances = typeAsString.Split('|', ' ');
             for (int j = 0; j < chances.Length; j++)
             {
-                float.TryParse(chances[j], out typeChances[i][j]);
+                float.TryParse(chances[j], NumberStyles.Float, CultureInfo.InvariantCulture, out typeChances[i][j]);
             }
         }
     }
@@ -732,10 +738,10 @@ public class CustomerManager : MonoBehaviour
 
         LoadSatisfactionSystemData();
 
-        flybyCustomerPoints = float.Parse(ConfigManager.GetGlobalValue("cp_per_flyby_customer"));
-        flybyTimer = float.Parse(ConfigManager.GetGlobalValue("flyby_timer"));
+        flybyCustomerPoints = float.Parse(ConfigManager.GetGlobalValue("cp_per_flyby_customer"), CultureInfo.InvariantCulture);
+        flybyTimer = float.Parse(ConfigManager.GetGlobalValue("flyby_timer"), CultureInfo.InvariantCulture);
         flybyCounter = flybyTimer;
-        flybyAmount = (int)float.Parse(ConfigManager.GetGlobalValue("flyby_amount"));
+        flybyAmount = (int)float.Parse(ConfigManager.GetGlobalValue("flyby_amount"), CultureInfo.InvariantCulture);
 
     }
 

@@ -183,9 +183,18 @@ namespace Game.Tests
             Thread.Sleep(6000);
 
             // Without the closed time counted the next customer would still be 4 seconds away.
-            using var again = new TestGame(game.DataPath);
+            TestGame again = new TestGame(game.DataPath);
             Assert.True(again.RunUntil(() => GameObject.Find("parkingSpace(Clone)") is GameObject space && space.transform.GetChild(0).CompareTag("Customer"), 1f));
             Assert.True(CustomerManager.NextCustomerTimer > 290);
+
+            // Closed for more than an interval, the wait is what is left of the current one: 400 s of 300 s leave 200, not 100.
+            foreach (Customer customer in CustomerManager.GetCustomerListForSmoothCameraMovement()) CustomerManager.Instance.SendCustomerAway(customer);
+            GameManager.OnSave += () => SaveManager.Module.Set("satisfactionData", Newtonsoft.Json.JsonConvert.SerializeObject(
+                new CustomerManager.SatisfactionSystemData { NextCustomer = 300, LastTime = DateTime.UtcNow.AddSeconds(-400).ToString() }));
+            again.Quit();
+            again.Dispose();
+            using var third = new TestGame(game.DataPath).Run("wait 1");
+            Assert.InRange(CustomerManager.NextCustomerTimer, 188, 200);
         }
 
         [Fact]
