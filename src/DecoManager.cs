@@ -641,7 +641,13 @@ public class DecoManager : MonoBehaviour {
 
     void CheckFinishedProductions() {
 
-        CheckForNotGetablePoints();
+        EnoughParkingSpace = CustomerManager.ParkingSpaceAvailable;
+
+        if (EnoughParkingSpace) {
+            CheckForNotGetablePoints();
+        } else {
+            SetAllFinishedProductionsToNotGetable();
+        }
     }
 
     /// <summary>
@@ -709,15 +715,14 @@ public class DecoManager : MonoBehaviour {
         // state, and each button's listeners are replaced so repeated calls never stack handlers.
         for (int i = 0; i < finishedProductions.Count; i++) {
 
-            int index = i;
+            BasicProduction production = finishedProductions[i];
 
             finishedProductions[i].ReferencePin.SetAsGetableFinished();
             finishedProductions[i].ReferencePin.mainButton.onClick.RemoveAllListeners();
-            // The listener captures an index, not the production, so a click resolves
-            // finishedProductions[index] at click time; if the list has shrunk or shifted since,
-            // the click reaches a different production or goes out of range.
+            // The listener captures the production itself, so a click always reaches the
+            // production that owns this pin, even if the list has shrunk or shifted since.
             finishedProductions[i].ReferencePin.mainButton.onClick.AddListener(delegate {
-                GetCustomerPoints(finishedProductions[index]);
+                GetCustomerPoints(production);
             });
         }
     }

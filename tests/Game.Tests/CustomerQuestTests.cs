@@ -45,7 +45,7 @@ namespace Game.Tests
         {
             using TestGame game = Start();
             // While the only parking space is taken the wait stands still; each collected cycle takes 60 seconds off.
-            WaitForCustomer(game);
+            Customer customer = WaitForCustomer(game);
             double wait = CustomerManager.NextCustomerTimer;
             game.Run("click NonRunningPin", "wait 1");
             Assert.Equal(wait - 60, CustomerManager.NextCustomerTimer);
@@ -54,11 +54,15 @@ namespace Game.Tests
             game.Run("click NonRunningPin", "wait 0.5");
             Assert.Matches(@"^00:1\d$", PinText);
             game.Run("wait 21");
+            Assert.False(Pin.getable);
+            // A freed space makes the finished cycle collectable; the wait counts down again.
+            CustomerManager.Instance.SendCustomerAway(customer);
             Assert.True(Pin.getable && Pin.mainButton.gameObject.activeSelf);
 
             // The last cycle is collected: the deco breaks, and its repair costs 20 % of its 60 coins.
+            wait = CustomerManager.NextCustomerTimer;
             game.Run("click NonRunningPin", "wait 1");
-            Assert.Equal(wait - 120, CustomerManager.NextCustomerTimer);
+            Assert.InRange(CustomerManager.NextCustomerTimer, wait - 62, wait - 60);
             Assert.Equal("", PinText);
             int money = PlayerManager.Money;
             game.Run("click NonRunningPin", "wait 1");
