@@ -196,7 +196,7 @@ public class DecoPin : Pin
     /// </summary>
     public void CheckOpacity()
     {
-        if (runningPinBar.isActiveAndEnabled && runningPinBar.color != opaque)
+        if (runningPinBar.isActiveAndEnabled && runningPinBar.color.a < 1f)
         {
             runningPinBar.color = transparent;
             runningPinAlien.color = transparent;
@@ -205,7 +205,7 @@ public class DecoPin : Pin
             FastForwardButton.enabled = false;
             runningPinBar.raycastTarget = false;
         }
-        else if (runningPinBar.isActiveAndEnabled && runningPinBar.color == opaque)
+        else if (runningPinBar.isActiveAndEnabled && runningPinBar.color.a >= 1f)
         {
             Invoke("FadeOut", 1f);
         }
