@@ -535,9 +535,9 @@ public class Fellie : MonoBehaviour
         {
             case FelliMovementState.MoveToRoot:
                 CurrentMovementState = FelliMovementState.IdleInRoot;
-                // Pin is used without a null check, so a creature set up with noPin throws when it
-                // reaches its root.
-                if (Pin.CurrentState == FelliePin.PinState.RunningProduction)
+                // A creature set up with noPin has no Pin, so the pin state is only read when one
+                // exists.
+                if (Pin != null && Pin.CurrentState == FelliePin.PinState.RunningProduction)
                 {
                     SetAnimatorTrigger("Walk");
                 }
