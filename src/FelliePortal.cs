@@ -64,6 +64,11 @@ public class FelliePortal : BaseBuilding
         instance = this;
     }
 
+    private void OnDestroy()
+    {
+        InputManager.Click -= this.OnClickPortal;
+    }
+
     private void OnClickPortal(Vector3 pos)
     {
         if (BuildingManager.Instance.CurrentState != BuildingManager.BuildingManagerState.active)
