@@ -164,9 +164,9 @@ public class GUICrateWindow : GUIBaseWindow
                     pp.ButtonText.text = TranslationManager.GetTranslation("redeem");
                     break;
                 default:
-                    // This removes only the PresentParts component; the instantiated GameObject
-                    // stays in the list and the hierarchy.
-                    Destroy(pp);
+                    // This removes the instantiated GameObject from the hierarchy and the list.
+                    guiPresents.Remove(pp);
+                    Destroy(pp.gameObject);
                     break;
             }
         }
