@@ -550,6 +550,7 @@ public class GUIFelliePortal : GUIBaseWindow
 		SoundManager.EnableWorldSoundEffects();
 		SoundManager.PlayUISound("enclosure_intro", 1f);
 		base.OnClickClose();
+		CameraManager.SetNearClippingPlane(0.3f);
 		if (!GameManager.LowEndDevice)
 		{
 			CameraBlur.DisableBlur();
