@@ -16,7 +16,7 @@ public class GUIPresentInfo : GUIBaseWindow
         headerText.text = TranslationManager.GetTranslation("header_present_info_window");
         descriptionText.text = TranslationManager.GetTranslation("description_present_info");
         buttonText.text = TranslationManager.GetTranslation("okay");
-        // Moved to first sibling so it renders beneath other windows under the same parent.
-        transform.SetAsFirstSibling();
+        // Moved to last sibling so it renders above other windows under the same parent.
+        transform.SetAsLastSibling();
     }
 }
