@@ -372,7 +372,7 @@ public class GUISettingsWindow : GUIBaseWindow
     void ShowSolvedAchievements(int page)
     {
         currentAchievementPage = page;
-        maxAchievementsPages = Mathf.CeilToInt(currentList.Count / 4);
+        maxAchievementsPages = Mathf.Max(0, Mathf.CeilToInt(currentList.Count / 4f) - 1);
         achievementSection.AchievementPage.text = (currentAchievementPage + 1).ToString() + " / " + (maxAchievementsPages + 1).ToString();
         if (page < maxAchievementsPages)
         {
@@ -458,7 +458,7 @@ public class GUISettingsWindow : GUIBaseWindow
     void ShowAchievements(int page)
     {
         currentAchievementPage = page;
-        maxAchievementsPages = Mathf.CeilToInt(currentList.Count / 4);
+        maxAchievementsPages = Mathf.Max(0, Mathf.CeilToInt(currentList.Count / 4f) - 1);
         achievementSection.AchievementPage.text = (currentAchievementPage + 1).ToString() + " / " + (maxAchievementsPages + 1).ToString();
         if (page < maxAchievementsPages)
         {
