@@ -111,8 +111,10 @@ public class GUITreeProductionWindow : GUIBaseWindow
         EnableBackgroundImage(slotIndex, (int)ResourceStates.ProducingNotFinished);
         productionSlot.ResourceImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_" + producedResource);
 
-        // These listeners are added on top of the old ones and never removed on this path. Each
-        // time the slot re-enters production it adds one more fast-forward handler to the button.
+        // The old listeners are cleared first, so each button holds exactly one fast-forward
+        // handler while the slot is producing.
+        productionSlot.MainButton.onClick.RemoveAllListeners();
+        productionSlot.ProgressBar.onClick.RemoveAllListeners();
         productionSlot.MainButton.onClick.AddListener(() => FastForwardProductionPopUp(slotIndex));
         productionSlot.ProgressBar.onClick.AddListener(() => FastForwardProductionPopUp(slotIndex));
 
@@ -221,9 +223,6 @@ public class GUITreeProductionWindow : GUIBaseWindow
         SetProductionSlot(1, slotIndex);
         SetCycleText();
 
-        // This runs while MainButton's own onClick is being invoked, and it removes every harvest
-        // and fast-forward listener, including the ones EnableProduction just added.
-        productionSlot.MainButton.onClick.RemoveAllListeners();
         Animator animationScript;
         if ((animationScript = productionSlot.GetComponent<Animator>()) != null)
         {
