@@ -200,10 +200,10 @@ public class GUITutorialOverlay : MonoBehaviour
         if (newSequence)
         {
             StartCoroutine(FadeSpeechBubble(1, 1.5f));
-            // The trigger is reset in the same frame it is set. The animator has to pick it up on
+            // Any stale trigger is cleared before it is set. The animator picks it up on
             // its next update for the fly-in to play.
-            animator.SetTrigger("FlyIntoView");
             animator.ResetTrigger("FlyIntoView");
+            animator.SetTrigger("FlyIntoView");
         }
         transform.SetAsLastSibling();
     }
