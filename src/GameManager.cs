@@ -214,7 +214,7 @@ public class GameManager : MonoBehaviour {
         // gives 12, which is then compared with the remote "Version".
         string appVersion = Application.version.Substring(4);
 
-        int intVersion = (int)float.Parse(appVersion);
+        int intVersion = (int)float.Parse(appVersion, System.Globalization.CultureInfo.InvariantCulture);
 
         if (intVersion < remoteVersion)
         {
