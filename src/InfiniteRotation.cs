@@ -6,7 +6,7 @@ public class InfiniteRotation: MonoBehaviour {
 	// Update is called once per frame
 	void Update () {
 		// Speed is degrees per second per axis; (0,90,0) makes a quarter turn each second.
-		transform.localEulerAngles += 
-			this.rotationSpeed * Time.deltaTime;
+		transform.Rotate(
+			this.rotationSpeed * Time.deltaTime, Space.Self);
 	}
 }
