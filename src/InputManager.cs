@@ -147,6 +147,15 @@ public class InputManager : MonoBehaviour
     }
 
     /// <summary>
+    /// Called when the object is enabled. Registers the click reset again after OnDisable removed it.
+    /// </summary>
+    private void OnEnable()
+    {
+        Press -= AllowClicksAgain;
+        Press += AllowClicksAgain;
+    }
+
+    /// <summary>
     /// Called when the object is disabled. Removes all delegates.
     /// </summary>
     private void OnDisable()
@@ -202,10 +211,17 @@ public class InputManager : MonoBehaviour
         }
         UIValidation();
 
-        // While a window is open or the camera is moving, no input events are raised and
-        // touchState keeps its value until input is allowed again.
+        // While a window is open or the camera is moving, no input events are raised. A button
+        // release still resets touchState so the next press starts cleanly.
         if (WindowManager.IsAnyWindowOpen() || CameraManager.MoveRoutineRuns || !allowInput || FellieManager.Summoning)
+        {
+            if (Input.GetMouseButtonUp(0) || Input.GetMouseButtonUp(1))
+            {
+                touchState = TouchState.None;
+                startPos = null;
+            }
             return;
+        }
 
         if(!Input.touchSupported)
         {
@@ -317,7 +333,7 @@ public class InputManager : MonoBehaviour
                         CameraManager.Instance.Release(LastPosition);
                     }
                 }
-                else if (Input.GetTouch(0).phase == TouchPhase.Ended)
+                else if (Input.GetTouch(0).phase == TouchPhase.Ended || Input.GetTouch(0).phase == TouchPhase.Canceled)
                 {
                     singleTouchDistance = null;
                     if (Release != null)
