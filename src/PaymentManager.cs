@@ -185,14 +185,14 @@ public class PaymentManager : MonoBehaviour
 
     /// <summary>
     /// A null twoDaysReference is written as empty text, which LoadPaymentData reads back as
-    /// "window not started". ReferenceDate is written as the current UTC date on every save.
+    /// "window not started". ReferenceDate is written as the stored reference date on every save.
     /// </summary>
     void SavePaymentData()
     {
         PaymentData paymentData = new PaymentData
         {
             FirstPayment = firstPayment,
-            ReferenceDate = DateTime.UtcNow.ToShortDateString(),
+            ReferenceDate = referenceDate.ToShortDateString(),
             TwoDaysReferenceDate = twoDaysReference.ToString(),
             StartPackageAvailable = startPackageAvailable
         };
