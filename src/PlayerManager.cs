@@ -484,7 +484,7 @@ public class PlayerManager : MonoBehaviour
             premium = 0;
             money = 0;
             // One flag per configured level, indexed by level minus 1. Its size comes from the
-            // level count when the game is created.
+            // level count when the game is created, and grows on load if more levels exist.
             levelRewardsChecks = new bool[ConfigManager.GetLevels().Count];
 
             playerStartTime = DateTime.UtcNow;
@@ -536,6 +536,10 @@ public class PlayerManager : MonoBehaviour
             money = data.Money;
             experience = data.Experience;
             levelRewardsChecks = data.LevelRewardsChecks;
+            if (levelRewardsChecks.Length < ConfigManager.GetLevels().Count)
+            {
+                Array.Resize(ref levelRewardsChecks, ConfigManager.GetLevels().Count);
+            }
             gotRated = data.GotRated;
         }
 
@@ -547,7 +551,7 @@ public class PlayerManager : MonoBehaviour
 
         if (SaveManager.Module.Get<string>("PlaytimeStart") != null)
         {
-            SaveManager.Module.Set<string>("PlaytimeStart", JsonConvert.SerializeObject(playerStartTime.ToString()));
+            playerStartTime = DateTime.Parse(JsonConvert.DeserializeObject<string>(SaveManager.Module.Get<string>("PlaytimeStart")));
         }
     }
 

@@ -112,6 +112,7 @@ namespace Game.Tests
         public void NextStart_RestoresTheSavedGame()
         {
             string dir = AfterTutorial();
+            string playtimeStart = Saved(dir)[Hash("PlaytimeStart")];
             Dictionary<string, string> saved;
             int money;
             using (TestGame game = Start(dir))
@@ -136,6 +137,7 @@ namespace Game.Tests
                 {
                     Assert.True(saved[Hash(key)] == again[Hash(key)], key + " was not restored");
                 }
+                Assert.Equal(playtimeStart, again[Hash("PlaytimeStart")]);
             }
         }
 
