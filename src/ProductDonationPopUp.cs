@@ -1,3 +1,4 @@
+using System.Globalization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -131,7 +132,7 @@ public class ProductDonationPopUp : GUIBaseWindow {
     /// </summary>
     private int CalculateExpReward (int resourceAmount) {
         float expPerRes;
-        float.TryParse(ConfigManager.GetGlobalValue("exp_per_donation"), out expPerRes);
+        float.TryParse(ConfigManager.GetGlobalValue("exp_per_donation"), NumberStyles.Float, CultureInfo.InvariantCulture, out expPerRes);
         return (int) (expPerRes * resourceAmount * ConfigManager.GetItem(resourceId).HARVEST_XP);
     }
 
