@@ -462,9 +462,26 @@ public class QuestManager : MonoBehaviour
         {
             if (levelQuests[i].Contains(questNumber))
             {
-                levelQuests[i] = levelQuests[i].Replace(questNumber, string.Empty);
+                levelQuests[i] = RemoveLevelQuestToken(levelQuests[i], questNumber);
             }
         }
+    }
+
+    /// <summary>
+    /// Empties every "&" separated entry that equals the token exactly and keeps the separators
+    /// </summary>
+    private string RemoveLevelQuestToken(string levelQuest, string token)
+    {
+        string[] parts = levelQuest.Split('&');
+        for (int k = 0; k < parts.Length; k++)
+        {
+            if (parts[k] == token)
+            {
+                parts[k] = string.Empty;
+            }
+        }
+
+        return string.Join("&", parts);
     }
 
     /// <summary>
@@ -609,7 +626,7 @@ public class QuestManager : MonoBehaviour
         newQuest.Doubled = false;
 
         List<string> pool = GenerateHardQuestPool();
-        // Empty entries left by earlier Replace calls are dropped. The first usable token decides
+        // Empty entries left by earlier token removals are dropped. The first usable token decides
         // the quest.
         while (pool.Count > 0)
         {
@@ -699,7 +716,7 @@ public class QuestManager : MonoBehaviour
                 {
                     // Removing the token from levelQuests is permanent and is saved with
                     // SaveLevelQuests.
-                    levelQuests[levelQuestIndex] = levelQuests[levelQuestIndex].Replace(toProduce[0] + "|" + toProduce[1], string.Empty);
+                    levelQuests[levelQuestIndex] = RemoveLevelQuestToken(levelQuests[levelQuestIndex], toProduce[0] + "|" + toProduce[1]);
                     changed = true;
                 }
             } 
@@ -717,7 +734,7 @@ public class QuestManager : MonoBehaviour
 
                 if (BuildingManager.Instance.GetSpecificBuildingAmount(toProduce[1]) + 1 > amount)
                 {
-                    levelQuests[levelQuestIndex] = levelQuests[levelQuestIndex].Replace(toProduce[0] + "|" + toProduce[1], string.Empty);
+                    levelQuests[levelQuestIndex] = RemoveLevelQuestToken(levelQuests[levelQuestIndex], toProduce[0] + "|" + toProduce[1]);
                     changed = true;
                 }
             }
@@ -1032,9 +1049,10 @@ public class QuestManager : MonoBehaviour
 
         int randomResource = UnityEngine.Random.Range(0, productPool.Count);
         int attemptCounter = 0;
+        List<int> fullPool = new List<int>(productPool);
 
-        // Each reroll may remove a used id. If the pool runs empty, the indexing throws.
-        while (CheckForProductionDoubles(productPool[randomResource], productPool))
+        // Each reroll may remove a used id. If the pool runs empty, the full pool is used again.
+        while (productPool.Count > 0 && CheckForProductionDoubles(productPool[randomResource], productPool))
         {
             randomResource = UnityEngine.Random.Range(0, productPool.Count);
             attemptCounter++;
@@ -1045,7 +1063,31 @@ public class QuestManager : MonoBehaviour
             }
         }
 
+        if (productPool.Count == 0)
+        {
+            productPool = fullPool;
+            randomResource = UnityEngine.Random.Range(0, productPool.Count);
+        }
+
+        if (productPool.Count == 0)
+        {
+            ActivateDeco(newQuest);
+            return;
+        }
+
         newQuest.toProduce = productPool[randomResource];
+
+        for (int j = 0; j < ProductionManager.ItemData.Count; j++)
+        {
+            for (int i = 0; i < productionPossibilities.Length; i++)
+            {
+                if (ProductionManager.ItemData[j].ID == newQuest.toProduce
+                  && ProductionManager.ItemData[j].BUILDING_ID == productionPossibilities[i][0])
+                {
+                    randomIndex = i;
+                }
+            }
+        }
 
         // The goal is output per second × seconds × production power / duration. Other categories
         // are multiplied by 4. For example, output 1, 2 hours, power 1 and duration 3600 give 2.
@@ -1092,7 +1134,7 @@ public class QuestManager : MonoBehaviour
         QuestData saveData = new QuestData();
         saveData.questsDoubled = QuestsDoubled;
         // Saved as a culture-dependent short date and read back with DateTime.Parse.
-        saveData.questDoubleDate = questsDoubledDate.ToLocalTime().ToShortDateString();
+        saveData.questDoubleDate = questsDoubledDate.ToShortDateString();
         saveData.secondBatch = Instance.secondBatch;
 
         SaveManager.Module.Set("questsDoubled", JsonConvert.SerializeObject(saveData));
