@@ -17,7 +17,21 @@ public class SparklingUIParticles : MaskableGraphic
     private Vector4 particleUV = new Vector4(0, 0, 1, 1);
     private UIVertex[] quad = new UIVertex[4];
     private Texture particleTexture;
-    public override Texture mainTexture { get { return particleTexture; } }
+    public override Texture mainTexture
+    {
+        get
+        {
+            if (particleTexture == null && particleSys != null)
+            {
+                ParticleSystemRenderer psRenderer = particleSys.GetComponent<ParticleSystemRenderer>();
+                if (psRenderer != null && psRenderer.sharedMaterial != null)
+                {
+                    particleTexture = psRenderer.sharedMaterial.mainTexture;
+                }
+            }
+            return particleTexture;
+        }
+    }
 
     protected override void OnPopulateMesh(VertexHelper vertexHelper)
     {
