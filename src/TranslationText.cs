@@ -20,4 +20,8 @@ public class TranslationText: MonoBehaviour
         GetComponent<Text>().text = ModuleManager.GetModule<TranslationModule>().GetTranslation(Key);
     }
 
+    void OnDestroy(){
+        TranslationModule.OnLanguageLoaded -= SetText;
+    }
+
 }
