@@ -64,6 +64,18 @@ public class TreehouseEvents : MonoBehaviour
         LoadTimerData();
     }
 
+    private void OnEnable()
+    {
+        InputManager.Click -= OnTreeClick;
+        InputManager.Click += OnTreeClick;
+
+        GameManager.OnSave -= SaveTimerData;
+        GameManager.OnSave += SaveTimerData;
+
+        PlayerManager.OnPlayerLevelChanged -= SetRewards;
+        PlayerManager.OnPlayerLevelChanged += SetRewards;
+    }
+
     private void OnDisable()
     {
         InputManager.Click -= OnTreeClick;
@@ -107,6 +119,7 @@ public class TreehouseEvents : MonoBehaviour
         else
         {
             // With no save, the first counter uses timerIteration 0.
+            rewardTimer = float.Parse(ConfigManager.GetGlobalValue("tree_timer"));
             CalculateRewardCounter();
         }
         Initialize();
