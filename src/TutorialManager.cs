@@ -121,7 +121,7 @@ public class TutorialManager : MonoBehaviour, IPointerDownHandler, IPointerUpHan
 
     private void LoadTutorialConfig()
     {
-        var jsonFile = Resources.Load("Configuration/tutorial.json") as TextAsset;
+        var jsonFile = Resources.Load("Configuration/tutorial") as TextAsset;
         string jsonString = jsonFile.text;
         tutorialConfig = JsonConvert.DeserializeObject<Tutorial>(jsonString);
 
