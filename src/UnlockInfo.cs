@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;
@@ -156,7 +157,7 @@ public class UnlockInfo : MonoBehaviour
         if (UnlockInfo.ShopItems[0] == null || CategoryZero == null || CategoryOne == null || CategoryTwo == null || CategoryThree == null)
             return;
 
-        for (int i = 0; i < UnlockInfo.ShopItems[0].Length; i++)
+        for (int i = 0; i < Math.Min(UnlockInfo.ShopItems[0].Length, CategoryZero.Count); i++)
         {
             // A building with several minimum levels is flagged again at each of those levels.
             for (int j = 0; j < BuildingManager.BuildingData[CategoryZero[i].BuildingDataIndex].MINIMUM_LEVEL.Length; j++)
@@ -169,7 +170,7 @@ public class UnlockInfo : MonoBehaviour
             }
         }
 
-        for (int i = 0; i < UnlockInfo.ShopItems[1].Length; i++)
+        for (int i = 0; i < Math.Min(UnlockInfo.ShopItems[1].Length, CategoryOne.Count); i++)
         {
             for (int j = 0; j < BuildingManager.BuildingData[CategoryOne[i].BuildingDataIndex].MINIMUM_LEVEL.Length; j++)
             {
@@ -181,7 +182,7 @@ public class UnlockInfo : MonoBehaviour
             }
         }
 
-        for (int i = 0; i < UnlockInfo.ShopItems[2].Length; i++)
+        for (int i = 0; i < Math.Min(UnlockInfo.ShopItems[2].Length, CategoryTwo.Count); i++)
         {
             for (int j = 0; j < BuildingManager.BuildingData[CategoryTwo[i].BuildingDataIndex].MINIMUM_LEVEL.Length; j++)
             {
@@ -193,12 +194,12 @@ public class UnlockInfo : MonoBehaviour
             }
         }
 
-        for (int i = 0; i < UnlockInfo.ShopItems[3].Length; i++)
+        for (int i = 0; i < Math.Min(UnlockInfo.ShopItems[3].Length, CategoryThree.Count); i++)
         {
             // Decorations are flagged on every level from their minimum where the per-level amount
             // times the levels gained is a whole number. With an amount of 0.5 and a minimum of 4,
             // that is levels 4, 6, 8 and so on; with 1.0, it is every level.
-            var newUnlockAt = float.Parse(ConfigManager.GetGlobalValue("deco_per_level_amount")) * (PlayerManager.Level - CategoryThree[i].MinLevelRestriction);
+            var newUnlockAt = float.Parse(ConfigManager.GetGlobalValue("deco_per_level_amount"), CultureInfo.InvariantCulture) * (PlayerManager.Level - CategoryThree[i].MinLevelRestriction);
             if (PlayerManager.Level >= CategoryThree[i].MinLevelRestriction && newUnlockAt % 1 == 0)
             {
                 UnlockInfo.ShopItems[3][i] = true;
