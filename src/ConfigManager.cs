@@ -252,9 +252,9 @@ public class ConfigManager : ConfigSchemes
                 // as a string.
                 temp.PORTAL_SLOT_ID = rowData[0];
                 temp.FORTUNE_WHEEL_PRICE = (int) float.Parse(rowData[1]);
-                temp.BASE_CHANCE = float.Parse(rowData[2]);
+                temp.BASE_CHANCE = float.Parse(rowData[2], CultureInfo.InvariantCulture);
                 temp.RAISE_CHANCE_PREMIUM_PRICE = (int) float.Parse(rowData[3]);
-                temp.RAISE_CHANCE_PER_PURCHASE_VALUE = float.Parse(rowData[4]);
+                temp.RAISE_CHANCE_PER_PURCHASE_VALUE = float.Parse(rowData[4], CultureInfo.InvariantCulture);
                 temp.TIME_BETWEEN_ROUNDS = (int) float.Parse(rowData[5]);
                 temp.SKIP_TIME_PREMIUM_PRICE = (int) float.Parse(rowData[6]);
                 configFelliePortals.Add(temp);
