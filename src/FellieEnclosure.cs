@@ -238,6 +238,11 @@ public class FellieEnclosure : BaseBuilding
         }
     }
 
+    private void OnDestroy()
+    {
+        InputManager.Click -= this.OnClickEnclosure;
+    }
+
     /// <summary>
     /// Stopping coroutines mid-summon could lose the creature, so an unfinished spawn is finished
     /// here: duplicates gain experience, new ones are added.
