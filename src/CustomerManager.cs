@@ -846,6 +846,11 @@ public class CustomerManager : MonoBehaviour
         finishedLoading = true;
     }
 
+    private void OnDestroy()
+    {
+        Alvario.Modules.Translation.TranslationModule.OnLanguageLoaded -= Initialize;
+    }
+
     private void OnDisable()
     {
         FellieManager.OnFelliesLoaded -= Initialize;
