@@ -515,12 +515,12 @@ public class GUIShopWindow : GUIBaseWindow
             {
                 // Example: a deco_per_level_amount of 0.5 at level 7 with a first unlock of 3
                 // gives a surplus of 2.0 and a limit of 3.
-                float surplusLevels = float.Parse(ConfigManager.GetGlobalValue("deco_per_level_amount")) * (PlayerManager.Level - specs.levelRestrictions[0]);
+                float surplusLevels = float.Parse(ConfigManager.GetGlobalValue("deco_per_level_amount"), System.Globalization.CultureInfo.InvariantCulture) * (PlayerManager.Level - specs.levelRestrictions[0]);
                 buildingLimit = 1 + Mathf.FloorToInt(surplusLevels);
 
                 // Estimates how many more levels are needed for the surplus to reach the next
                 // whole number. With a surplus of 2.0 it gives 7 + 2 = 9.
-                nextUnlock = PlayerManager.Level + (int)((1 - (surplusLevels - Mathf.FloorToInt(surplusLevels))) / float.Parse(ConfigManager.GetGlobalValue("deco_per_level_amount")));
+                nextUnlock = PlayerManager.Level + (int)((1 - (surplusLevels - Mathf.FloorToInt(surplusLevels))) / float.Parse(ConfigManager.GetGlobalValue("deco_per_level_amount"), System.Globalization.CultureInfo.InvariantCulture));
             }
             else
             {
