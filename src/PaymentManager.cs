@@ -211,9 +211,11 @@ public class PaymentManager : MonoBehaviour
             var paymentData = JsonConvert.DeserializeObject<PaymentData>(SaveManager.Module.Get<String>("paymentData"));
 
             firstPayment = paymentData.FirstPayment;
-            // Both dates are parsed with the current culture, so they read back correctly only
-            // under the culture used when the save was written.
-            referenceDate = DateTime.Parse(paymentData.ReferenceDate);
+            // Both dates are saved in the device's culture. The reference date that it doesn't
+            // read is tried in the invariant one; the two-day date reads back only under the
+            // culture used when the save was written.
+            if (!DateTime.TryParse(paymentData.ReferenceDate, out referenceDate))
+                DateTime.TryParse(paymentData.ReferenceDate, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out referenceDate);
 
             if (!string.IsNullOrEmpty(paymentData.TwoDaysReferenceDate))
             {

@@ -551,7 +551,11 @@ public class PlayerManager : MonoBehaviour
 
         if (SaveManager.Module.Get<string>("PlaytimeStart") != null)
         {
-            playerStartTime = DateTime.Parse(JsonConvert.DeserializeObject<string>(SaveManager.Module.Get<string>("PlaytimeStart")));
+            string playtimeStart = JsonConvert.DeserializeObject<string>(SaveManager.Module.Get<string>("PlaytimeStart"));
+            // Saved in the device's culture; a date that it doesn't read is tried in the invariant
+            // one.
+            if (!DateTime.TryParse(playtimeStart, out playerStartTime))
+                DateTime.TryParse(playtimeStart, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out playerStartTime);
         }
     }
 

@@ -973,7 +973,10 @@ public class QuestManager : MonoBehaviour
         if (SaveManager.Module.Get<string>("questsDoubled") != null)
         {
             QuestData saveData = JsonConvert.DeserializeObject<QuestData>(SaveManager.Module.Get<string>("questsDoubled"));
-            questsDoubledDate = DateTime.Parse(saveData.questDoubleDate);
+            // Saved in the device's culture; a date that it doesn't read is tried in the invariant
+            // one, else it counts as a past day.
+            if (!DateTime.TryParse(saveData.questDoubleDate, out questsDoubledDate))
+                DateTime.TryParse(saveData.questDoubleDate, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out questsDoubledDate);
 
             DateTime today = DateTime.UtcNow.ToLocalTime().Date;
 
