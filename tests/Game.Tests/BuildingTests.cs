@@ -5,7 +5,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// Issue 11: the building shop, buying, building mode, destroying, obstacles, island extension and
+    /// The building shop, buying, building mode, destroying, obstacles, island extension and
     /// storage, played with the typed commands from the game saved after the tutorial (level 3, a pen, a
     /// parking space and a rose bed on the starting island).
     /// </summary>

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 namespace Game.Tests
 {
     /// <summary>
-    /// Issue 13: decos, customers, quests, achievements and presents, played on from a game saved
+    /// Decos, customers, quests, achievements and presents, played on from a game saved
     /// after the tutorial.
     /// </summary>
     public class CustomerQuestTests

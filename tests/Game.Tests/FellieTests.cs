@@ -8,7 +8,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// Issue 14: the pen, its fellies' productions, info and level-up, the portal's wheel and summons,
+    /// The pen, its fellies' productions, info and level-up, the portal's wheel and summons,
     /// and the tree house, each played from a game right after its tutorial (one ice pen, fellie 1.1).
     /// </summary>
     public class FellieTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>
-    /// Issue 12: production buildings, fields and trees, played from a game right after its tutorial
+    /// Production buildings, fields and trees, played from a game right after its tutorial
     /// (level 3, 31 premium, 19 fireberries, 8 snowberries).
     /// </summary>
     public class ProductionTests

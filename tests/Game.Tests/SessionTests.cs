@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>A session of play (issue 10), from a game saved after its tutorial.</summary>
+    /// <summary>A session of play, from a game saved after its tutorial.</summary>
     public class SessionTests
     {
         private static readonly AdvancedEncryptionModule Crypt = new AdvancedEncryptionModule(GameManager.SecretKey, AdvancedEncryptionModule.Cryptors.AES);
