@@ -516,7 +516,7 @@ public class Fellie : MonoBehaviour
 
         // Captured before the state is overwritten below; it decides whether to wander again
         // afterwards.
-        bool isLabyrinthIdle = CurrentMovementState == FelliMovementState.Walking;
+        bool wasWandering = CurrentMovementState == FelliMovementState.Walking;
 
         SetAnimatorTrigger("Idle");
 
@@ -562,7 +562,7 @@ public class Fellie : MonoBehaviour
         currentMoveToPosition = Vector3.zero;
 
 
-        if (isLabyrinthIdle)
+        if (wasWandering)
         {
             // Wandering continues after a pause of 1 to 3 seconds.
             MoveToNewRandomPos(UnityEngine.Random.Range(1f, 3f));

@@ -99,7 +99,7 @@ public class FellieEnclosure : BaseBuilding
         {
             CameraManager.StorePosition();
         }
-        CameraManager.MoveToPoint(new Vector3?(this.lookFromPoint.position), new Quaternion?(this.lookFromPoint.rotation), 1f, true, 28.9f, false);
+        CameraManager.MoveToPoint(this.lookFromPoint.position, this.lookFromPoint.rotation, 1f, true, 28.9f, false);
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public class FellieEnclosure : BaseBuilding
         {
             CameraManager.StorePosition();
         }
-        CameraManager.MoveToPoint(new Vector3?(this.lookFromPoint.position), new Quaternion?(this.lookFromPoint.rotation), 1f, true, 28.9f, false);
+        CameraManager.MoveToPoint(this.lookFromPoint.position, this.lookFromPoint.rotation, 1f, true, 28.9f, false);
         base.StartCoroutine(SpawnNewFellieCoroutine(state));
     }
 
@@ -131,29 +131,29 @@ public class FellieEnclosure : BaseBuilding
             FellieManager.FellieAddExperience(fellieIfExists);
             return fellieIfExists.Data;
         }
-        Fellie item = Instantiate<Fellie>(CachedResources.Load<Fellie>("World/Fellies/Fellie_" + fellieData.PortalID.ToString()));
-        this.ActiveFellies.Add(item);
-        item.transform.parent = base.transform;
-        item.Initialize(this, fellieData, spawnHidden, false);
-        item.Data.EnclosureID = this.Data.ID;
+        Fellie newFellie = Instantiate<Fellie>(CachedResources.Load<Fellie>("World/Fellies/Fellie_" + fellieData.PortalID.ToString()));
+        this.ActiveFellies.Add(newFellie);
+        newFellie.transform.parent = base.transform;
+        newFellie.Initialize(this, fellieData, spawnHidden, false);
+        newFellie.Data.EnclosureID = this.Data.ID;
         // IDs 3 and 4 (indexes 2 and 3) sit 3 units further along z than their root point; other
         // IDs sit exactly on it.
-        if (item.Data.ID - 1 == 2 || item.Data.ID - 1 == 3)
+        if (newFellie.Data.ID - 1 == 2 || newFellie.Data.ID - 1 == 3)
         {
             // ID is 1-based, so ID 1 uses fellieRootPosition[0]; an ID past the list length
             // throws.
-            item.transform.position = this.fellieRootPosition[item.Data.ID - 1].position + new Vector3(0f, 0f, 3f);
+            newFellie.transform.position = this.fellieRootPosition[newFellie.Data.ID - 1].position + new Vector3(0f, 0f, 3f);
         }
         else
         {
-            item.transform.position = this.fellieRootPosition[item.Data.ID - 1].position + new Vector3(0f, 0f, 0f);
+            newFellie.transform.position = this.fellieRootPosition[newFellie.Data.ID - 1].position + new Vector3(0f, 0f, 0f);
         }
         // Kept sorted by ID so list order matches root-position order.
         if (this.ActiveFellies.Count > 1)
         {
-            this.ActiveFellies.Sort((Comparison<Fellie>)((x, y) => x.Data.ID.CompareTo(y.Data.ID)));
+            this.ActiveFellies.Sort((x, y) => x.Data.ID.CompareTo(y.Data.ID));
         }
-        return item.Data;
+        return newFellie.Data;
     }
 
     public void DeactivateEnclosure(bool resetCamera = true)
@@ -193,11 +193,11 @@ public class FellieEnclosure : BaseBuilding
     /// </summary>
     public bool IsFellieNearbyPosition(Fellie fellie, Vector3 position)
     {
-        foreach (Fellie fellie2 in this.ActiveFellies)
+        foreach (Fellie other in this.ActiveFellies)
         {
-            if ((fellie == null) || !fellie.Equals(fellie2))
+            if ((fellie == null) || !fellie.Equals(other))
             {
-                if (Vector3.Distance(position, fellie2.transform.position) < 10f)
+                if (Vector3.Distance(position, other.transform.position) < 10f)
                 {
                     return true;
                 }
@@ -250,9 +250,9 @@ public class FellieEnclosure : BaseBuilding
     public void ResetEnclosure()
     {
         base.StopAllCoroutines();
-        foreach (GameObject obj2 in this.TemporaryObjects)
+        foreach (GameObject temporaryObject in this.TemporaryObjects)
         {
-            UnityEngine.Object.Destroy(obj2);
+            UnityEngine.Object.Destroy(temporaryObject);
         }
         this.TemporaryObjects.Clear();
         if ((FellieManager.CurrentFellieSpawning != null) && !FellieManager.FellieSpawningComplete)
@@ -338,41 +338,41 @@ public class FellieEnclosure : BaseBuilding
     /// </summary>
     public void RecalculateSlotChances(List<float> oldSlotChances, int buildingID, bool loading = false)
     {
-        int num = ConfigManager.GetBuilding(buildingID).MINIMUM_LEVEL[0];
+        int minimumLevel = ConfigManager.GetBuilding(buildingID).MINIMUM_LEVEL[0];
         // Once the player is 6 or more levels past the minimum, or while loading, the existing
         // odds are kept.
-        if (((num + 6) <= PlayerManager.Level) || loading)
+        if (((minimumLevel + 6) <= PlayerManager.Level) || loading)
         {
             return;
         }
         List<float> slotChances = new List<float>();
-        for (int i = num; i < (num + 5); i++)
+        for (int i = minimumLevel; i < (minimumLevel + 5); i++)
         {
             for (int j = 0; j < ConfigManager.GetLevel(i).FELLIE_UNLOCKS.Length; j++)
             {
                 if (i <= PlayerManager.Level)
                 {
                     // Each unlock code packs portal and slot: 23 means portal 2, slot 3.
-                    int num4 = ConfigManager.GetLevel(i).FELLIE_UNLOCKS[j] / 10;
-                    int num5 = ConfigManager.GetLevel(i).FELLIE_UNLOCKS[j] % 10;
-                    slotChances.Add(ConfigManager.GetFelliePortal(num4, num5).BASE_CHANCE);
+                    int portalID = ConfigManager.GetLevel(i).FELLIE_UNLOCKS[j] / 10;
+                    int slotID = ConfigManager.GetLevel(i).FELLIE_UNLOCKS[j] % 10;
+                    slotChances.Add(ConfigManager.GetFelliePortal(portalID, slotID).BASE_CHANCE);
                     continue;
                 }
                 // Slots of levels the player has not reached still take a place, with zero chance.
                 slotChances.Add(0f);
             }
         }
-        float num6 = 0f;
+        float chanceSum = 0f;
         for (int k = 0; k < slotChances.Count; k++)
         {
-            num6 += slotChances[k];
+            chanceSum += slotChances[k];
         }
         // Example: chances 2, 1, 1 sum to 4, so the scale is 0.25 and the odds become 0.5, 0.25,
         // 0.25.
-        float num7 = 1f / num6;
+        float scale = 1f / chanceSum;
         for (int m = 0; m < slotChances.Count; m++)
         {
-            slotChances[m] *= num7;
+            slotChances[m] *= scale;
         }
         this.Data.PortalData.SlotChances = slotChances;
     }
@@ -386,7 +386,7 @@ public class FellieEnclosure : BaseBuilding
             RaycastHit hitInfo = new RaycastHit();
             Ray ray = CameraManager.GameCamera.ScreenPointToRay(Input.mousePosition);
             // The raycast only tests this object's layer, and the hit must be this very object.
-            if (Physics.Raycast(ray, out hitInfo, 10000f, (int)(((int)1) << base.gameObject.layer)) && (hitInfo.transform.gameObject == base.gameObject))
+            if (Physics.Raycast(ray, out hitInfo, 10000f, 1 << base.gameObject.layer) && (hitInfo.transform.gameObject == base.gameObject))
             {
                 hitSelf = true;
             }
@@ -477,16 +477,16 @@ public class FellieEnclosure : BaseBuilding
             {
                 tempFellie.SetAnimatorTrigger("Happy");
                 yield return new WaitForSeconds(0.05f);
-                foreach (Fellie fellie2 in this.ActiveFellies)
+                foreach (Fellie activeFellie in this.ActiveFellies)
                 {
-                    fellie2.SetAnimatorTrigger("Happy");
+                    activeFellie.SetAnimatorTrigger("Happy");
                     yield return new WaitForSeconds(0.05f);
                 }
                 SoundManager.PlayUISound("fluffy_globe", 1f);
                 yield return new WaitForSeconds(2f);
-                foreach (Fellie fellie3 in this.ActiveFellies)
+                foreach (Fellie activeFellie in this.ActiveFellies)
                 {
-                    fellie3.SetAnimatorTrigger("Idle");
+                    activeFellie.SetAnimatorTrigger("Idle");
                 }
                 tempFellie.MoveToNewRandomPos(0f);
                 FellieManager.Instance.SelectedEnclosure.MoveFelliesToRootPosition();
@@ -564,16 +564,16 @@ public class FellieEnclosure : BaseBuilding
             twinFellie.transform.eulerAngles = new Vector3(twinFellie.transform.eulerAngles.x, rotationCurve.Evaluate(1f), twinFellie.transform.eulerAngles.z);
             tempFellie.SetAnimatorTrigger("Happy");
             yield return new WaitForSeconds(0.05f);
-            foreach (Fellie fellie4 in this.ActiveFellies)
+            foreach (Fellie activeFellie in this.ActiveFellies)
             {
-                fellie4.SetAnimatorTrigger("Happy");
+                activeFellie.SetAnimatorTrigger("Happy");
                 yield return new WaitForSeconds(0.05f);
             }
             WindowManager.GetActiveWindow<GUIFellieEnclosure>().infoButton.ShowFellieProgress(FellieManager.CurrentFellieSpawning.ID);
             yield return new WaitForSeconds(2f);
-            foreach (Fellie fellie5 in this.ActiveFellies)
+            foreach (Fellie activeFellie in this.ActiveFellies)
             {
-                fellie5.SetAnimatorTrigger("Idle");
+                activeFellie.SetAnimatorTrigger("Idle");
             }
             // Clearing this ends the spawn so ResetEnclosure will not process it again.
             FellieManager.CurrentFellieSpawning = null;

@@ -13,8 +13,8 @@ public class FellieInfoButton : MonoBehaviour
 {
     [SerializeField] private GameObject sparklingParticles;
     [SerializeField] private RectTransform parentRect;
-    private bool fellieLevel = false;
-    private bool onOff = false;
+    private bool anyFellieReadyToLevel = false;
+    private bool infosShown = false;
     /// <summary>
     /// Indexed by creature data ID minus one, so IDs must run from 1 to the array length (6 here)
     /// or indexing throws.
@@ -55,29 +55,29 @@ public class FellieInfoButton : MonoBehaviour
     /// </summary>
     public void ShowFellieProgress(int fellieID)
     {
-        int foundDataID = -1;
+        int foundIndex = -1;
         foreach (Fellie f in FellieManager.Instance.SelectedEnclosure.ActiveFellies)
         {
             if (f.Data.ID == fellieID)
             {
-                foundDataID = (f.Data.ID - 1);
-                infos[foundDataID].gameObject.SetActive(true);
-                infos[foundDataID].CanvasGroup.alpha = 1;
-                infos[foundDataID].LevelText.text = f.Data.Level.ToString();
+                foundIndex = (f.Data.ID - 1);
+                infos[foundIndex].gameObject.SetActive(true);
+                infos[foundIndex].CanvasGroup.alpha = 1;
+                infos[foundIndex].LevelText.text = f.Data.Level.ToString();
                 // Example: 30 experience toward a level needing 120 gives a fill of 0.25. The cast
                 // to float avoids integer division, which would give 0.
-                infos[foundDataID].Progressbar.fillAmount = (float)f.Data.Experience / ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP;
-                infos[foundDataID].ProgressText.text = f.Data.Experience.ToString() + "/" + ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP.ToString();
+                infos[foundIndex].Progressbar.fillAmount = (float)f.Data.Experience / ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP;
+                infos[foundIndex].ProgressText.text = f.Data.Experience.ToString() + "/" + ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP.ToString();
                 // Converts the pin's world position to screen space, then into the container's
                 // local space, so the panel sits over the creature.
                 RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, RectTransformUtility.WorldToScreenPoint(Camera.main, f.PinTransform.position), null, out pinPosition);
-                infoRects[foundDataID].anchoredPosition = pinPosition;
+                infoRects[foundIndex].anchoredPosition = pinPosition;
                 break;
             }
         }
-        if (foundDataID != -1)
+        if (foundIndex != -1)
         {
-            StartCoroutine(FadeOutInfo(infos[foundDataID].GetComponent<CanvasGroup>()));
+            StartCoroutine(FadeOutInfo(infos[foundIndex].GetComponent<CanvasGroup>()));
         }
     }
 
@@ -135,14 +135,14 @@ public class FellieInfoButton : MonoBehaviour
     /// </summary>
     public void OnButtonClick(bool adviceCall = false)
     {
-        if (onOff == false)
+        if (infosShown == false)
         {
             // Prohibit the panel from opening the infos when summoning mode is in
             if (FellieManager.Summoning)
                 return;
 
             // Set level buttons if the button has got activated
-            if (fellieLevel)
+            if (anyFellieReadyToLevel)
             {
                 SetLevelButtons();
             }
@@ -159,7 +159,7 @@ public class FellieInfoButton : MonoBehaviour
             }
             // Must be set before the follow loop starts, since FollowingInfo runs only while this
             // flag is true.
-            onOff = true;
+            infosShown = true;
             //Start following the enclosure fellies
             StartCoroutine(FollowingInfo());
         }
@@ -170,7 +170,7 @@ public class FellieInfoButton : MonoBehaviour
             {
                 infos[f.Data.ID - 1].gameObject.SetActive(false);
             }
-            onOff = false;
+            infosShown = false;
         }
         if(adviceCall)
         {
@@ -199,7 +199,7 @@ public class FellieInfoButton : MonoBehaviour
     /// </summary>
     IEnumerator FollowingInfo()
     {
-        while(onOff)
+        while(infosShown)
         {
             foreach (Fellie f in FellieManager.Instance.SelectedEnclosure.ActiveFellies)
             {
@@ -253,8 +253,8 @@ public class FellieInfoButton : MonoBehaviour
     private void SetSparklingParticles()
     {
         // The sparkle flag also decides whether OnButtonClick sets up the level buttons.
-        fellieLevel = FellieManager.Instance.SelectedEnclosure.IsFellieReadyToLevel();
-        if (fellieLevel)
+        anyFellieReadyToLevel = FellieManager.Instance.SelectedEnclosure.IsFellieReadyToLevel();
+        if (anyFellieReadyToLevel)
         {
             sparklingParticles.SetActive(true);
         }

@@ -491,11 +491,11 @@ public class FellieManager : MonoBehaviour
             ProductionManager.FellieStorage.Add(fellieData.PRODUCED_ITEM, numberOfItems);
 
         // update easy quests progress
-        int[] params2 = { 3, fellieData.PRODUCED_ITEM, numberOfItems };
+        int[] hardQuestParams = { 3, fellieData.PRODUCED_ITEM, numberOfItems };
         QuestManager.CheckAndUpdateEasyProductions(fellieData.PRODUCED_ITEM, numberOfItems);
 
         // update hard quests progress
-        QuestManager.UpdateHardQuests(params2);
+        QuestManager.UpdateHardQuests(hardQuestParams);
         Instance.CheckProductionForAchievement(fellieData.PRODUCED_ITEM, numberOfItems);
 
         // Add the Fellie's experience
@@ -773,9 +773,7 @@ public class FellieManager : MonoBehaviour
             {
                 if (index != slotID)
                 {
-                    // The += already writes the slot, so the outer assignment writes the same
-                    // value again.
-                    selectedEnclosure.Data.PortalData.SlotChances[index - 1] = selectedEnclosure.Data.PortalData.SlotChances[index - 1] += (diffValue * selectedEnclosure.Data.PortalData.SlotChances[index - 1]) * factor;
+                    selectedEnclosure.Data.PortalData.SlotChances[index - 1] += (diffValue * selectedEnclosure.Data.PortalData.SlotChances[index - 1]) * factor;
                 }
                 else
                 {
@@ -1028,8 +1026,8 @@ public class FellieManager : MonoBehaviour
 
         // Removing before adding keeps the handler from being registered twice if Awake runs
         // again.
-        BuildingManager.OnBuildingsLoaded -= Initilialize;
-        BuildingManager.OnBuildingsLoaded += Initilialize;
+        BuildingManager.OnBuildingsLoaded -= Initialize;
+        BuildingManager.OnBuildingsLoaded += Initialize;
 
         FellieEnclosures = new List<FellieEnclosure>();
 
@@ -1041,7 +1039,7 @@ public class FellieManager : MonoBehaviour
         OnFelliesLoaded += PinManager.HideFelliePins;
     }
 
-    void Initilialize()
+    void Initialize()
     {
         // Load enclosures and Fellies from save state
         Load();
@@ -1098,7 +1096,7 @@ public class FellieManager : MonoBehaviour
         if (FellieEnclosures != null)
             FellieEnclosures.Clear();
 
-        BuildingManager.OnBuildingsLoaded -= Initilialize;
+        BuildingManager.OnBuildingsLoaded -= Initialize;
 
         PlayerManager.OnPlayerLevelChanged -= CallToRecalculateChances;
 

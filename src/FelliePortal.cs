@@ -21,7 +21,7 @@ public class FelliePortal : BaseBuilding
         {
             CameraManager.StorePosition();
         }
-        CameraManager.MoveToPoint(new Vector3?(point.position), new Quaternion?(point.rotation), 0.5f, true, 28.9f, false);
+        CameraManager.MoveToPoint(point.position, point.rotation, 0.5f, true, 28.9f, false);
         // The window reads the pen's PortalData, which must exist by this point.
         WindowManager.OpenWindow<GUIFelliePortal>().Initialize(this.fellieEnclosure.Data.PortalData);
         UIMainRight.SetIconVisibility(false);
@@ -76,7 +76,7 @@ public class FelliePortal : BaseBuilding
             bool hitSelf = false;
             RaycastHit hitInfo = new RaycastHit();
             Ray ray = CameraManager.GameCamera.ScreenPointToRay(Input.mousePosition);
-            if (Physics.Raycast(ray, out hitInfo, 10000f, (int)(((int)1) << base.gameObject.layer)) && (hitInfo.transform.gameObject == base.gameObject))
+            if (Physics.Raycast(ray, out hitInfo, 10000f, 1 << base.gameObject.layer) && (hitInfo.transform.gameObject == base.gameObject))
             {
                 hitSelf = true;
             }

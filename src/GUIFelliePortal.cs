@@ -78,31 +78,31 @@ public class GUIFelliePortal : GUIBaseWindow
 	{
 		// Shortfall is the requested count minus current storage. It is not clamped, so full
 		// storage gives zero or a negative number.
-		int num = FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemCount - ProductionManager.Instance.GetStorageAmount(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID);
+		int missingCount = FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemCount - ProductionManager.Instance.GetStorageAmount(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID);
 		// A field item with none left in storage (as counted when the second argument is false)
 		// gets one extra unit bought.
 		if (ConfigManager.GetItem(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID).CATEGORY == "field" && ProductionManager.Instance.GetStorageAmount(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID, false) == 0)
 		{
-			num++;
+			missingCount++;
 		}
 
 		// Coin value converted to premium and rounded up. For example 7 units at 30 coins each
 		// with an exchange rate of 100 costs ceil(210 / 100) = 3.
-		int num2 = Mathf.CeilToInt((float)(ConfigManager.GetItem(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID).PRICE_MONEY * num) / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
-		if (PlayerManager.Premium >= num2)
+		int premiumPrice = Mathf.CeilToInt((ConfigManager.GetItem(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID).PRICE_MONEY * missingCount) / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
+		if (PlayerManager.Premium >= premiumPrice)
 		{
 			if (ProductionManager.Storage.ContainsKey(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID))
 			{
 				// The bought units go straight into storage. The spin then deducts the full
 				// requested count from it.
-				ProductionManager.Storage[FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID] += num;
+				ProductionManager.Storage[FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID] += missingCount;
 			}
 			else
 			{
-				ProductionManager.Storage.Add(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID, num);
+				ProductionManager.Storage.Add(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID, missingCount);
 			}
 
-			PlayerManager.RemovePremium(num2);
+			PlayerManager.RemovePremium(premiumPrice);
 			UpdateRessources();
 			// The premium cost has already been removed, so the wheel is given 0 money and 0
 			// premium here.
@@ -162,10 +162,10 @@ public class GUIFelliePortal : GUIBaseWindow
 	{
 		// The coin wheel price converted to premium and rounded up. The premium amount is charged
 		// only after the spin finishes.
-		int num = Mathf.CeilToInt((float)ConfigManager.GetFelliePortal(instance.portalData.PortalID, 1).FORTUNE_WHEEL_PRICE / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
-		if (PlayerManager.Premium >= num)
+		int premiumPrice = Mathf.CeilToInt(ConfigManager.GetFelliePortal(instance.portalData.PortalID, 1).FORTUNE_WHEEL_PRICE / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
+		if (PlayerManager.Premium >= premiumPrice)
 		{
-			instance.StartWheel(0, num, 0, 0);
+			instance.StartWheel(0, premiumPrice, 0, 0);
 			return;
 		}
 
@@ -242,21 +242,21 @@ public class GUIFelliePortal : GUIBaseWindow
 	{
 		// The slot at index i unlocks at player level MINIMUM_LEVEL[0] - 1 + i. When all six are
 		// reachable, the block images are left as they are.
-		var rarity = ConfigManager.GetBuilding(FellieManager.Instance.SelectedEnclosure.BuildingID).MINIMUM_LEVEL[0];
-		if (rarity + 6 <= PlayerManager.Level)
+		var minimumLevel = ConfigManager.GetBuilding(FellieManager.Instance.SelectedEnclosure.BuildingID).MINIMUM_LEVEL[0];
+		if (minimumLevel + 6 <= PlayerManager.Level)
 		{
 			return;
 		}
 
 		// For example, with a minimum level of 5 and the player at level 7, slots at index 4 and 5
 		// show "at level 8" and "at level 9".
-		rarity--;
+		minimumLevel--;
 		for (var i = 0; i < 6; i++)
 		{
-			if (i + rarity > PlayerManager.Level)
+			if (i + minimumLevel > PlayerManager.Level)
 			{
 				fellieSlots[i].BlockImage.SetActive(true);
-				fellieSlots[i].BlockText.text = TranslationManager.GetTranslation("at_level") + "\n" + (i + rarity);
+				fellieSlots[i].BlockText.text = TranslationManager.GetTranslation("at_level") + "\n" + (i + minimumLevel);
 			}
 			else
 			{
@@ -346,10 +346,10 @@ public class GUIFelliePortal : GUIBaseWindow
 				
 			}
 
-			var dictionary = ProductionManager.Instance.CheckResourceAvailability(resourceDictionary);
-			var remainingRecipeResourcesPremiumPrice = ProductionManager.Instance.GetRemainingRecipeResourcesPremiumPrice(dictionary);
+			var missingResources = ProductionManager.Instance.CheckResourceAvailability(resourceDictionary);
+			var remainingRecipeResourcesPremiumPrice = ProductionManager.Instance.GetRemainingRecipeResourcesPremiumPrice(missingResources);
 			var missingResourcePopUp = WindowManager.OpenWindow<MissingResourcePopUp>();
-			missingResourcePopUp.SetResourceBuyPopUp(dictionary, remainingRecipeResourcesPremiumPrice, new UnityEngine.Events.UnityAction[]
+			missingResourcePopUp.SetResourceBuyPopUp(missingResources, remainingRecipeResourcesPremiumPrice, new UnityEngine.Events.UnityAction[]
 			{
 				delegate { StartWheel(0, 0, portalData.RequestedItemID, portalData.RequestedItemCount); }
 			}, true);
@@ -397,18 +397,18 @@ public class GUIFelliePortal : GUIBaseWindow
 	{
 		// Scans the lamps from last to first. The threshold starts at 360 and drops by 15 degrees
 		// per lamp, so the lamp at the lowest index that matches the color is the one kept.
-		var num = 360;
+		var angleThreshold = 360;
 		FelliePortalLamp result = null;
-		var num2 = CheckSlotUnderArrow();
+		var slotUnderArrow = CheckSlotUnderArrow();
 		for (var i = innerCircleLamps.Count - 1; i >= 0; i--)
 		{
-			var num3 = 360f - arrow.GetComponent<RectTransform>().localEulerAngles.z;
-			if (num3 <= num && innerCircle[num2 - 1].ColorCircle == innerCircleLamps[i].ColorLamp)
+			var arrowAngle = 360f - arrow.GetComponent<RectTransform>().localEulerAngles.z;
+			if (arrowAngle <= angleThreshold && innerCircle[slotUnderArrow - 1].ColorCircle == innerCircleLamps[i].ColorLamp)
 			{
 				result = innerCircleLamps[i];
 			}
 
-			num -= 15;
+			angleThreshold -= 15;
 		}
 
 		return result;
@@ -440,11 +440,11 @@ public class GUIFelliePortal : GUIBaseWindow
 	/// </summary>
 	private void ReCalculateInnerCircle()
 	{
-		var num = 0f;
+		var startRotation = 0f;
 		for (var i = 0; i < 6; i++)
 		{
-			innerCircle[i].UpdateValue(portalData.SlotChances[i], num, FellieManager.GetFellieColor(instance.portalData.PortalID, i + 1, 4));
-			num += portalData.SlotChances[i] * 360f;
+			innerCircle[i].UpdateValue(portalData.SlotChances[i], startRotation, FellieManager.GetFellieColor(instance.portalData.PortalID, i + 1, 4));
+			startRotation += portalData.SlotChances[i] * 360f;
 		}
 	}
 
@@ -454,9 +454,9 @@ public class GUIFelliePortal : GUIBaseWindow
 		// The round is registered before any payment happens, and payment waits until the
 		// animation has finished.
 		FellieManager.NewPortalRound(portalData.PortalID);
-		foreach (var current in fellieSlots)
+		foreach (var slot in fellieSlots)
 		{
-			current.SetButtonState(false);
+			slot.SetButtonState(false);
 		}
 
 		// Rounds not paid in coins use up the requested item from the pool.

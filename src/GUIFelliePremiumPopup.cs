@@ -133,8 +133,8 @@ public class GUIFelliePremiumPopup : PremiumPayPopUp
 				count++;
 			}
 
-			var num = Mathf.CeilToInt((float)(ConfigManager.GetItem(currentFellie.Data.RequestedItemID).PRICE_MONEY * count) / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
-			textPremiumValue.text = num.ToString();
+			var premiumPrice = Mathf.CeilToInt((ConfigManager.GetItem(currentFellie.Data.RequestedItemID).PRICE_MONEY * count) / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
+			textPremiumValue.text = premiumPrice.ToString();
 			break;
 		}
 	}

@@ -68,12 +68,12 @@ public class GUIPortalPremiumPopup : GUIBaseWindow
 		{
 			textDescription.text = TranslationManager.GetTranslation("portal_start_wheel_for_premium");
 			textHeadline.text = TranslationManager.GetTranslation("portal_start_wheel_for_premium_headline");
-			// If parsing fails, result is 0, and dividing by it gives infinity instead of an
+			// If parsing fails, exchangeRate is 0, and dividing by it gives infinity instead of an
 			// exception.
-			float.TryParse(ConfigManager.GetGlobalValue("money_premium_exchange"), out var result);
+			float.TryParse(ConfigManager.GetGlobalValue("money_premium_exchange"), out var exchangeRate);
 			// Converts the money price into premium currency, rounded up. For example, a price of
 			// 250 at a rate of 100 gives 3.
-			textPremiumValue.text = Mathf.CeilToInt((float)ConfigManager.GetFelliePortal(portalID, 1).FORTUNE_WHEEL_PRICE / result).ToString();
+			textPremiumValue.text = Mathf.CeilToInt(ConfigManager.GetFelliePortal(portalID, 1).FORTUNE_WHEEL_PRICE / exchangeRate).ToString();
 			break;
 		}
 		case PortalPremiumPopupAction.FillInventory:
@@ -92,7 +92,7 @@ public class GUIPortalPremiumPopup : GUIBaseWindow
 			}
 			// Price is item money price times the missing count, divided by the exchange rate,
 			// rounded up. For example, 3 × 40 / 100 gives 2.
-			int premiumPrice = Mathf.CeilToInt((float)(ConfigManager.GetItem(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID).PRICE_MONEY * missingCount) / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
+			int premiumPrice = Mathf.CeilToInt((ConfigManager.GetItem(FellieManager.Instance.SelectedEnclosure.Data.PortalData.RequestedItemID).PRICE_MONEY * missingCount) / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
 			textPremiumValue.text = premiumPrice.ToString();
 			break;
 		}
