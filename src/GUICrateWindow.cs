@@ -123,13 +123,13 @@ public class GUICrateWindow : GUIBaseWindow
                     break;
                 case presentType.Fellie:
                     pp.PresentIcon.sprite = SpriteTool.GetSprite("UI/Canvas Space/FellieIcons/Icon_" + tempPresent.ID.ToString());
-                    // A fellie ID packs two digits: tens give the type, units give the color, so
-                    // ID 23 means type 2, color 2.
-                    int type = tempPresent.ID / 10;
-                    int color = tempPresent.ID % 10;
+                    // A fellie ID packs two digits: tens give the portal ID, units the fellie ID, so
+                    // ID 23 means portal 2, fellie 3.
+                    int portalID = tempPresent.ID / 10;
+                    int fellieID = tempPresent.ID % 10;
                     string name = "%%color%% %%type%% " + TranslationManager.GetTranslation("fellie");
-                    name = name.Replace("%%color%%", TranslationManager.GetTranslation(ConfigManager.GetFellie(type, color).COLOR));
-                    name = name.Replace("%%type%%", TranslationManager.GetTranslation(ConfigManager.GetFellie(type, color).TYPE));
+                    name = name.Replace("%%color%%", TranslationManager.GetTranslation(ConfigManager.GetFellie(portalID, fellieID).COLOR));
+                    name = name.Replace("%%type%%", TranslationManager.GetTranslation(ConfigManager.GetFellie(portalID, fellieID).TYPE));
                     pp.PresentName.text = name;
 
                     pp.ButtonText.text = TranslationManager.GetTranslation("summon");
@@ -137,7 +137,7 @@ public class GUICrateWindow : GUIBaseWindow
 
                     // A missing enclosure is checked before the level, so its message wins when
                     // both apply; only the component is disabled, not the GameObject.
-                    if (!FellieManager.IsEnclosureAvailable(type))
+                    if (!FellieManager.IsEnclosureAvailable(portalID))
                     {
                         pp.RedeemButton.enabled = false;
                         pp.ButtonText.text = TranslationManager.GetTranslation("missing_enclosure");
@@ -145,7 +145,7 @@ public class GUICrateWindow : GUIBaseWindow
                         pp.ButtonText.font = disabledFontAsset;
                         pp.ButtonText.fontSharedMaterial = disabledMaterial;
                     }
-                    else if (ConfigManager.GetFellie(type, color).MIN_LEVEL > PlayerManager.Level)
+                    else if (ConfigManager.GetFellie(portalID, fellieID).MIN_LEVEL > PlayerManager.Level)
                     {
                         pp.RedeemButton.enabled = false;
                         pp.ButtonText.text = TranslationManager.GetTranslation("insufficient_level");

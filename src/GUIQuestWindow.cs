@@ -262,12 +262,12 @@ public class GUIQuestWindow : GUIBaseWindow
 		if (questInfos[questIndex].QuestName == Quests.produceX) {
 			questDescription = questDescription.Replace ("%%item%%", TranslationManager.GetTranslation (ConfigManager.GetItem (questInfos[questIndex].toProduce).NAME));
 		} else if (questInfos[questIndex].QuestName == Quests.summonSpecificFellie) {
-			// toProduce packs two digits here: tens are the color and units are the type. For
-			// example, 23 gives color 2 and type 3.
-			int color = questInfos[questIndex].toProduce / 10;
-			int type = questInfos[questIndex].toProduce % 10;
-			questDescription = questDescription.Replace ("%%color%%", TranslationManager.GetTranslation(ConfigManager.GetFellie (color, type).COLOR));
-			questDescription = questDescription.Replace ("%%type%%", TranslationManager.GetTranslation(ConfigManager.GetFellie (color, type).TYPE));
+			// toProduce packs two digits here: tens are the portal ID and units the fellie ID. For
+			// example, 23 gives portal 2 and fellie 3.
+			int portalID = questInfos[questIndex].toProduce / 10;
+			int fellieID = questInfos[questIndex].toProduce % 10;
+			questDescription = questDescription.Replace ("%%color%%", TranslationManager.GetTranslation(ConfigManager.GetFellie (portalID, fellieID).COLOR));
+			questDescription = questDescription.Replace ("%%type%%", TranslationManager.GetTranslation(ConfigManager.GetFellie (portalID, fellieID).TYPE));
 		} else if (questInfos [questIndex].QuestName == Quests.buildSpecificBuilding) {
 			questDescription = questDescription.Replace ("%%building%%", TranslationManager.GetTranslation (ConfigManager.GetBuilding (questInfos [questIndex].toProduce).NAME));
 		} else if (questInfos [questIndex].QuestName == Quests.buildSpecificEnclosure) {
