@@ -107,11 +107,11 @@ public class AudioManager : MonoBehaviour
 		}
 		else
 		{
-			for (int num = AmbientAudioSources.Count - 1; num >= 0; num--)
+			for (int i = AmbientAudioSources.Count - 1; i >= 0; i--)
 			{
-				if (AmbientAudioSources[num] == null)
+				if (AmbientAudioSources[i] == null)
 				{
-					AmbientAudioSources.RemoveAt(num);
+					AmbientAudioSources.RemoveAt(i);
 				}
 			}
 			Object.Destroy(base.gameObject);
@@ -277,11 +277,11 @@ public class AudioManager : MonoBehaviour
 	/// </summary>
 	public static void FadeOutMusic(int id)
 	{
-		int num = Instance.audioManagerSources.FindIndex((AudioManagerSource obj) => obj.Id == id);
-		if (num >= 0 && num < Instance.audioManagerSources.Count)
+		int sourceIndex = Instance.audioManagerSources.FindIndex((AudioManagerSource obj) => obj.Id == id);
+		if (sourceIndex >= 0 && sourceIndex < Instance.audioManagerSources.Count)
 		{
-			Instance.audioManagerSources[num].DestroyAfterFading = true;
-			Instance.audioManagerSources[num].VolumeValue = 0f;
+			Instance.audioManagerSources[sourceIndex].DestroyAfterFading = true;
+			Instance.audioManagerSources[sourceIndex].VolumeValue = 0f;
 		}
 	}
 
@@ -296,10 +296,10 @@ public class AudioManager : MonoBehaviour
 
 	public static void FadeMusic(int id, float volumeModification)
 	{
-		int num = Instance.audioManagerSources.FindIndex((AudioManagerSource obj) => obj.Id == id);
-		if (num >= 0 && num < Instance.audioManagerSources.Count)
+		int sourceIndex = Instance.audioManagerSources.FindIndex((AudioManagerSource obj) => obj.Id == id);
+		if (sourceIndex >= 0 && sourceIndex < Instance.audioManagerSources.Count)
 		{
-			Instance.audioManagerSources[num].VolumeValue = volumeModification * volumeMusic;
+			Instance.audioManagerSources[sourceIndex].VolumeValue = volumeModification * volumeMusic;
 		}
 	}
 
@@ -325,12 +325,12 @@ public class AudioManager : MonoBehaviour
 		if (newVolume > 0f)
 		{
 			musicActive = true;
-			float num = ((volumeMusic > 0f) ? (newVolume / volumeMusic) : 1f);
+			float volumeFactor = ((volumeMusic > 0f) ? (newVolume / volumeMusic) : 1f);
 			for (int i = 0; i < Instance.audioManagerSources.Count; i++)
 			{
 				Instance.audioManagerSources[i].Source.enabled = true;
-				Instance.audioManagerSources[i].VolumeValue *= num;
-				Instance.audioManagerSources[i].Source.volume *= num;
+				Instance.audioManagerSources[i].VolumeValue *= volumeFactor;
+				Instance.audioManagerSources[i].Source.volume *= volumeFactor;
 			}
 			volumeMusic = newVolume;
 		}
@@ -355,20 +355,20 @@ public class AudioManager : MonoBehaviour
 		if (newVolume > 0f)
 		{
 			soundActive = true;
-            foreach (AudioSource item in Instance.soundAudioSources)
+            foreach (AudioSource soundAudioSource in Instance.soundAudioSources)
             {
-                if (item != null)
+                if (soundAudioSource != null)
                 {
-                    item.enabled = true;
+                    soundAudioSource.enabled = true;
                 }
             }
-            float num = ((volumeSound > 0f) ? (newVolume / volumeSound) : 1f);
+            float volumeFactor = ((volumeSound > 0f) ? (newVolume / volumeSound) : 1f);
 			foreach (AudioSource ambientAudioSource in AmbientAudioSources)
 			{
 				if (ambientAudioSource != null)
 				{
 					ambientAudioSource.enabled = true;
-					ambientAudioSource.volume *= num;
+					ambientAudioSource.volume *= volumeFactor;
 				}
 			}
 			volumeSound = newVolume;
@@ -376,18 +376,18 @@ public class AudioManager : MonoBehaviour
 		else
 		{
             soundActive = false;
-            foreach (AudioSource item2 in Instance.soundAudioSources)
+            foreach (AudioSource soundAudioSource in Instance.soundAudioSources)
             {
-                if (item2 != null)
+                if (soundAudioSource != null)
                 {
-                    item2.enabled = false;
+                    soundAudioSource.enabled = false;
                 }
             }
-            foreach (AudioSource ambientAudioSource2 in AmbientAudioSources)
+            foreach (AudioSource ambientAudioSource in AmbientAudioSources)
             {
-                if (ambientAudioSource2 != null)
+                if (ambientAudioSource != null)
                 {
-                    ambientAudioSource2.enabled = false;
+                    ambientAudioSource.enabled = false;
                 }
             }
         }
@@ -566,19 +566,19 @@ public class AudioManager : MonoBehaviour
 	/// </summary>
 	private void CleanSoundAudioSources()
 	{
-		List<AudioSource> list = new List<AudioSource>();
+		List<AudioSource> deadSources = new List<AudioSource>();
 		foreach (AudioSource soundAudioSource in soundAudioSources)
 		{
 			if (soundAudioSource == null || soundAudioSource.clip == null)
 			{
-				list.Add(soundAudioSource);
+				deadSources.Add(soundAudioSource);
 			}
 		}
-		foreach (AudioSource item in list)
+		foreach (AudioSource source in deadSources)
 		{
-			if (soundAudioSources.Contains(item))
+			if (soundAudioSources.Contains(source))
 			{
-				soundAudioSources.Remove(item);
+				soundAudioSources.Remove(source);
 			}
 		}
 	}

@@ -193,13 +193,13 @@ public class FlyingResources : MaskableGraphic
             }
             // Size was halved above, so these corners span the particle's full size around its
             // center.
-            Vector2 vector = new Vector2(particles[i].position.x - size, particles[i].position.y - size);
-            Vector2 position2 = new Vector2(particles[i].position.x + size, particles[i].position.y + size);
+            Vector2 bottomLeft = new Vector2(particles[i].position.x - size, particles[i].position.y - size);
+            Vector2 topRight = new Vector2(particles[i].position.x + size, particles[i].position.y + size);
 
-            quad[0].position = new Vector2(vector.x, vector.y);
-            quad[1].position = new Vector2(vector.x, position2.y);
-            quad[2].position = new Vector2(position2.x, position2.y);
-            quad[3].position = new Vector2(position2.x, vector.y);
+            quad[0].position = new Vector2(bottomLeft.x, bottomLeft.y);
+            quad[1].position = new Vector2(bottomLeft.x, topRight.y);
+            quad[2].position = new Vector2(topRight.x, topRight.y);
+            quad[3].position = new Vector2(topRight.x, bottomLeft.y);
 
             vertexHelper.AddUIVertexQuad(quad);
         }

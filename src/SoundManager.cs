@@ -109,11 +109,11 @@ public class SoundManager : MonoBehaviour
   /// </summary>
   public static void StopAllUISounds()
 	{
-		AudioSource[] componentsInChildren = Instance.UIPlayerObject.GetComponents<AudioSource>();
-		for(int i = 0; i < componentsInChildren.Length; i++)
+		AudioSource[] audioSources = Instance.UIPlayerObject.GetComponents<AudioSource>();
+		for(int i = 0; i < audioSources.Length; i++)
 		{
-			if(componentsInChildren[i] != Instance.bgmPlayer)
-				Destroy(componentsInChildren[i]);
+			if(audioSources[i] != Instance.bgmPlayer)
+				Destroy(audioSources[i]);
 		}
 	}
 
@@ -133,9 +133,9 @@ public class SoundManager : MonoBehaviour
     if (singularSource) {
       // Old sources on the object fade out over a quarter second instead of stopping at once, and
       // this happens even when the new clip turns out to be missing.
-      AudioSource [] comp = callerObject.GetComponents<AudioSource>();
-      for (var v = 0; v < comp.Length; v++) {
-        Instance.StartCoroutine (Instance.FadeToDestruction (comp[v]));
+      AudioSource [] sources = callerObject.GetComponents<AudioSource>();
+      for (var v = 0; v < sources.Length; v++) {
+        Instance.StartCoroutine (Instance.FadeToDestruction (sources[v]));
       }
     }
 
@@ -175,10 +175,10 @@ public class SoundManager : MonoBehaviour
   /// <param name="callerObject">Gameobject with attached audiosource</param>
   public static void StopObjectWorldSounds(GameObject callerObject)
   {
-    AudioSource[] m_Sources = callerObject.GetComponents<AudioSource>();
-    for (int v = 0; v < m_Sources.Length; v++)
+    AudioSource[] sources = callerObject.GetComponents<AudioSource>();
+    for (int v = 0; v < sources.Length; v++)
     {
-      Destroy(m_Sources[v]);
+      Destroy(sources[v]);
     }
   }
 

@@ -52,7 +52,7 @@ public class SparklingUIParticles : MaskableGraphic
 
 
             // Half the particle size, used as the offset from the centre to each corner.
-            Vector3 position = particles[i].GetCurrentSize3D(particleSys) * 0.5f;
+            Vector3 halfSize = particles[i].GetCurrentSize3D(particleSys) * 0.5f;
 
 
             quad[0] = UIVertex.simpleVert;
@@ -66,8 +66,8 @@ public class SparklingUIParticles : MaskableGraphic
 
 
             // Corners use only x and y, so particle depth is dropped in the UI.
-            Vector2 corner1 = new Vector2(particles[i].position.x - position.x, particles[i].position.y - position.y);
-            Vector2 corner2 = new Vector2(particles[i].position.x + position.x, particles[i].position.y + position.y);
+            Vector2 corner1 = new Vector2(particles[i].position.x - halfSize.x, particles[i].position.y - halfSize.y);
+            Vector2 corner2 = new Vector2(particles[i].position.x + halfSize.x, particles[i].position.y + halfSize.y);
 
             quad[0].position = new Vector2(corner1.x, corner1.y);
             quad[1].position = new Vector2(corner1.x, corner2.y);
