@@ -381,8 +381,7 @@ public class ConfigManager : ConfigSchemes
 
     public static DataItem GetItem(int itemID)
     {
-        var tmp = GetItems().Find(obj => obj.ID == itemID);
-        return tmp;
+        return GetItems().Find(obj => obj.ID == itemID);
     }
 
     public static List<DataItem> GetItems()
@@ -693,11 +692,11 @@ public class ConfigManager : ConfigSchemes
                 if (!string.IsNullOrEmpty(rowData[9]))
                 {
                     string[] itemSplit = rowData[9].Split(new char[] { ',' });
-                    for (int bonus_items = 0; bonus_items < itemSplit.Length; bonus_items++)
+                    for (int j = 0; j < itemSplit.Length; j++)
                     {
                         // Bonus items are appended to the list that DataPremiumPackages creates.
                         // If that list is null, the add throws and the row is dropped.
-                        temp.BONUS_ITEMS.Add((int)float.Parse(itemSplit[bonus_items]));
+                        temp.BONUS_ITEMS.Add((int)float.Parse(itemSplit[j]));
                     }
                 }
                 temp.INGAME_CURRENCY = (int)float.Parse(rowData[10]);
@@ -887,30 +886,30 @@ public class ConfigManager : ConfigSchemes
     /// The format is "key:value" or "k1:v1|k2:v2". For example, "5:2|7:10" gives {5:2, 7:10}. An
     /// empty or null string gives an empty dictionary.
     /// </summary>
-    private static Dictionary<int, int> CreateDictionary(string json)
+    private static Dictionary<int, int> CreateDictionary(string cell)
     {
         Dictionary<int, int> returnValue = new Dictionary<int, int>();
-        if (!string.IsNullOrEmpty(json))
+        if (!string.IsNullOrEmpty(cell))
         {
-            if (json.Contains("|"))
+            if (cell.Contains("|"))
             {
-                string[] jsonSplit = json.Split(new char[] { '|' });
-                foreach (string item in jsonSplit)
+                string[] pairs = cell.Split(new char[] { '|' });
+                foreach (string item in pairs)
                 {
-                    string[] jsonSplit2 = item.Split(new char[] { ':' });
+                    string[] pair = item.Split(new char[] { ':' });
                     // Keys and values are truncated to int. A piece without ':' throws an
                     // IndexOutOfRangeException. A repeated key makes Add throw. Either way, the
                     // exception reaches the caller's catch, and the whole row is dropped.
-                    int key = (int)float.Parse(jsonSplit2[0]);
-                    int value = (int)float.Parse(jsonSplit2[1]);
+                    int key = (int)float.Parse(pair[0]);
+                    int value = (int)float.Parse(pair[1]);
                     returnValue.Add(key, value);
                 }
             }
             else
             {
-                string[] jsonSplit = json.Split(new char[] { ':' });
-                int key = (int)float.Parse(jsonSplit[0]);
-                int value = (int)float.Parse(jsonSplit[1]);
+                string[] pair = cell.Split(new char[] { ':' });
+                int key = (int)float.Parse(pair[0]);
+                int value = (int)float.Parse(pair[1]);
                 returnValue.Add(key, value);
             }
         }

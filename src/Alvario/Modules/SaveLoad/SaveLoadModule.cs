@@ -245,10 +245,10 @@ namespace Alvario.Modules.SaveLoad
                     OnSaved();
                 }
 
-                System.IO.FileInfo fis = new System.IO.FileInfo(path);
+                System.IO.FileInfo savedFileInfo = new System.IO.FileInfo(path);
                 // Files under 15000 bytes, or ones that fail the check, are not backed up or sent
                 // to the cloud.
-                if (fis.Length < 15000 || !ControlLoad())
+                if (savedFileInfo.Length < 15000 || !ControlLoad())
                     return;
                 
                 System.IO.File.Copy(path, GameManager.SOSave.BackupPath, true);
@@ -571,16 +571,16 @@ namespace Alvario.Modules.SaveLoad
                 }
             }
 
-            string key2 = "PlaytimeStart";
+            string playtimeStartKey = "PlaytimeStart";
             if(UsesKeyHashing)
-                key2 = hasher.CreateHashFromString(key2, hashAlgorithm);
-            if (!cloudValues.ContainsKey(key2))
+                playtimeStartKey = hasher.CreateHashFromString(playtimeStartKey, hashAlgorithm);
+            if (!cloudValues.ContainsKey(playtimeStartKey))
                 return;
             
-            object value = cloudValues[key2];
+            object value = cloudValues[playtimeStartKey];
             if (value is string)
             {
-                // Reads through Get, which hashes the key, while the cloud lookup above used key2
+                // Reads through Get, which hashes the key, while the cloud lookup above used playtimeStartKey
                 // directly.
                 string playtimestart = Get<string>("PlaytimeStart");
                 DateTime local;
