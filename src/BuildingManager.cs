@@ -240,7 +240,7 @@ public class BuildingManager : MonoBehaviour
             if (selectedBuilding.BuildingID == 0)
                 CustomerManager.RemoveParkingSpace(selectedBuilding);
 
-            if(selectedBuilding.ShopCategory == 3)
+            if(selectedBuilding.ShopCategory == ShopCategories.Deco)
             {
                 DecoManager.Instance.DestroyDecoPin(selectedBuilding);
             }
@@ -281,7 +281,7 @@ public class BuildingManager : MonoBehaviour
                 if (buildingsToRemove[i].BuildingID == 0)
                     CustomerManager.RemoveParkingSpace(buildingsToRemove[i]);
 
-                if (buildingsToRemove[i].ShopCategory == 3)
+                if (buildingsToRemove[i].ShopCategory == ShopCategories.Deco)
                 {
                     DecoManager.Instance.DestroyDecoPin(buildingsToRemove[i]);
                 }
@@ -874,7 +874,7 @@ public class BuildingManager : MonoBehaviour
         {
             if (building.FieldIDs[childIndex] == -1)
             {
-                GameObject newField = Instantiate(CachedResources.Load("World/Food/Building" + newFieldID) as GameObject, building.transform.GetChild(childIndex).transform.position, Quaternion.identity, building.transform) as GameObject;
+                GameObject newField = Instantiate(CachedResources.Load("World/Food/Building" + newFieldID) as GameObject, building.transform.GetChild(childIndex).transform.position, Quaternion.identity, building.transform);
                 building.FieldIDs[childIndex] = newFieldID;
                 building.Fields[childIndex] = newField;
             }
@@ -889,7 +889,7 @@ public class BuildingManager : MonoBehaviour
         int slot = FindFreeField(building);
         if (slot >= 0)
         {
-            GameObject newField = Instantiate(CachedResources.Load("World/Food/Building" + newFieldID) as GameObject, building.transform.GetChild(slot).transform.position, Quaternion.identity, building.transform) as GameObject;
+            GameObject newField = Instantiate(CachedResources.Load("World/Food/Building" + newFieldID) as GameObject, building.transform.GetChild(slot).transform.position, Quaternion.identity, building.transform);
             building.FieldIDs[slot] = newFieldID;
             building.Fields[slot] = newField;
             newField.GetComponent<Animator>().Play("Wobble");
@@ -998,16 +998,16 @@ public class BuildingManager : MonoBehaviour
         Debug.Log(savedData);
         if (string.IsNullOrEmpty(savedData))
             return;
-        var buildingSaveCSV = JsonConvert.DeserializeObject<Dictionary<int, BuildingData>>(savedData);
+        var savedBuildings = JsonConvert.DeserializeObject<Dictionary<int, BuildingData>>(savedData);
         // Reads keys 0..Count-1 in order. This relies on the save writing the list index as key,
         // as SaveBuildings and GetBuildingDataSave do. A missing key throws.
-        for (int i = 0; i < buildingSaveCSV.Count; i++)
+        for (int i = 0; i < savedBuildings.Count; i++)
         {
-            var data = buildingSaveCSV[i];
-            int type = data.BuildingID;
+            var data = savedBuildings[i];
+            int buildingID = data.BuildingID;
             Vector2 size = data.Size;
             GameObject newBuilding;
-            if ((newBuilding = SpawnSavedBuilding(size, type, data.ShopCategory)) != null)
+            if ((newBuilding = SpawnSavedBuilding(size, buildingID, data.ShopCategory)) != null)
             {
                 newBuilding.transform.position = data.Position;
                 newBuilding.transform.rotation = data.Rotation;
@@ -1081,18 +1081,18 @@ public class BuildingManager : MonoBehaviour
     private void LoadBuildings()
     {
         buildings.Clear();
-        if (((ISaveLoadModule)SaveManager.Module).Get<string>("buildings") != null)
+        if (SaveManager.Module.Get<string>("buildings") != null)
         {
-            var buildingSaveCSV = JsonConvert.DeserializeObject<Dictionary<int, BuildingData>>(((ISaveLoadModule)SaveManager.Module).Get<string>("buildings"));
-            for (int i = 0; i < buildingSaveCSV.Count; i++)
+            var savedBuildings = JsonConvert.DeserializeObject<Dictionary<int, BuildingData>>(SaveManager.Module.Get<string>("buildings"));
+            for (int i = 0; i < savedBuildings.Count; i++)
             {
                 // Keys are looked up as 0..Count-1, matching the list index used as key when
                 // saving. A gap in the keys throws KeyNotFoundException.
-                var data = buildingSaveCSV[i];
-                int type = data.BuildingID;
+                var data = savedBuildings[i];
+                int buildingID = data.BuildingID;
                 Vector2 size = data.Size;
                 GameObject newBuilding;
-                if ((newBuilding = SpawnSavedBuilding(size, type, data.ShopCategory)) != null)
+                if ((newBuilding = SpawnSavedBuilding(size, buildingID, data.ShopCategory)) != null)
                 {
                     newBuilding.transform.position = data.Position;
                     newBuilding.transform.rotation = data.Rotation;
@@ -1337,7 +1337,7 @@ public class BuildingManager : MonoBehaviour
 
     public void SerializeBuildingSave(Dictionary<int, BuildingData> data)
     {
-        ((ISaveLoadModule)SaveManager.Module).Set("buildings", JsonConvert.SerializeObject(data));
+        SaveManager.Module.Set("buildings", JsonConvert.SerializeObject(data));
     }
 
     public void SaveBuildings()
@@ -1349,7 +1349,7 @@ public class BuildingManager : MonoBehaviour
             saveData.Add(i, GenerateBuildingData(buildings[i]));
         }
 
-        ((ISaveLoadModule)SaveManager.Module).Set("buildings", JsonConvert.SerializeObject(saveData));
+        SaveManager.Module.Set("buildings", JsonConvert.SerializeObject(saveData));
     }
 
     private void ActivateBuildingPlacementMeshHeightCoroutine(BaseBuilding newBuilding, BaseBuilding oldBuilding = null)
@@ -2004,7 +2004,7 @@ public class BuildingManager : MonoBehaviour
     /// Multiplies x and y of every child BoxCollider and keeps z, so each call compounds on the
     /// current size. Two calls with 10 give 100 times the original.
     /// </summary>
-    public void SetBoxColliderSize(BaseBuilding building, float size)
+    public void SetBoxColliderSize(BaseBuilding building, float factor)
     {
         if (building == null)
             return;
@@ -2013,7 +2013,7 @@ public class BuildingManager : MonoBehaviour
 
         for (int i = 0; i < colliders.Length; i++)
         {
-            colliders[i].size = new Vector3(colliders[i].size.x * size, colliders[i].size.y * size, colliders[i].size.z * 1f);
+            colliders[i].size = new Vector3(colliders[i].size.x * factor, colliders[i].size.y * factor, colliders[i].size.z * 1f);
         }
     }
 

@@ -128,14 +128,14 @@ public class CustomerManager : MonoBehaviour
     {
         float fellieProductionAmount = 0;
 
-        float coDuration = UnityEngine.Random.Range(ConfigManager.GetLevel(PlayerManager.Level).PRODUCTION_HOUR_RANGE_CUSTOMER[0], //from
+        float productionHours = UnityEngine.Random.Range(ConfigManager.GetLevel(PlayerManager.Level).PRODUCTION_HOUR_RANGE_CUSTOMER[0], //from
             ConfigManager.GetLevel(PlayerManager.Level).PRODUCTION_HOUR_RANGE_CUSTOMER[1]);//to
         float[] speedAndOutput = GetFellieProductionStats(itemID);
 
         // Amount the matching kitchen makes in a random number of hours: seconds / item duration,
         // scaled by the speed percent and output percent of the kitchen level, then by harvest
         // output. Example: 2 h, DURATION 600, speed 100, output 100, HARVEST_OUTPUT 1 gives 12.
-        fellieProductionAmount = coDuration * 60 * 60 // in seconds
+        fellieProductionAmount = productionHours * 60 * 60 // in seconds
             / ConfigManager.GetItem(itemID).DURATION
             * (100 / speedAndOutput[0]) * ConfigManager.GetItem(itemID).HARVEST_OUTPUT
             * (speedAndOutput[1] / 100);
@@ -381,39 +381,39 @@ public class CustomerManager : MonoBehaviour
         // Without a free spot nothing is created, and the arrival is lost rather than queued.
         if (!parkingSpaceAvailable)
             return;
-        Customer custom = new Customer();
-        custom.Type = GetCustomerType();
+        Customer customer = new Customer();
+        customer.Type = GetCustomerType();
 
-        switch (custom.Type)//calculate random money reward
+        switch (customer.Type)//calculate random money reward
         {
             case 0:
-                custom.MoneyReward = UnityEngine.Random.Range(1f, 1.2f);
-                custom.ExpReward = UnityEngine.Random.Range(1f, 1.2f);
+                customer.MoneyReward = UnityEngine.Random.Range(1f, 1.2f);
+                customer.ExpReward = UnityEngine.Random.Range(1f, 1.2f);
                 break;
             case 1:
-                custom.MoneyReward = UnityEngine.Random.Range(1.2f, 1.4f);
-                custom.ExpReward = UnityEngine.Random.Range(1.2f, 1.4f);
+                customer.MoneyReward = UnityEngine.Random.Range(1.2f, 1.4f);
+                customer.ExpReward = UnityEngine.Random.Range(1.2f, 1.4f);
                 break;
             case 2:
-                custom.MoneyReward = UnityEngine.Random.Range(1.4f, 1.6f);
-                custom.ExpReward = UnityEngine.Random.Range(1.4f, 1.6f);
+                customer.MoneyReward = UnityEngine.Random.Range(1.4f, 1.6f);
+                customer.ExpReward = UnityEngine.Random.Range(1.4f, 1.6f);
                 break;
         }
-        GenerateOrderPool(custom.Type);
-        custom.Order = CreateOrder(custom.Type);
+        GenerateOrderPool(customer.Type);
+        customer.Order = CreateOrder(customer.Type);
         // normally 8f arrival time!
-        StartCoroutine(SpawnCustomer(8, custom));
+        StartCoroutine(SpawnCustomer(8, customer));
     }
     public void CreateTutorialCustomer()//after the fish processing is unlocked
     {
         if (!parkingSpaceAvailable)
             return;
-        Customer custom = new Customer();
-        custom.Order = new int[1][];
+        Customer customer = new Customer();
+        customer.Order = new int[1][];
         // Tutorial order: one unit of item 148. Type stays at its default, so the alien gets type
         // 0 and no reward multipliers are set.
-        custom.Order[0] = new int[] { 148, 1 };
-        StartCoroutine(SpawnCustomer(3, custom));
+        customer.Order[0] = new int[] { 148, 1 };
+        StartCoroutine(SpawnCustomer(3, customer));
     }
     public void FinishOrder(Customer customer, int[] rewards)
     {
@@ -678,16 +678,16 @@ public class CustomerManager : MonoBehaviour
             {
                 //get speed and output of concrete kitchen
                 string[] fellieCoordinates = fellieData[i].FELLIE_PORTAL_ID.Split('.');
-                float.TryParse(fellieCoordinates[0], out float kitchenX);
-                float.TryParse(fellieCoordinates[1], out float kitchenZ);
-                int levelOfConcreteKitchen = FellieManager.FellieGetLevel((int)kitchenX, (int)kitchenZ);
-                speedAndOutput[0] = ConfigManager.GetFellieLevelUpgrade(levelOfConcreteKitchen).PRODUCTION_SPEED;
-                speedAndOutput[1] = ConfigManager.GetFellieLevelUpgrade(levelOfConcreteKitchen).PRODUCTION_AMOUNT;
+                float.TryParse(fellieCoordinates[0], out float portalID);
+                float.TryParse(fellieCoordinates[1], out float fellieID);
+                int fellieLevel = FellieManager.FellieGetLevel((int)portalID, (int)fellieID);
+                speedAndOutput[0] = ConfigManager.GetFellieLevelUpgrade(fellieLevel).PRODUCTION_SPEED;
+                speedAndOutput[1] = ConfigManager.GetFellieLevelUpgrade(fellieLevel).PRODUCTION_AMOUNT;
             }
         }
         return speedAndOutput;
     }
-    private BaseBuilding GetFirstFreeParkingSpace()
+    private BaseBuilding GetFirstOccupiedParkingSpace()
     {
         for (int i = 0; i < parkingSpaces.Count; i++)
         {
@@ -800,12 +800,12 @@ public class CustomerManager : MonoBehaviour
     {
         if (SaveManager.Module.Get<string>("satisfactionData") != null)
         {
-            var sssystemData = JsonConvert.DeserializeObject<SatisfactionSystemData>(SaveManager.Module.Get<string>("satisfactionData"));
+            var satisfactionData = JsonConvert.DeserializeObject<SatisfactionSystemData>(SaveManager.Module.Get<string>("satisfactionData"));
 
-            servedCustomers = sssystemData.ServedCustomers;
-            nextCustomerTimer = sssystemData.NextCustomer;
-            nextCustomerTimerBuffer = sssystemData.NextCustomerBuffer;
-            lastTime = sssystemData.LastTime;
+            servedCustomers = satisfactionData.ServedCustomers;
+            nextCustomerTimer = satisfactionData.NextCustomer;
+            nextCustomerTimerBuffer = satisfactionData.NextCustomerBuffer;
+            lastTime = satisfactionData.LastTime;
 
             DateTime lastTimeInDataTime;
             // If parsing fails, lastTime becomes DateTime.MinValue, and the offline gap becomes
@@ -895,8 +895,8 @@ public class CustomerManager : MonoBehaviour
             int pointsRewarded = Mathf.CeilToInt((float)CalculateNewCustomerTimer() * flybyCustomerPoints);
             DecreaseWaitingTime(pointsRewarded);
 
-            GameObject customIDHarvest = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
-            customIDHarvest.GetComponent<FlyingResources>().SetParticleEffect(hit.point, UIMainTop.TransformVisitors.position, 3, (short)pointsRewarded);
+            GameObject flyingVisitorPoints = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
+            flyingVisitorPoints.GetComponent<FlyingResources>().SetParticleEffect(hit.point, UIMainTop.TransformVisitors.position, 3, (short)pointsRewarded);
         }
     }
     private void SaveCustomers()
@@ -911,13 +911,13 @@ public class CustomerManager : MonoBehaviour
 
     private void SaveSatisfactionSystemData()
     {
-        SatisfactionSystemData sssystemData = new SatisfactionSystemData();
-        sssystemData.ServedCustomers = servedCustomers;
-        sssystemData.NextCustomer = nextCustomerTimer;
-        sssystemData.NextCustomerBuffer = nextCustomerTimerBuffer;
+        SatisfactionSystemData satisfactionData = new SatisfactionSystemData();
+        satisfactionData.ServedCustomers = servedCustomers;
+        satisfactionData.NextCustomer = nextCustomerTimer;
+        satisfactionData.NextCustomerBuffer = nextCustomerTimerBuffer;
         // Saved as UTC text in the current culture and parsed back with DateTime.TryParse on load.
-        sssystemData.LastTime = DateTime.UtcNow.ToString();
-        SaveManager.Module.Set<string>("satisfactionData", JsonConvert.SerializeObject(sssystemData));
+        satisfactionData.LastTime = DateTime.UtcNow.ToString();
+        SaveManager.Module.Set<string>("satisfactionData", JsonConvert.SerializeObject(satisfactionData));
 
     }
     /// <summary>

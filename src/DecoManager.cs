@@ -323,7 +323,7 @@ public class DecoManager : MonoBehaviour {
 
     public void SaveProductions() {
 
-        Dictionary<int, BasicProduction> value = new Dictionary<int, BasicProduction>();
+        Dictionary<int, BasicProduction> savedProductions = new Dictionary<int, BasicProduction>();
         List<BasicProduction> allProductions = new List<BasicProduction>();
         allProductions.AddRange(activatableProductions);
         allProductions.AddRange(runningProductions);
@@ -335,10 +335,10 @@ public class DecoManager : MonoBehaviour {
             // Keys are positions 0..n-1 in the order activatable, running, finished, broken;
             // loading walks keys 0..Count-1, so any gap in the keys would leave later entries
             // unread.
-            value.Add(i, allProductions[i]);
+            savedProductions.Add(i, allProductions[i]);
         }
 
-        SaveManager.Module.Set<string>("decoProductions", JsonConvert.SerializeObject(value));
+        SaveManager.Module.Set<string>("decoProductions", JsonConvert.SerializeObject(savedProductions));
     }
 
     void ShowProductionTime(Vector3 mousePosition) {
@@ -346,7 +346,7 @@ public class DecoManager : MonoBehaviour {
         Ray ray = CameraManager.GameCamera.ScreenPointToRay(mousePosition);
         RaycastHit hit;
 
-        if (Physics.Raycast(ray, out hit, 1000, (int)BuildingManager.Instance.BuildingLayer)) {
+        if (Physics.Raycast(ray, out hit, 1000, BuildingManager.Instance.BuildingLayer)) {
 
             if (hit.collider.tag == "Deco") {
 
@@ -481,8 +481,8 @@ public class DecoManager : MonoBehaviour {
 
         production.ReferencePin.mainButton.onClick.RemoveAllListeners();
 
-        GameObject temp = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
-        temp.GetComponent<FlyingResources>().SetParticleEffect(production.ReferencePin.transform.position, UIMainTop.TransformVisitors.position, 3, production.ProducedAmount, true);
+        GameObject flyingResource = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
+        flyingResource.GetComponent<FlyingResources>().SetParticleEffect(production.ReferencePin.transform.position, UIMainTop.TransformVisitors.position, 3, production.ProducedAmount, true);
         // The production leaves finishedProductions before the branch below adds it to broken or
         // activatable, so it is never held in two lists at once.
         finishedProductions.Remove(production);

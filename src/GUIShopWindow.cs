@@ -124,7 +124,7 @@ public class GUIShopWindow : GUIBaseWindow
         {
             UnlockInfo.SetToSeen(currentCategory);
             // 3 is the Decoration tab index, matching tabs[3].
-            ResetTabShining(3);
+            ResetTabShining((int)shopCategory.Decoration);
         }
 
         SoundManager.PlayUISound("popup_tabs", 1.0f);
@@ -356,8 +356,8 @@ public class GUIShopWindow : GUIBaseWindow
 
             if (bufferSpaceAvailable)
             {
-                string buildingCathegory = ConfigManager.GetBuilding(buildingID).BUILDING_TYPE;
-                if (buildingCathegory != "decoration" && buildingCathegory != "parking")
+                string buildingType = ConfigManager.GetBuilding(buildingID).BUILDING_TYPE;
+                if (buildingType != "decoration" && buildingType != "parking")
                 {
                     button.Button.onClick.AddListener(() => {
                         OneButtonPopUp pop = WindowManager.OpenWindow<OneButtonPopUp>(true, false, true);
@@ -367,17 +367,17 @@ public class GUIShopWindow : GUIBaseWindow
                         new UnityAction(() => { WindowManager.OpenMenu<GUIBuildingModusOverlay>();}) }, tempMoneyOrPremium, tempCurrencyState);
                     });
                 }
-                else if (buildingCathegory == "decoration")
+                else if (buildingType == "decoration")
                 {
                     button.Button.onClick.AddListener(() => {
-                        BuyDecoPopUp page = WindowManager.OpenWindow<BuyDecoPopUp>(true, false, true);
+                        BuyDecoPopUp popUp = WindowManager.OpenWindow<BuyDecoPopUp>(true, false, true);
 
-                        page.SetAsDecoBuyPopUp(buildingID, new UnityAction[] { new UnityAction(() => { BuildingManager.Instance.SpawnBuilding(currentCategory, tempSize, buildingID); }),
+                        popUp.SetAsDecoBuyPopUp(buildingID, new UnityAction[] { new UnityAction(() => { BuildingManager.Instance.SpawnBuilding(currentCategory, tempSize, buildingID); }),
                         new UnityAction(() => {OnClickClose(); }),
                         new UnityAction(() => { WindowManager.OpenMenu<GUIBuildingModusOverlay>();}) }, tempMoneyOrPremium, tempCurrencyState);
                     });
                 }
-                else if (buildingCathegory == "parking")
+                else if (buildingType == "parking")
                 {
                     button.Button.onClick.AddListener(() => {
                         OneButtonPopUp pop = WindowManager.OpenWindow<OneButtonPopUp>(true, false, true);
@@ -467,7 +467,7 @@ public class GUIShopWindow : GUIBaseWindow
     public void ScrollToPosition(int buildingID)
     {
         float newPosition = 0.0f;
-        int savedI = -1;
+        int foundIndex = -1;
         for (int i = 0; i < buttonSpecs.Count; i++)
         {
             if (buildingID == BuildingManager.BuildingData[buttonSpecs[i].index].ID)
@@ -475,15 +475,15 @@ public class GUIShopWindow : GUIBaseWindow
                 // Maps the button index to the 0 to 1 scroll range. For example, index 2 of 5
                 // gives 0.5. A single button gives 0.
                 newPosition = buttonSpecs.Count > 1 ? ((float)i / (buttonSpecs.Count - 1)) : 0.0f;
-                savedI = i;
+                foundIndex = i;
                 break;
             }
         }
         scrollRect.GetComponentInParent<ScrollRect>().horizontalNormalizedPosition = newPosition;
 
-        if (savedI != -1 && (buttonList.Count > savedI))
+        if (foundIndex != -1 && (buttonList.Count > foundIndex))
         {
-            UnlockInfo.SetShinyMaterial(buttonList[savedI].BackgroundImage);
+            UnlockInfo.SetShinyMaterial(buttonList[foundIndex].BackgroundImage);
             UnlockInfo.LetItShine(true);
         }
     }

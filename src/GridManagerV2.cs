@@ -38,7 +38,7 @@ public class GridManagerV2 : MonoBehaviour
 	private Dictionary<byte, int> borderReferences;
 	private List<CellV2> borderCells = new List<CellV2>();
 
-	private bool checkBool = false;
+	private bool lastMoveValid = false;
 	private Color32 baseColor = new Color32(220, 220, 220, 255);
 	private Color32[] colors;
 
@@ -214,7 +214,7 @@ public class GridManagerV2 : MonoBehaviour
 				// starts the 5x5 block, and one big cell step outward places a full module.
 				WindowManager
 					.OpenWindow<UpgradeIslandPopUp>(true, false, true, false, false, true)
-					.SetExtentIslandPopUp(
+					.SetExtendIslandPopUp(
 						extensionLevel, delegate
 						{
 							//Button 1: Extend with 5x5 cells
@@ -241,7 +241,7 @@ public class GridManagerV2 : MonoBehaviour
 			{
 				WindowManager
 					.OpenWindow<UpgradeIslandPopUp>(true, false, true, false, false, true)
-					.SetExtentIslandPopUp(
+					.SetExtendIslandPopUp(
 						extensionLevel, delegate
 						{
 							//Button 1: Extend with 5x5 cells
@@ -268,7 +268,7 @@ public class GridManagerV2 : MonoBehaviour
 			{
 				WindowManager
 					.OpenWindow<UpgradeIslandPopUp>(true, false, true, false, false, true)
-					.SetExtentIslandPopUp(
+					.SetExtendIslandPopUp(
 						extensionLevel, delegate
 						{
 							//Button 1: Extend with 5x5 cells
@@ -295,7 +295,7 @@ public class GridManagerV2 : MonoBehaviour
 			{
 				WindowManager
 					.OpenWindow<UpgradeIslandPopUp>(true, false, true, false, false, true)
-					.SetExtentIslandPopUp(
+					.SetExtendIslandPopUp(
 						extensionLevel, delegate
 						{
 							//Button 1: Extend with 5x5 cells
@@ -728,12 +728,12 @@ public class GridManagerV2 : MonoBehaviour
 			if (lastCellIndex != GetCellThroughTriangleIndex(worldPosition).index || lastCellIndex == -1)
 			{
 				lastCellIndex = GetCellThroughTriangleIndex(worldPosition).index;
-				checkBool = CheckCells(GetCellThroughTriangleIndex(worldPosition), neighbourCode);
-				return checkBool;
+				lastMoveValid = CheckCells(GetCellThroughTriangleIndex(worldPosition), neighbourCode);
+				return lastMoveValid;
 			}
 
 			lastCellIndex = GetCellThroughTriangleIndex(worldPosition).index;
-			return checkBool;
+			return lastMoveValid;
 		}
 		else
 		{
@@ -1257,7 +1257,7 @@ public class GridManagerV2 : MonoBehaviour
 		extensionArrow = CachedResources.Load("UI/World Space/Extension Button") as GameObject;
 		islandModule = CachedResources.Load("World/Basics/Island Modules") as GameObject;
 
-		baseIsland = Instantiate(Resources.Load<GameObject>("World/Basics/BaseIsland") as GameObject);
+		baseIsland = Instantiate(Resources.Load<GameObject>("World/Basics/BaseIsland"));
 		baseIsland.transform.position = BigGrid[0].position + new Vector3(30, 0, 30);
 		ParticleSystem[] particleSystems = baseIsland.GetComponentsInChildren<ParticleSystem>();
 
@@ -1325,7 +1325,7 @@ public class GridManagerV2 : MonoBehaviour
 		mesh = meshFilter.sharedMesh;
 		mesh.MarkDynamic();
 
-		ColorPlacementMesh(mesh, new Color32(220, 220, 220, 255));
+		ColorPlacementMesh(mesh, baseColor);
 	}
 
 	private void LoadGrid()
@@ -1377,7 +1377,6 @@ public class GridManagerV2 : MonoBehaviour
 	private void LoadGridAndReferences()
 	{
 		CellV2 cell;
-		Vector3 temp = Vector3.zero;
 		string temptext = (Resources.Load("World/Basics/gridSave") as TextAsset).text;
 		string[] stringCells = temptext.Split('#');
 		// The resource text ends with a trailing '#', so the final split element is skipped.

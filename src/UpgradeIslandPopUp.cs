@@ -7,7 +7,7 @@ public class UpgradeIslandPopUp : PremiumPayPopUp {
     /// premium on the right. Existing listeners are cleared first so reopening does not stack
     /// purchases.
     /// </summary>
-    public void SetExtentIslandPopUp (int extensionLevel, params UnityAction[] methods) {
+    public void SetExtendIslandPopUp (int extensionLevel, params UnityAction[] methods) {
         ChangeableImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/PopUpParts/ExtendIsland");
         CloseButton.onClick.RemoveAllListeners();
         CloseButton.onClick.AddListener(OnClickClose);
@@ -50,7 +50,7 @@ public class UpgradeIslandPopUp : PremiumPayPopUp {
         else {
             // After premium currency is bought, the pop-up is rebuilt so the affordability checks
             // run again with the new balance.
-            RightButton.onClick.AddListener(() => AskToOpenPremiumWindow(() => SetExtentIslandPopUp(extensionLevel, methods)));
+            RightButton.onClick.AddListener(() => AskToOpenPremiumWindow(() => SetExtendIslandPopUp(extensionLevel, methods)));
         }
 
         HeaderText.text = TranslationManager.GetTranslation("extend");
