@@ -281,7 +281,7 @@ public class GUIDailyLogin : GUIBaseWindow
         particleEffect.GetComponent<FlyingResources>().SetParticleEffect(
             startPosition,
             UIMainTop.TransformMoney.position,
-            0,
+            (int)Currency.Money,
             (short)amount,
             true
         );

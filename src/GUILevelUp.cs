@@ -63,21 +63,21 @@ public class GUILevelUp : GUIBaseWindow
 		base.OnClickClose();
 		// The time challenge is offered only while today's UTC midnight plus two hours is still
 		// before GameManager.RewardTime and experience is under 24000. Otherwise any leftover icon
-		// 2 is removed.
+		// eIngameIcon.Time is removed.
 		if (DateTime.Compare(DateTime.UtcNow.Date + TimeSpan.FromHours(2.0), GameManager.RewardTime) < 0 && PlayerManager.Experience < 24000)
 		{
 			WindowManager.OpenWindow<GUITimeChallenge>(true, false, true, false, false, true).RewardLevel(PlayerManager.Level);
-			if (!UIMainRight.IsIconPresent(2))
+			if (!UIMainRight.IsIconPresent(eIngameIcon.Time))
 			{
-				UIMainRight.SpawnIcon(2, delegate
+				UIMainRight.SpawnIcon(eIngameIcon.Time, delegate
 				{
 					WindowManager.OpenWindow<GUITimeChallenge>(true, false, true, false, false, true);
 				});
 			}
 		}
-		else if (UIMainRight.IsIconPresent(2))
+		else if (UIMainRight.IsIconPresent(eIngameIcon.Time))
 		{
-			UIMainRight.RemoveIcon(2);
+			UIMainRight.RemoveIcon(eIngameIcon.Time);
 		}
 		// The rating window appears on every level-up close above level 3 until GotRated is set.
 		if (!PlayerManager.GotRated && PlayerManager.Level > 3)
@@ -160,13 +160,13 @@ public class GUILevelUp : GUIBaseWindow
 			unlockInfos.Add(itemInfo.transform.Find("UnlockInfo").gameObject);
 			// Item indexes are offset by the building count. For example, with 2 buildings the
 			// first item is entry 2.
-			int tempIndex2 = l + unlockedBuildingIDs.Count;
+			int unlockIndex = l + unlockedBuildingIDs.Count;
 			itemInfo.GetComponentInChildren<Button>().onClick.AddListener(delegate
 			{
-				ShowUnlockInfo(tempIndex2);
+				ShowUnlockInfo(unlockIndex);
 			});
 			itemInfo.GetComponentsInChildren<TextMeshProUGUI>(includeInactive: true)[1].text = TranslationManager.GetTranslation(ConfigManager.GetItem(unlockedItemIDs[l]).NAME);
-			SetUnlockInfo(itemInfo.GetComponentsInChildren<TextMeshProUGUI>(includeInactive: true)[1], unlockInfos[tempIndex2]);
+			SetUnlockInfo(itemInfo.GetComponentsInChildren<TextMeshProUGUI>(includeInactive: true)[1], unlockInfos[unlockIndex]);
 			unlockInfoParents.Add(itemInfo.transform);
 			itemInfo.GetComponentsInChildren<Image>()[0].color = transparent;
 			itemInfo.GetComponentsInChildren<Image>()[1].color = transparent;

@@ -105,9 +105,9 @@ public class GUITimeChallenge : GUIBaseWindow
     public override void OnClickClose()
     {
         base.OnClickClose();
-        if(UIMainRight.IsIconPresent(2) == true && PlayerManager.Level == 6)
+        if(UIMainRight.IsIconPresent(eIngameIcon.Time) == true && PlayerManager.Level == 6)
         {
-            UIMainRight.RemoveIcon(2);
+            UIMainRight.RemoveIcon(eIngameIcon.Time);
         }
     }
 

@@ -238,7 +238,7 @@ public class PresentManager : MonoBehaviour
                         moneyObject.GetComponent<FlyingResources>().SetParticleEffect(
                             uiPosition.position,
                             UIMainTop.TransformExperience.position,
-                            2,
+                            (int)Currency.Experience,
                             (short)present.Amount,
                             true
                         );

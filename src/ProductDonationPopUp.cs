@@ -145,7 +145,7 @@ public class ProductDonationPopUp : GUIBaseWindow {
         GameObject fRes = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
         // The reward is cast to short for the effect, so values above 32767 wrap around in the
         // animation only; the experience granted uses the full int.
-        fRes.GetComponent<FlyingResources>().SetParticleEffect(ExchangeResourceImage.transform.position, UIMainTop.TransformExperience.position, 2, (short) currentExpReward, true);
+        fRes.GetComponent<FlyingResources>().SetParticleEffect(ExchangeResourceImage.transform.position, UIMainTop.TransformExperience.position, (int)Currency.Experience, (short) currentExpReward, true);
         PlayerManager.AddExperience(currentExpReward);
     }
 }

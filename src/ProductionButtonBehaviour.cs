@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.ComponentModel.Design;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -70,11 +69,11 @@ public class ProductionButtonBehaviour : MonoBehaviour, IPointerDownHandler, IPo
                 if (keyValuePair.Value < 0)
                 {
                     this.enoughResources = false;
-                    this.premiumToSpend += (float)ProductionManager.Instance.GetResourcePremiumPrice(keyValuePair.Key, keyValuePair.Value);
+                    this.premiumToSpend += ProductionManager.Instance.GetResourcePremiumPrice(keyValuePair.Key, keyValuePair.Value);
                 }
             }
             // A cost exactly equal to the player's premium still counts as affordable.
-            if (this.premiumToSpend > (float)PlayerManager.Premium)
+            if (this.premiumToSpend > PlayerManager.Premium)
             {
                 this.enoughPremium = false;
             }
@@ -105,13 +104,13 @@ public class ProductionButtonBehaviour : MonoBehaviour, IPointerDownHandler, IPo
 			int fingerId = Input.touches[0].fingerId;
 			// A release over UI counts as a drop onto a slot; a release elsewhere counts as a drop
 			// into the world.
-			bool flag = EventSystem.current.IsPointerOverGameObject(fingerId);
+			bool releasedOverUI = EventSystem.current.IsPointerOverGameObject(fingerId);
 			// While the tutorial runs, every release is treated as a world drop.
-			if (!flag || TutorialManager.tutorialRunning)
+			if (!releasedOverUI || TutorialManager.tutorialRunning)
 			{
 				// Shop category 1 buildings are fields, which get a field spawned before
 				// production starts.
-				if (BuildingManager.Instance.selectedProductionBuilding.ShopCategory == 1)
+				if (BuildingManager.Instance.selectedProductionBuilding.ShopCategory == (int)shopCategory.Food)
 				{
 					this.SpawnFarmInFreeField(eventData, false);
 				}
@@ -124,7 +123,7 @@ public class ProductionButtonBehaviour : MonoBehaviour, IPointerDownHandler, IPo
 			{
 				if (!TutorialManager.tutorialRunning)
 				{
-					if (BuildingManager.Instance.selectedProductionBuilding.ShopCategory == 1)
+					if (BuildingManager.Instance.selectedProductionBuilding.ShopCategory == (int)shopCategory.Food)
 					{
 						this.SpawnFarmInFreeField(eventData, true);
 					}
@@ -282,15 +281,15 @@ public class ProductionButtonBehaviour : MonoBehaviour, IPointerDownHandler, IPo
             hoverResource.transform.localScale = Vector3.one;
             hoveringResources.Add(hoverResource);
 
-            Vector3 pos2 = new Vector3(Mathf.Cos(Mathf.Deg2Rad * (-i * 40 + startingPosition)), Mathf.Sin(Mathf.Deg2Rad * (-i * 40 + startingPosition)), 0);
+            Vector3 arcDirection = new Vector3(Mathf.Cos(Mathf.Deg2Rad * (-i * 40 + startingPosition)), Mathf.Sin(Mathf.Deg2Rad * (-i * 40 + startingPosition)), 0);
             // The icon radius scales with screen height and the label sits further out, at
             // height/8.5 against height/12, so the label stays beyond the icon.
-            hoverResource.transform.position = this.transform.position + pos2 * Screen.height / 12;
+            hoverResource.transform.position = this.transform.position + arcDirection * Screen.height / 12;
 
             GameObject text = Instantiate(infoTextPrefab, this.transform);
             text.transform.localScale = Vector3.one;
             text.GetComponent<TextMeshProUGUI>().text = ProductionManager.Instance.GetStorageAmount(resourceNeed.Key, true) + "/" + ConfigManager.GetCraftingRecipe(ProducedResourceID).INGREDIENTS[resourceNeed.Key];
-            text.transform.position = this.transform.position + pos2 * Screen.height / 8.5f;
+            text.transform.position = this.transform.position + arcDirection * Screen.height / 8.5f;
             hoveringResources.Add(text);
             // Labels are reparented to keep their world position while drawing above sibling
             // buttons; they are still tracked in hoveringResources so they can be destroyed.

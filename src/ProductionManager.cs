@@ -435,21 +435,21 @@ public class ProductionManager : MonoBehaviour
     }
 
     /// <summary>
-    /// productionID is compared with the building ID, and the first match is returned. -1 means
+    /// uniqueBuildingID is compared with the building ID, and the first match is returned. -1 means
     /// none was found.
     /// </summary>
-    public int GetRemainingCycles(uint productionID)
+    public int GetRemainingCycles(uint uniqueBuildingID)
     {
         for (int i = 0; i < activeProductions.Count; i++)
         {
-            if (activeProductions[i].ProductionBuildingID == productionID)
+            if (activeProductions[i].ProductionBuildingID == uniqueBuildingID)
             {
                 return activeProductions[i].ProductionCycles;
             }
         }
         for (int i = 0; i < finishedProductions.Count; i++)
         {
-            if (finishedProductions[i].ProductionBuildingID == productionID)
+            if (finishedProductions[i].ProductionBuildingID == uniqueBuildingID)
             {
                 return finishedProductions[i].ProductionCycles;
             }
@@ -488,7 +488,7 @@ public class ProductionManager : MonoBehaviour
         return ConfigManager.GetItem(resourceID).PRICE_PREMIUM * -1 * amountNeeded;
     }
 
-    public void GetResources(uint productionID)
+    public void GetResources(uint uniqueBuildingID)
     {
         // Matches are collected first and removed after the loop, so the indexes stay valid while
         // iterating.
@@ -496,7 +496,7 @@ public class ProductionManager : MonoBehaviour
         for (int i = 0; i < finishedProductions.Count; i++)
         {
             var finishedProduction = finishedProductions[i];
-            if (finishedProduction.ProductionBuildingID == productionID)
+            if (finishedProduction.ProductionBuildingID == uniqueBuildingID)
             {
                 // Updates StorageFull or FellieStorageFull for the amount about to be added. Those
                 // flags are read right below.
@@ -619,12 +619,12 @@ public class ProductionManager : MonoBehaviour
     /// Collects one slot directly from an open window and matches on both building and slot. Unlike
     /// GetResources, it checks no storage limit and grants no experience here.
     /// </summary>
-    public void GetResourcesInsideBuilding(uint productionID, int slotIndex)
+    public void GetResourcesInsideBuilding(uint uniqueBuildingID, int slotIndex)
     {
         for (int i = 0; i < finishedProductions.Count; i++)
         {
             var finishedProduction = finishedProductions[i];
-            if (finishedProduction.ProductionBuildingID == productionID && finishedProduction.productionSlot == slotIndex)
+            if (finishedProduction.ProductionBuildingID == uniqueBuildingID && finishedProduction.productionSlot == slotIndex)
             {
                 if (finishedProduction.FoodOrFellie)
                 {
@@ -673,7 +673,7 @@ public class ProductionManager : MonoBehaviour
                 // it.
                 if (finishedProduction.ProductionCycles != 1)
                 {
-                    SetBaseState(productionID, slotIndex);
+                    SetBaseState(uniqueBuildingID, slotIndex);
                 }
                 finishedProductions.Remove(finishedProduction);
                 finishedProduction = null;
@@ -723,9 +723,9 @@ public class ProductionManager : MonoBehaviour
             return ConfigManager.GetCraftingRecipe(producedResource).INGREDIENTS;
         }
 
-        Dictionary<int, int> dic = ConfigManager.GetCraftingRecipe(producedResource).INGREDIENTS;
-        Dictionary<int, int> dicColl = new Dictionary<int, int>();
-        foreach (KeyValuePair<int, int> pair in dic)
+        Dictionary<int, int> recipe = ConfigManager.GetCraftingRecipe(producedResource).INGREDIENTS;
+        Dictionary<int, int> neededResources = new Dictionary<int, int>();
+        foreach (KeyValuePair<int, int> pair in recipe)
         {
             if (Storage.ContainsKey(pair.Key))
             {
@@ -733,18 +733,18 @@ public class ProductionManager : MonoBehaviour
                 // else passes through at the recipe amount.
                 if (ConfigManager.GetItem(pair.Key).BUILDING_ID == 22)
                 {
-                    int outputCalc = 0;
+                    int amountNeeded = 0;
                     // With stored >= 0, the result is one more than the shortfall. 2 stored and 2
                     // needed gives 3, and 5 stored and 2 needed gives -3 + 1 = -2.
                     if (Storage[pair.Key] >= 0)
                     {
                         if ((Storage[pair.Key] - pair.Value) <= 0)
                         {
-                            outputCalc = pair.Value + 1;
+                            amountNeeded = pair.Value + 1;
                         }
                         else
                         {
-                            outputCalc = ((Storage[pair.Key] - pair.Value) * -1) + 1;
+                            amountNeeded = ((Storage[pair.Key] - pair.Value) * -1) + 1;
                         }
                     }
                     else
@@ -753,39 +753,39 @@ public class ProductionManager : MonoBehaviour
                         // gives 2.
                         if ((Storage[pair.Key] - pair.Value) <= 0)
                         {
-                            outputCalc = pair.Value;
+                            amountNeeded = pair.Value;
                         }
                         else
                         {
-                            outputCalc = ((Storage[pair.Key] - pair.Value) * -1);
+                            amountNeeded = ((Storage[pair.Key] - pair.Value) * -1);
                         }
 
                     }
-                    dicColl.Add(pair.Key, outputCalc);
+                    neededResources.Add(pair.Key, amountNeeded);
                 }
                 else
                 {
-                    dicColl.Add(pair.Key, pair.Value);
+                    neededResources.Add(pair.Key, pair.Value);
                 }
             }
             else
             {
-                dicColl.Add(pair.Key, pair.Value);
+                neededResources.Add(pair.Key, pair.Value);
             }
         }
 
-        return dicColl;
+        return neededResources;
     }
 
     /// <summary>
     /// Sets the production slot inside the building back to its base state.
     /// </summary>
-    /// <param name="productionID">ID of the slot (different from the resource ID).</param>
+    /// <param name="uniqueBuildingID">Unique ID of the building that holds the slot.</param>
     /// <param name="slotIndex">Index of the slot.</param>
-    public void SetBaseState(uint productionID, int slotIndex)
+    public void SetBaseState(uint uniqueBuildingID, int slotIndex)
     {
         BaseBuilding building;
-        if ((building = BuildingManager.Instance.GetUniqueBuilding(productionID)) != null)
+        if ((building = BuildingManager.Instance.GetUniqueBuilding(uniqueBuildingID)) != null)
         {
             // Fields (BuildingID 22) lose their planted slot object and play the harvest sound
             // before the slot state is set.
@@ -823,9 +823,9 @@ public class ProductionManager : MonoBehaviour
             }
             // Clears a pin spawn still waiting for this slot, using the same ID plus slot * 10000
             // key it was stored under.
-            if (pinMethodReferences.ContainsKey(productionID + (uint)slotIndex * 10000))
+            if (pinMethodReferences.ContainsKey(uniqueBuildingID + (uint)slotIndex * 10000))
             {
-                pinMethodReferences.Remove(productionID + (uint)slotIndex * 10000);
+                pinMethodReferences.Remove(uniqueBuildingID + (uint)slotIndex * 10000);
             }
             BuildingManager.Instance.DisableFinishParticles(building, slotIndex);
         }
@@ -946,16 +946,16 @@ public class ProductionManager : MonoBehaviour
                 }
                 else
                 {
-                    GameObject FlyigResources = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
-                    flyingResourceObjects.Add(FlyigResources);
+                    GameObject flyingResourceObject = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
+                    flyingResourceObjects.Add(flyingResourceObject);
                     producedResources.Add(production[i].ProducedResource);
                     producedAmount.Add(production[i].ProducedAmount);
                 }
             }
             else
             {
-                GameObject FlyigResources = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
-                flyingResourceObjects.Add(FlyigResources);
+                GameObject flyingResourceObject = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
+                flyingResourceObjects.Add(flyingResourceObject);
                 producedResources.Add(production[i].ProducedResource);
                 producedAmount.Add(production[i].ProducedAmount);
             }
@@ -985,7 +985,7 @@ public class ProductionManager : MonoBehaviour
         }
         GameObject particle = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
         // Resource ID 2 is passed for the experience particle.
-        particle.GetComponent<FlyingResources>().SetParticleEffect(spawnPosition, UIMainTop.TransformExperience.position, 2, harvestXP);
+        particle.GetComponent<FlyingResources>().SetParticleEffect(spawnPosition, UIMainTop.TransformExperience.position, (int)Currency.Experience, harvestXP);
     }
 
     /// <summary>
@@ -1009,10 +1009,10 @@ public class ProductionManager : MonoBehaviour
         }
 
         Vector3 targetPosition;
-        int readBuidlingId = ConfigManager.GetItem(production.ProducedResource).BUILDING_ID;
+        int buildingId = ConfigManager.GetItem(production.ProducedResource).BUILDING_ID;
         // A BUILDING_ID of -1 sends the effect to the special-goods storage. Any other ID targets
         // the food storage.
-        if (readBuidlingId != -1)
+        if (buildingId != -1)
         {
             targetPosition = GameObject.FindGameObjectWithTag("Storage").transform.position;
         }
@@ -1021,7 +1021,7 @@ public class ProductionManager : MonoBehaviour
             targetPosition = GameObject.FindGameObjectWithTag("FellieStorage").transform.position;
         }
         flyingResourcesObject.GetComponent<FlyingResources>().SetParticleEffect(spawnPosition, targetPosition, production.ProducedResource, production.ProducedAmount);
-        flyingExpResourcesObject.GetComponent<FlyingResources>().SetParticleEffect(spawnPosition, UIMainTop.TransformExperience.position, 2, (short)ConfigManager.GetItem(production.ProducedResource).HARVEST_XP);
+        flyingExpResourcesObject.GetComponent<FlyingResources>().SetParticleEffect(spawnPosition, UIMainTop.TransformExperience.position, (int)Currency.Experience, (short)ConfigManager.GetItem(production.ProducedResource).HARVEST_XP);
     }
 
     /// <summary>

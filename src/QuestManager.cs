@@ -161,7 +161,7 @@ public class QuestManager : MonoBehaviour
                 PlayerManager.AddExperience(quests[i].ExpReward);
                 AchievementManager.CountUpAchievementAndCheckOnFullfillment(AchievementManager.TaskType.solveQuests, 1);
                 GameObject effectPrefab = Instantiate((GameObject)CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab"));
-                effectPrefab.GetComponent<FlyingResources>().SetParticleEffect(position, UIMainTop.TransformExperience.position, 2, (short)quests[i].ExpReward, true);
+                effectPrefab.GetComponent<FlyingResources>().SetParticleEffect(position, UIMainTop.TransformExperience.position, (int)Currency.Experience, (short)quests[i].ExpReward, true);
                 
                 // A quest left over from an earlier day and only collected now is replaced at
                 // once, so a fresh quest is still available today.

@@ -93,7 +93,7 @@ public class UpgradePopUp : PremiumPayPopUp {
                     // Premium price for the missing coins, rounded up. For example, 250 coins
                     // missing at an exchange rate of 100 gives 3.
                     int premiumPrice = Mathf.CeilToInt((price - PlayerManager.Money) / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
-                    resourcesNeeded.Add(0, price - PlayerManager.Money);
+                    resourcesNeeded.Add((int)ResourceOrderValues.Money, price - PlayerManager.Money);
                     // Balances are read again when the lambdas run, so the deduction takes
                     // whatever coins the player has at that moment rather than a fixed price.
                     RightButton.onClick.AddListener(() =>
@@ -136,7 +136,7 @@ public class UpgradePopUp : PremiumPayPopUp {
                 else {
                     Dictionary<int, int> resourcesNeeded = new Dictionary<int, int>();
                     int premiumPrice = Mathf.CeilToInt((price - PlayerManager.Money) / float.Parse(ConfigManager.GetGlobalValue("money_premium_exchange")));
-                    resourcesNeeded.Add(0, price - PlayerManager.Money);
+                    resourcesNeeded.Add((int)ResourceOrderValues.Money, price - PlayerManager.Money);
                     RightButton.onClick.AddListener(() =>
                         WindowManager.OpenWindow<OneButtonPopUp>(true, false, true, false, false, true).SetAsCurrencyBuyPopUp(resourcesNeeded, premiumPrice, new UnityAction[] {
                             () => PlayerManager.AddMoney(-1 * (price - PlayerManager.Money)),

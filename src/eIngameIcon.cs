@@ -1,6 +1,6 @@
 /// <summary>
-/// Ids of the game's own icons in the right bar. GUILevelUp and GUITimeChallenge use the time
-/// challenge icon as the literal 2.
+/// Ids of the game's own icons in the right bar. GameManager, GUILevelUp and GUITimeChallenge
+/// show and hide the time challenge icon by it.
 /// </summary>
 public static class eIngameIcon
 {
