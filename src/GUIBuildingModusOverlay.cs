@@ -7,7 +7,7 @@ using UnityEngine.UI;
 /// </summary>
 public class GUIBuildingModusOverlay : GUIBaseWindow
 {
-    private BuildingManager bMReference;
+    private BuildingManager buildingManager;
 
     [SerializeField] private Button rotateCWButton;
     [SerializeField] private Button rotateCCWButton;
@@ -17,14 +17,14 @@ public class GUIBuildingModusOverlay : GUIBaseWindow
     private void Start()
     {
         SoundManager.PlayUISound("popup_bottommenus_in");
-        bMReference = BuildingManager.Instance;
+        buildingManager = BuildingManager.Instance;
         // Turns on extension mode; OnClickClose ends it, so the two must stay paired.
         GridManagerV2.Instance.EnableExtendIslandModus();
         BuildingManager.Instance.SetBuildingManagerActive(true, this);
         GameManager.OpenBuildMenu();
 
-        rotateCWButton.onClick.AddListener(delegate { bMReference.RotateBuildingClockwise(); });
-        rotateCCWButton.onClick.AddListener(delegate { bMReference.RotateBuildingCounterClockwise(); });
+        rotateCWButton.onClick.AddListener(delegate { buildingManager.RotateBuildingClockwise(); });
+        rotateCCWButton.onClick.AddListener(delegate { buildingManager.RotateBuildingCounterClockwise(); });
         destroyBuildingButton.onClick.AddListener(delegate { WindowManager.OpenWindow<DestroyBuildingPopUp>(true, false, true, false, false, true).SetAsDestructionConfirmationPopUp(delegate { BuildingManager.Instance.DestroyBuilding(); });  });
         deactivateBuildingModusButton.onClick.AddListener(delegate { OnClickClose(); });
 
@@ -56,7 +56,7 @@ public class GUIBuildingModusOverlay : GUIBaseWindow
     {
         SoundManager.PlayUISound("popup_bottommenus_out");
         PinManager.ShowAllPins();
-        bMReference.SetBuildingManagerInactive();
+        buildingManager.SetBuildingManagerInactive();
         GridManagerV2.Instance.EndExtensionModus();
         base.OnClickClose();
     }

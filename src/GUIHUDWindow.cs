@@ -77,7 +77,7 @@ public class GUIHUDWindow : GUIBaseWindow
 		WindowManager.mainHUD = null;
 		PlayerManager.OnPlayerLevelChanged -= CheckForUnlock;
 		UnlockInfo.RemoveShinyMaterial(shopButton.GetComponent<Image>());
-		UnlockInfo.LetItShine(TheShine: false);
+		UnlockInfo.LetItShine(shine: false);
 	}
 
 	/// <summary>
@@ -94,13 +94,13 @@ public class GUIHUDWindow : GUIBaseWindow
 		if (UnlockInfo.UnseenItem)
 		{
 			UnlockInfo.SetShinyMaterial(shopButton.GetComponent<Image>());
-			UnlockInfo.LetItShine(TheShine: true);
+			UnlockInfo.LetItShine(shine: true);
 			unseenImage.enabled = true;
 		}
 		else
 		{
 			UnlockInfo.RemoveShinyMaterial(shopButton.GetComponent<Image>());
-			UnlockInfo.LetItShine(TheShine: false);
+			UnlockInfo.LetItShine(shine: false);
 			unseenImage.enabled = false;
 		}
 	}

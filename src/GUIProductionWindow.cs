@@ -418,7 +418,7 @@ public class GUIProductionWindow : GUIBaseWindow
     /// </summary>
     public void ChangeToProductionSlot(int slotIndex)
     {
-        GameObject o = Instantiate(productionSlot, transform) as GameObject;
+        GameObject o = Instantiate(productionSlot, transform);
         o.transform.position = slots[slotIndex].transform.position;
 
         //delete the old upgrade parts and swap in the new slot
@@ -539,8 +539,7 @@ public class GUIProductionWindow : GUIBaseWindow
             slots[slotIndex].MainButton.onClick.AddListener(() => TutorialRename(slotIndex));
         }
 
-        Sprite abc = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_" + producedResource.ToString());
-        slots[slotIndex].ResourceImage.sprite = abc;
+        slots[slotIndex].ResourceImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_" + producedResource.ToString());
 
         slots[slotIndex].AbortButton.gameObject.SetActive(false);
         slots[slotIndex].productionInfos.SetActive(false);

@@ -179,15 +179,15 @@ public class GUIRatingWindow : GUIBaseWindow
 		// Each Open creates five more stars, and stars is overwritten with the newest set.
 		for (int i = 0; i < 5; i++)
 		{
-			GameObject address = Instantiate(starPrefab);
-			stars[i] = address.transform.GetChild(0).gameObject;
-			address.transform.SetParent(starParent);
-			address.transform.localScale = Vector3.one;
+			GameObject star = Instantiate(starPrefab);
+			stars[i] = star.transform.GetChild(0).gameObject;
+			star.transform.SetParent(starParent);
+			star.transform.localScale = Vector3.one;
 			// Each star is moved to the front, so the star made last, index 4, comes first in the
 			// layout.
-			address.transform.SetAsFirstSibling();
+			star.transform.SetAsFirstSibling();
 			int tempIndex = i;
-			address.GetComponent<Button>().onClick.AddListener(() => SetStars(tempIndex));
+			star.GetComponent<Button>().onClick.AddListener(() => SetStars(tempIndex));
 		}
 
 		SetStars(0);

@@ -395,9 +395,9 @@ public class GUISettingsWindow : GUIBaseWindow
         {
             achievementSection.PreviousPageButton.gameObject.SetActive(false);
         }
-        // y is the list index of the first card on the page. For example, page 2 shows entries 8
+        // firstIndexOnPage is the list index of the first card on the page. For example, page 2 shows entries 8
         // to 11.
-        int y = currentAchievementPage * 4;
+        int firstIndexOnPage = currentAchievementPage * 4;
         // The four card slots are reused across pages. DestroyImmediate removes the old cards at
         // once, so they never sit in the container alongside the new ones.
         if (achievementSection.currentAchievements[0] != null)
@@ -412,35 +412,35 @@ public class GUISettingsWindow : GUIBaseWindow
         }
         for (int i = 0; i < 4; i++)
         {
-            if (currentList.Count > i + y)
+            if (currentList.Count > i + firstIndexOnPage)
             {
                 achievementSection.currentAchievements[i] = Instantiate(achievementSection.displayPrefab);
                 achievementSection.currentAchievements[i].transform.SetParent(achievementSection.AchievementContainer);
                 // Scale is reset after reparenting so each card shows at its prefab size inside
                 // the container.
                 achievementSection.currentAchievements[i].transform.localScale = Vector3.one;
-                achievementSection.currentAchievements[i].HeaderText.text = TranslationManager.GetTranslation(currentList[i + y].NAME + "_" + currentList[i + y].LEVEL_NAME);
-                achievementSection.currentAchievements[i].BackgroundImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/AchievementIcons/" + currentList[i + y].LEVEL_NAME);
-                achievementSection.currentAchievements[i].Icon.sprite = SpriteTool.GetSprite("UI/Canvas Space/AchievementIcons/" + currentList[i + y].NAME);
+                achievementSection.currentAchievements[i].HeaderText.text = TranslationManager.GetTranslation(currentList[i + firstIndexOnPage].NAME + "_" + currentList[i + firstIndexOnPage].LEVEL_NAME);
+                achievementSection.currentAchievements[i].BackgroundImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/AchievementIcons/" + currentList[i + firstIndexOnPage].LEVEL_NAME);
+                achievementSection.currentAchievements[i].Icon.sprite = SpriteTool.GetSprite("UI/Canvas Space/AchievementIcons/" + currentList[i + firstIndexOnPage].NAME);
                 // The reward checks run in order and each one overwrites the last, so experience
                 // wins over premium and premium wins over money when several rewards are set.
-                if (currentList[i + y].REWARD_MONEY > 0)
+                if (currentList[i + firstIndexOnPage].REWARD_MONEY > 0)
                 {
-                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + y].REWARD_MONEY.ToString();
+                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + firstIndexOnPage].REWARD_MONEY.ToString();
                     achievementSection.currentAchievements[i].RewardIcon.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_0");
                 }
-                if (currentList[i + y].REWARD_PREMIUM > 0)
+                if (currentList[i + firstIndexOnPage].REWARD_PREMIUM > 0)
                 {
-                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + y].REWARD_PREMIUM.ToString();
+                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + firstIndexOnPage].REWARD_PREMIUM.ToString();
                     achievementSection.currentAchievements[i].RewardIcon.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_1");
                 }
-                if (currentList[i + y].REWARD_EXP > 0)
+                if (currentList[i + firstIndexOnPage].REWARD_EXP > 0)
                 {
-                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + y].REWARD_EXP.ToString();
+                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + firstIndexOnPage].REWARD_EXP.ToString();
                     achievementSection.currentAchievements[i].RewardIcon.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_2");
                 }
                 achievementSection.currentAchievements[i].Fillbar.fillAmount = 1;
-                achievementSection.currentAchievements[i].TaskText.text = currentList[i + y].AMOUNT + " / " + currentList[i + y].AMOUNT + " " + TranslationManager.GetTranslation(currentList[i + y].TASK + "");
+                achievementSection.currentAchievements[i].TaskText.text = currentList[i + firstIndexOnPage].AMOUNT + " / " + currentList[i + firstIndexOnPage].AMOUNT + " " + TranslationManager.GetTranslation(currentList[i + firstIndexOnPage].TASK + "");
             }
             else
             {
@@ -481,7 +481,7 @@ public class GUISettingsWindow : GUIBaseWindow
         {
             achievementSection.PreviousPageButton.gameObject.SetActive(false);
         }
-        int y = currentAchievementPage * 4;
+        int firstIndexOnPage = currentAchievementPage * 4;
         if (achievementSection.currentAchievements[0] != null)
         {
             for (int x = 0; x < 4; x++)
@@ -494,33 +494,33 @@ public class GUISettingsWindow : GUIBaseWindow
         }
         for (int i = 0; i < 4; i++)
         {
-            if (currentList.Count > i + y)
+            if (currentList.Count > i + firstIndexOnPage)
             {
                 achievementSection.currentAchievements[i] = Instantiate(achievementSection.displayPrefab);
                 achievementSection.currentAchievements[i].transform.SetParent(achievementSection.AchievementContainer);
                 achievementSection.currentAchievements[i].transform.localScale = Vector3.one;
-                achievementSection.currentAchievements[i].HeaderText.text = TranslationManager.GetTranslation(currentList[i + y].NAME + "_" + currentList[i + y].LEVEL_NAME);
-                achievementSection.currentAchievements[i].BackgroundImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/AchievementIcons/" + currentList[i + y].LEVEL_NAME);
-                achievementSection.currentAchievements[i].Icon.sprite = SpriteTool.GetSprite("UI/Canvas Space/AchievementIcons/" + currentList[i + y].NAME);
-                if (currentList[i + y].REWARD_MONEY > 0)
+                achievementSection.currentAchievements[i].HeaderText.text = TranslationManager.GetTranslation(currentList[i + firstIndexOnPage].NAME + "_" + currentList[i + firstIndexOnPage].LEVEL_NAME);
+                achievementSection.currentAchievements[i].BackgroundImage.sprite = SpriteTool.GetSprite("UI/Canvas Space/AchievementIcons/" + currentList[i + firstIndexOnPage].LEVEL_NAME);
+                achievementSection.currentAchievements[i].Icon.sprite = SpriteTool.GetSprite("UI/Canvas Space/AchievementIcons/" + currentList[i + firstIndexOnPage].NAME);
+                if (currentList[i + firstIndexOnPage].REWARD_MONEY > 0)
                 {
-                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + y].REWARD_MONEY.ToString();
+                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + firstIndexOnPage].REWARD_MONEY.ToString();
                     achievementSection.currentAchievements[i].RewardIcon.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_0");
                 }
-                if (currentList[i + y].REWARD_PREMIUM > 0)
+                if (currentList[i + firstIndexOnPage].REWARD_PREMIUM > 0)
                 {
-                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + y].REWARD_PREMIUM.ToString();
+                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + firstIndexOnPage].REWARD_PREMIUM.ToString();
                     achievementSection.currentAchievements[i].RewardIcon.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_1");
                 }
-                if (currentList[i + y].REWARD_EXP > 0)
+                if (currentList[i + firstIndexOnPage].REWARD_EXP > 0)
                 {
-                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + y].REWARD_EXP.ToString();
+                    achievementSection.currentAchievements[i].RewardText.text = currentList[i + firstIndexOnPage].REWARD_EXP.ToString();
                     achievementSection.currentAchievements[i].RewardIcon.sprite = SpriteTool.GetSprite("UI/Canvas Space/ProductionWindowIcons/Icon_2");
                 }
                 // The fill is progress divided by the target, for example a counter of 3 with
                 // AMOUNT 10 gives 0.3.
-                achievementSection.currentAchievements[i].Fillbar.fillAmount = ((float)AchievementManager.GetCurrentAchievementCounter(currentList[i + y].NAME)) / currentList[i + y].AMOUNT;
-                achievementSection.currentAchievements[i].TaskText.text = AchievementManager.GetCurrentAchievementCounter(currentList[i + y].NAME) + " / " + currentList[i + y].AMOUNT + " " + TranslationManager.GetTranslation(currentList[i + y].TASK + "");
+                achievementSection.currentAchievements[i].Fillbar.fillAmount = ((float)AchievementManager.GetCurrentAchievementCounter(currentList[i + firstIndexOnPage].NAME)) / currentList[i + firstIndexOnPage].AMOUNT;
+                achievementSection.currentAchievements[i].TaskText.text = AchievementManager.GetCurrentAchievementCounter(currentList[i + firstIndexOnPage].NAME) + " / " + currentList[i + firstIndexOnPage].AMOUNT + " " + TranslationManager.GetTranslation(currentList[i + firstIndexOnPage].TASK + "");
             }
             else
             {
@@ -541,21 +541,21 @@ public class GUISettingsWindow : GUIBaseWindow
         Vector2 startPosition = new Vector2(size.x * 1.2f, 0);
         Vector2 endPosition = new Vector2(-size.x * 1.2f, 0);
         float counter = 0;
-        TextMeshProUGUI textCloneExp = new TextMeshProUGUI();
+        TextMeshProUGUI textClone = new TextMeshProUGUI();
         while (textObject.transform.parent.Find("textClone") != null)
         {
             Transform clone = textObject.transform.parent.Find("textClone");
             Destroy(clone.gameObject);
             yield return new WaitForEndOfFrame();
         }
-        textCloneExp = Instantiate(textObject, textObject.transform.parent);
-        textCloneExp.name = "textClone";
+        textClone = Instantiate(textObject, textObject.transform.parent);
+        textClone.name = "textClone";
         while (textObject.text.Length > 6)
         {
             counter += Time.deltaTime * scrollSpeed;
             textObject.transform.localPosition = Vector2.Lerp(startPosition, endPosition, counter);
-            textCloneExp.transform.localPosition = Vector2.Lerp(startPosition, endPosition, (counter + 0.5f) % 1);
-            textCloneExp.text = textObject.text;
+            textClone.transform.localPosition = Vector2.Lerp(startPosition, endPosition, (counter + 0.5f) % 1);
+            textClone.text = textObject.text;
             if (counter > 1)
             {
                 counter = 0;
@@ -650,10 +650,10 @@ public class GUISettingsWindow : GUIBaseWindow
 
     void CheckPushToggles()
     {
-        // toPC is the count of enabled switches minus disabled ones. Zero or more means at least
+        // onMinusOff is the count of enabled switches minus disabled ones. Zero or more means at least
         // half are on, so the master switch shows on and offers turning all off. For example, 3 on
         // and 2 off gives 1.
-        int toPC = 0;
+        int onMinusOff = 0;
         NotificationManager.CheckNotificationsAllowedArray();
         for (int i = 0; i < NotificationManager.NotificationsAllowed.Length; i++)
         {
@@ -661,14 +661,14 @@ public class GUISettingsWindow : GUIBaseWindow
             AdvicePushSection.PushToggles[i].SetActive(NotificationManager.NotificationsAllowed[i]);
             if (NotificationManager.NotificationsAllowed[i] == true)
             {
-                toPC++;
+                onMinusOff++;
             }
             else
             {
-                toPC--;
+                onMinusOff--;
             }
         }
-        if (toPC >= 0)
+        if (onMinusOff >= 0)
         {
             AdvicePushSection.AllPushToggle.SetActive(true);
             AdvicePushSection.AllPushText.text = TranslationManager.GetTranslation("toggle_all_pushes_off");
@@ -682,20 +682,20 @@ public class GUISettingsWindow : GUIBaseWindow
     void CheckAdviceToggles()
     {
         // Same rule as for pushes, applied to AdviceSettings.
-        int toPC = 0;
+        int onMinusOff = 0;
         for (int i = 0; i < AdviceManager.Instance.AdviceSettings.Length; i++)
         {
             AdvicePushSection.AdviceToggles[i].SetActive(AdviceManager.Instance.AdviceSettings[i]);
             if (AdviceManager.Instance.AdviceSettings[i] == true)
             {
-                toPC++;
+                onMinusOff++;
             }
             else
             {
-                toPC--;
+                onMinusOff--;
             }
         }
-        if (toPC >= 0)
+        if (onMinusOff >= 0)
         {
             AdvicePushSection.ManageAdviceToggle.SetActive(true);
             AdvicePushSection.ManageAdvicesText.text = TranslationManager.GetTranslation("toggle_all_advice_off");

@@ -90,11 +90,11 @@ public class GUIStorageWindow : GUIBaseWindow
                 amountCount += item.Value;
             }
         }
-        float foodStorage;
-        float.TryParse(ConfigManager.GetGlobalValue("storage_per_extension_slots"), out foodStorage);
+        float capacityPerLevel;
+        float.TryParse(ConfigManager.GetGlobalValue("storage_per_extension_slots"), out capacityPerLevel);
         // Capacity is the upgrade level times the configured slots per extension, e.g. level 3
         // times 20 gives 60. If the value does not parse, it stays 0 and so does the capacity.
-        float maxCapacity = BuildingManager.Storage.UpgradeLevel * (int)foodStorage;
+        float maxCapacity = BuildingManager.Storage.UpgradeLevel * (int)capacityPerLevel;
         fillBarText.text = amountCount.ToString() + "/" + maxCapacity;
         // amountCount is divided by a float, so the fill is a fraction, e.g. 45/60 gives 0.75.
         fillBar.fillAmount = amountCount / maxCapacity;
@@ -163,9 +163,9 @@ public class GUIStorageWindow : GUIBaseWindow
                 amountCount += item.Value;
             }
         }
-        float fellieStorage;
-        float.TryParse(ConfigManager.GetGlobalValue("fellie_storage_per_extension_slots"), out fellieStorage);
-        float maxCapacity = BuildingManager.FellieStorage.UpgradeLevel * (int)fellieStorage;
+        float capacityPerLevel;
+        float.TryParse(ConfigManager.GetGlobalValue("fellie_storage_per_extension_slots"), out capacityPerLevel);
+        float maxCapacity = BuildingManager.FellieStorage.UpgradeLevel * (int)capacityPerLevel;
         fillBarText.text = amountCount.ToString() + "/" + maxCapacity;
         fillBar.fillAmount = amountCount / maxCapacity;
 

@@ -166,10 +166,10 @@ public class GUITreeProductionWindow : GUIBaseWindow
         productionSlot.VideoButton.gameObject.SetActive(false);
 
         progressBar.SetActive(false);
-        Animator animationScript;
-        if ((animationScript = productionSlot.GetComponent<Animator>()) != null)
+        Animator slotAnimator;
+        if ((slotAnimator = productionSlot.GetComponent<Animator>()) != null)
         {
-            animationScript.SetBool("selected", true);
+            slotAnimator.SetBool("selected", true);
         }
         
         EnableBackgroundImage(slotIndex, (int)ResourceStates.FinishedProducing);
@@ -223,10 +223,10 @@ public class GUITreeProductionWindow : GUIBaseWindow
         SetProductionSlot(1, slotIndex);
         SetCycleText();
 
-        Animator animationScript;
-        if ((animationScript = productionSlot.GetComponent<Animator>()) != null)
+        Animator slotAnimator;
+        if ((slotAnimator = productionSlot.GetComponent<Animator>()) != null)
         {
-            animationScript.SetBool("selected", false);
+            slotAnimator.SetBool("selected", false);
         }
         productionSlot.sparkles.gameObject.SetActive(false);
     }

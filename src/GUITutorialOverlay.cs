@@ -88,19 +88,19 @@ public class GUITutorialOverlay : MonoBehaviour
 
         // Wrapping starts after the first CRLF when there is one. Otherwise it starts at the
         // beginning of the text.
-        int skippedYCharacter = text.IndexOf("\r\n", 0);
-        if (skippedYCharacter == -1)
+        int firstLineBreakIndex = text.IndexOf("\r\n", 0);
+        if (firstLineBreakIndex == -1)
         {
-            skippedYCharacter = 0;
+            firstLineBreakIndex = 0;
         }
 
-        int LetterCount = 0;
+        int letterCount = 0;
         int safetyBreak = 0;
-        for (int i = skippedYCharacter + maxLenght; i < text.Length; i += maxLenght)
+        for (int i = firstLineBreakIndex + maxLenght; i < text.Length; i += maxLenght)
         {
             for (int j = 0; j < text.Length - i; j++)
             {
-                LetterCount++;
+                letterCount++;
                 if (char.IsWhiteSpace(text[i + j]))
                 {
                     // A newline goes in at the whitespace and the whitespace itself is removed, so
@@ -112,17 +112,17 @@ public class GUITutorialOverlay : MonoBehaviour
                         text = text.Remove(i + j + 1, 1);
                     }
 
-                    LetterCount = 0;
+                    letterCount = 0;
                     break;
                 }
-                else if (LetterCount > (maxLenght / tempWrapIndex))
+                else if (letterCount > (maxLenght / tempWrapIndex))
                 {
                     if (i - (maxLenght / tempWrapIndex) > 0)
                     {
                         i -= (maxLenght / tempWrapIndex);
                         j = 0;
                     }
-                    LetterCount = 0;
+                    letterCount = 0;
                     safetyBreak++;
                 }
             }

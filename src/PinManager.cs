@@ -43,19 +43,19 @@ public class PinManager : MonoBehaviour
     /// <summary>
     /// True means the next ShowHidePins call shows the pins.
     /// </summary>
-    static bool onOff;
+    static bool showPinsNext;
 
     static void ShowHidePins()
     {
-        if (onOff)
+        if (showPinsNext)
         {
             ShowAllPins();
-            onOff = false;
+            showPinsNext = false;
         }
         else
         {
             HideAllPins();
-            onOff = true;
+            showPinsNext = true;
         }
     }
 

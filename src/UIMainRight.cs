@@ -98,9 +98,9 @@ public class UIMainRight : MonoBehaviour
     private void EnableDisableButtons(bool onOff)
     {
         // Only icons already spawned are affected; icons spawned later keep their buttons enabled.
-        var b = iconParent.GetComponentsInChildren<Button>();
-        for (int i = 0; i < b.Length; i++)
-            b[i].enabled = onOff;
+        var buttons = iconParent.GetComponentsInChildren<Button>();
+        for (int i = 0; i < buttons.Length; i++)
+            buttons[i].enabled = onOff;
     }
 
 

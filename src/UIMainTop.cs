@@ -213,8 +213,8 @@ public class UIMainTop : MonoBehaviour
             yield return new WaitForEndOfFrame();
         }
 
-        TextMeshProUGUI textCloneExp = Instantiate(textObject, textObject.transform.parent);
-        textCloneExp.name = "textClone";
+        TextMeshProUGUI textClone = Instantiate(textObject, textObject.transform.parent);
+        textClone.name = "textClone";
         
         // Scrolling continues as long as the text is longer than 6 characters; once a shorter text
         // is set, the loop ends and the layout is reset.
@@ -225,9 +225,9 @@ public class UIMainTop : MonoBehaviour
             textObject.transform.localPosition = Vector2.Lerp(startPosition, endPosition, counter);
             // The clone runs half a cycle behind, so one copy is always entering while the other
             // leaves.
-            textCloneExp.transform.localPosition = Vector2.Lerp(startPosition, endPosition, (counter + 0.5f) % 1);
+            textClone.transform.localPosition = Vector2.Lerp(startPosition, endPosition, (counter + 0.5f) % 1);
 
-            textCloneExp.text = textObject.text;
+            textClone.text = textObject.text;
 
             if (counter > 1)
             {
@@ -239,7 +239,7 @@ public class UIMainTop : MonoBehaviour
 
 
         textObject.transform.localPosition = Vector2.zero;
-        Destroy(textCloneExp.gameObject);
+        Destroy(textClone.gameObject);
     }
 
     IEnumerator refreshCustomerText()
@@ -372,7 +372,7 @@ public class UIMainTop : MonoBehaviour
         // one part passes per frame at 50 fps.
         float step = (to - from) / 50;
 
-        bool finsihed = false;
+        bool finished = false;
 
         float slowDownValue = 0;
         float curveTimeIndex = 0;
@@ -400,7 +400,7 @@ public class UIMainTop : MonoBehaviour
             fillbar = null;
         }
 
-        while (!finsihed)
+        while (!finished)
         {
             from += step * Time.deltaTime * 50;
 
@@ -409,7 +409,7 @@ public class UIMainTop : MonoBehaviour
             if ((step < 0 && from <= to) || (step > 0 && from >= to))
             {
                 from = to;
-                finsihed = true;
+                finished = true;
             }
  
             if (isExperience)

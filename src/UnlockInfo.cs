@@ -58,8 +58,8 @@ public class UnlockInfo : MonoBehaviour
     {
         UnlockInfo.Instance = this;
 
-        GameManager.OnSave -= SafeShinyState;
-        GameManager.OnSave += SafeShinyState;
+        GameManager.OnSave -= SaveShinyState;
+        GameManager.OnSave += SaveShinyState;
 
         GameManager.OnLoad -= LoadShinyState;
         GameManager.OnLoad += LoadShinyState;
@@ -74,7 +74,7 @@ public class UnlockInfo : MonoBehaviour
 
     private void OnDisable()
     {
-        GameManager.OnSave -= SafeShinyState;
+        GameManager.OnSave -= SaveShinyState;
         GameManager.OnLoad -= LoadShinyState;
 
         PlayerManager.OnPlayerLevelChanged -= CheckUnlockStatus;
@@ -271,22 +271,22 @@ public class UnlockInfo : MonoBehaviour
         {
             case 0:
                 UnlockInfo.CategoryZeroUnseen = true;
-                UnlockInfo.ShopItems[0][Instance.CategoryZero.FindIndex(index => index.BuildingDataIndex == buildingDataIndex)] = true;
+                UnlockInfo.ShopItems[0][Instance.CategoryZero.FindIndex(item => item.BuildingDataIndex == buildingDataIndex)] = true;
                 break;
 
             case 1:
                 UnlockInfo.CategoryOneUnseen = true;
-                UnlockInfo.ShopItems[1][Instance.CategoryOne.FindIndex(index => index.BuildingDataIndex == buildingDataIndex)] = true;
+                UnlockInfo.ShopItems[1][Instance.CategoryOne.FindIndex(item => item.BuildingDataIndex == buildingDataIndex)] = true;
                 break;
 
             case 2:
                 UnlockInfo.CategoryTwoUnseen = true;
-                UnlockInfo.ShopItems[2][Instance.CategoryTwo.FindIndex(index => index.BuildingDataIndex == buildingDataIndex)] = true;
+                UnlockInfo.ShopItems[2][Instance.CategoryTwo.FindIndex(item => item.BuildingDataIndex == buildingDataIndex)] = true;
                 break;
 
             case 3:
                 UnlockInfo.CategoryThreeUnseen = true;
-                UnlockInfo.ShopItems[3][Instance.CategoryThree.FindIndex(index => index.BuildingDataIndex == buildingDataIndex)] = true;
+                UnlockInfo.ShopItems[3][Instance.CategoryThree.FindIndex(item => item.BuildingDataIndex == buildingDataIndex)] = true;
                 break;
         }
 
@@ -343,9 +343,9 @@ public class UnlockInfo : MonoBehaviour
     /// <summary>
     /// Calling with false stops only the coroutine stored last.
     /// </summary>
-    public static void LetItShine(bool TheShine)
+    public static void LetItShine(bool shine)
     {
-        if (TheShine)
+        if (shine)
         {
             Instance.shinyRoutine = Instance.StartCoroutine(ShinyAnimation());
         }
@@ -376,7 +376,7 @@ public class UnlockInfo : MonoBehaviour
     #endregion
 
     #region ShinyState Save & Load
-    private void SafeShinyState()
+    private void SaveShinyState()
     {
         SaveManager.Module.Set("shinyState", JsonConvert.SerializeObject(UnlockInfo.ShopItems));
     }
