@@ -401,9 +401,9 @@ public class InputManager : MonoBehaviour
                     else if (angleLastFrame < 90 && angleNew > 270) fullRotations--;
 
                     var newAngle = angleNew + (fullRotations * 360);
-                    var theOut = newAngle - angleLastFrameLocallyModified;
+                    var angleDelta = newAngle - angleLastFrameLocallyModified;
                     if (Rotate != null)
-                        Rotate(theOut);
+                        Rotate(angleDelta);
                     angleLastFrame = angleNew;
                 }
             }

@@ -3,7 +3,6 @@ using UnityEngine;
 using Newtonsoft.Json;
 using Alvario.Modules.Core;
 using Alvario.Modules.Notifications;
-using Alvario.Modules.SaveLoad;
 
 public class NotificationManager : MonoBehaviour
 {
@@ -63,16 +62,16 @@ public class NotificationManager : MonoBehaviour
 
     private void SaveSettings()
     {
-        ((ISaveLoadModule)SaveManager.Module).Set("notifications", JsonConvert.SerializeObject(NotificationsAllowed));
-        ((ISaveLoadModule)SaveManager.Module).Set("generalNotifications", JsonConvert.SerializeObject(SendNotitifications));
+        SaveManager.Module.Set("notifications", JsonConvert.SerializeObject(NotificationsAllowed));
+        SaveManager.Module.Set("generalNotifications", JsonConvert.SerializeObject(SendNotitifications));
     }
 
     private void LoadSettings()
     {
         // A missing key restores the defaults. A present key is parsed as JSON.
-        if (((ISaveLoadModule)SaveManager.Module).Get<string>("notifications") != null)
+        if (SaveManager.Module.Get<string>("notifications") != null)
         {
-            NotificationsAllowed = JsonConvert.DeserializeObject<bool[]>(((ISaveLoadModule)SaveManager.Module).Get<string>("notifications"));
+            NotificationsAllowed = JsonConvert.DeserializeObject<bool[]>(SaveManager.Module.Get<string>("notifications"));
         }
         else
         {
@@ -80,9 +79,9 @@ public class NotificationManager : MonoBehaviour
             // the five-entry default before any flag is read.
             NotificationsAllowed = new[] {true, true, true, true};
         }
-        if (((ISaveLoadModule)SaveManager.Module).Get<string>("generalNotifications") != null)
+        if (SaveManager.Module.Get<string>("generalNotifications") != null)
         {
-            SendNotitifications = JsonConvert.DeserializeObject<bool>(((ISaveLoadModule)SaveManager.Module).Get<string>("generalNotifications"));
+            SendNotitifications = JsonConvert.DeserializeObject<bool>(SaveManager.Module.Get<string>("generalNotifications"));
         }
         else
         {
@@ -181,32 +180,32 @@ public class NotificationManager : MonoBehaviour
 
     private void SetOfflineNotifications()
     {
-        UniqueNotification notf1 = new UniqueNotification()
+        UniqueNotification dayReminder = new UniqueNotification()
         {
             ActionButtonText = TranslationManager.GetTranslation("notification_fellie_header_1"),
             NotificationText = TranslationManager.GetTranslation("notification_fellie_description"),
             FireDateTime = DateTime.Now + TimeSpan.FromHours(24),
             RequestCode = (uint) NotificationTypes.DaysOff+1
         };
-        module.ScheduleLocalNotification(notf1);
+        module.ScheduleLocalNotification(dayReminder);
         
-        UniqueNotification notf2 = new UniqueNotification()
+        UniqueNotification weekReminder = new UniqueNotification()
         {
             ActionButtonText = TranslationManager.GetTranslation("notification_fellie_header_2"),
             NotificationText = TranslationManager.GetTranslation("notification_fellie_description"),
             FireDateTime = DateTime.Now + TimeSpan.FromHours(168),
             RequestCode = (uint) NotificationTypes.DaysOff+2
         };
-        module.ScheduleLocalNotification(notf2);
+        module.ScheduleLocalNotification(weekReminder);
         
-        UniqueNotification notf3 = new UniqueNotification()
+        UniqueNotification twoWeekReminder = new UniqueNotification()
         {
             ActionButtonText = TranslationManager.GetTranslation("notification_fellie_header_3"),
             NotificationText = TranslationManager.GetTranslation("notification_fellie_description"),
             FireDateTime = DateTime.Now + TimeSpan.FromHours(336),
             RequestCode = (uint) NotificationTypes.DaysOff+3
         };
-        module.ScheduleLocalNotification(notf3);
+        module.ScheduleLocalNotification(twoWeekReminder);
     }
 
     private void SetFellieProductionNotification()

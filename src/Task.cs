@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Newtonsoft.Json;
 using UnityEngine;
-using Alvario.Modules.SaveLoad;
 
 /// <summary>
 /// The background save: GameManager.SaveGame(false) queues the save methods and hands over copies
@@ -92,6 +91,6 @@ public class Task
     /// </summary>
     public void SerializeBuildingSave(Dictionary<int, BuildingData> data)
     {
-        ((ISaveLoadModule)SaveManager.Module).Set("buildings", JsonConvert.SerializeObject(data));
+        SaveManager.Module.Set("buildings", JsonConvert.SerializeObject(data));
     }
 }

@@ -26,7 +26,7 @@ public class TreehouseEvents : MonoBehaviour
     /// -100 means no reward has been rolled yet. The roll is kept while a goods reward is refused
     /// for full storage, so the next click offers the same reward.
     /// </summary>
-    private int rewardrng = -100;
+    private int rewardIndex = -100;
     private TextMeshProUGUI timerText;
     private CanvasGroup pinCanvasGroup;
     private Dictionary<int, int> rewards = new Dictionary<int, int>();
@@ -175,13 +175,13 @@ public class TreehouseEvents : MonoBehaviour
         Vector3 targetPos = Vector3.zero;
 
         // Rolls only when nothing is pending, so a refused reward stays the same.
-        if (rewardrng == -100)
-            rewardrng = UnityEngine.Random.Range(0, rewards.Count);
+        if (rewardIndex == -100)
+            rewardIndex = UnityEngine.Random.Range(0, rewards.Count);
 
         // The index picks an entry in the dictionary's enumeration order and is always below
         // rewards.Count when it is rolled.
-        int rewardType = rewards.ElementAt(rewardrng).Key;
-        int amount = rewards.ElementAt(rewardrng).Value;
+        int rewardType = rewards.ElementAt(rewardIndex).Key;
+        int amount = rewards.ElementAt(rewardIndex).Value;
 
         ProductionManager.Instance.CheckStorageFullness(true, amount);
 
@@ -209,16 +209,16 @@ public class TreehouseEvents : MonoBehaviour
         if (rewardType == 0 || !ProductionManager.StorageFull)
         {
             var newFlyingRevenue = Instantiate(CachedResources.Load("UI/Canvas Space/FlyingResourcePrefab") as GameObject);
-            var flyRSC = newFlyingRevenue.GetComponent<FlyingResources>();
+            var flyingResources = newFlyingRevenue.GetComponent<FlyingResources>();
             // amount is narrowed to short for the flying effect.
-            flyRSC.SetParticleEffect(transform.position, targetPos, rewardType, (short)amount, false);
+            flyingResources.SetParticleEffect(transform.position, targetPos, rewardType, (short)amount, false);
 
             timerIteration++;
 
             CalculateRewardCounter();
             EnableDisableSparkles(false);
             ShowTimer();
-            rewardrng = -100;
+            rewardIndex = -100;
         }
     }
 

@@ -238,7 +238,7 @@ public class TutorialManager : MonoBehaviour, IPointerDownHandler, IPointerUpHan
 
     private GameObject SpawnPointer(Vector3 toPointAtViewPortPosition)
     {
-        GameObject spawnedPointer = Instantiate(pointer) as GameObject;
+        GameObject spawnedPointer = Instantiate(pointer);
         spawnedPointer.transform.SetParent(transform, true);
 
         // The pointer spawns in the viewport corner opposite the target's quadrant, so the arrow
@@ -680,7 +680,7 @@ public class TutorialManager : MonoBehaviour, IPointerDownHandler, IPointerUpHan
         if (overlay == null)
         {
 
-            GameObject tutGO = Instantiate(CachedResources.Load<GameObject>("UI/Canvas Space/GUITutorialOverlay")) as GameObject;
+            GameObject tutGO = Instantiate(CachedResources.Load<GameObject>("UI/Canvas Space/GUITutorialOverlay"));
             overlay = tutGO.GetComponent<GUITutorialOverlay>();
 
             overlay.transform.SetParent(GameObject.Find("UI Windows").transform);
@@ -998,7 +998,7 @@ public class TutorialManager : MonoBehaviour, IPointerDownHandler, IPointerUpHan
         // After the camera stops moving, a fixed two-second pause follows before the move starts.
         yield return new WaitForSeconds(2);
 
-        Vector3 lastBuildingPosition = GameObject.Find(toPointAt[triggerIndexToWaitFor]).transform.position;
+        Vector3 targetPosition = GameObject.Find(toPointAt[triggerIndexToWaitFor]).transform.position;
 
         Vector3 centerScreenPosition = new Vector3(0.5f, 0.5f, 0f);
         Ray centerScreenRay = Camera.main.ViewportPointToRay(centerScreenPosition);
@@ -1006,17 +1006,17 @@ public class TutorialManager : MonoBehaviour, IPointerDownHandler, IPointerUpHan
         RaycastHit groundHit;
         // A ray from the screen centre to the floor finds the ground point now in view. The
         // difference to the target becomes the camera shift.
-        Physics.Raycast(centerScreenRay, out groundHit, 10000, (int)BuildingManager.Instance.FloorLayer);
+        Physics.Raycast(centerScreenRay, out groundHit, 10000, BuildingManager.Instance.FloorLayer);
 
-        Vector3 shiftVector = lastBuildingPosition - groundHit.point;
+        Vector3 shiftVector = targetPosition - groundHit.point;
 
-        Vector3 newBuilding = CameraManager.Instance.transform.position + shiftVector;
+        Vector3 newCameraPosition = CameraManager.Instance.transform.position + shiftVector;
 
         // Height and rotation are kept, so the camera only pans.
-        newBuilding.y = CameraManager.Instance.transform.position.y;
+        newCameraPosition.y = CameraManager.Instance.transform.position.y;
         Quaternion newOrientation = CameraManager.Instance.transform.rotation;
 
-        CameraManager.MoveToPoint(newBuilding, newOrientation, 1.0f, true);
+        CameraManager.MoveToPoint(newCameraPosition, newOrientation, 1.0f, true);
 
         noInput = false;
     }
