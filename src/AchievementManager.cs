@@ -154,20 +154,20 @@ public class AchievementManager : MonoBehaviour
 
 	private void SetNextAchievement(Achievement toSet)
 	{
-		List<DataAchievements> achievement = ConfigManager.GetAchievement(toSet.Name);
-		for (int i = 0; i < achievement.Count; i++)
+		List<DataAchievements> levels = ConfigManager.GetAchievement(toSet.Name);
+		for (int i = 0; i < levels.Count; i++)
 		{
 			// Only the config row for exactly Level + 1 is taken. If there is none, the
 			// achievement stays at its level and target, and the guard above keeps it from paying
 			// again.
-			if (toSet.Level + 1 == achievement[i].LEVEL)
+			if (toSet.Level + 1 == levels[i].LEVEL)
 			{
 				toSet.Level++;
-				toSet.LevelName = achievement[i].LEVEL_NAME;
-				toSet.TargetAmount = achievement[i].AMOUNT;
-				toSet.RewardMoney = achievement[i].REWARD_MONEY;
-				toSet.RewardPremium = achievement[i].REWARD_PREMIUM;
-				toSet.RewardExp = achievement[i].REWARD_EXP;
+				toSet.LevelName = levels[i].LEVEL_NAME;
+				toSet.TargetAmount = levels[i].AMOUNT;
+				toSet.RewardMoney = levels[i].REWARD_MONEY;
+				toSet.RewardPremium = levels[i].REWARD_PREMIUM;
+				toSet.RewardExp = levels[i].REWARD_EXP;
 				break;
 			}
 		}

@@ -81,12 +81,12 @@ public class AdManager : MonoBehaviour
 		if (SaveManager.Module.Get<string>("watchCount") != null)
 		{
 			WatchCountData watchCountData = JsonConvert.DeserializeObject<WatchCountData>(SaveManager.Module.Get<string>("watchCount"));
-			DateTime result;
-			if (DateTime.TryParse(watchCountData.Date, out result))
+			DateTime savedDate;
+			if (DateTime.TryParse(watchCountData.Date, out savedDate))
 			{
 				// A stored date earlier than today resets the count. Today's date or a later one
 				// keeps the stored count.
-				if (DateTime.Compare(result, DateTime.Now.Date) < 0)
+				if (DateTime.Compare(savedDate, DateTime.Now.Date) < 0)
 				{
 					daylyWatchCount = 0;
 				}

@@ -891,21 +891,21 @@ public class AdviceManager : MonoBehaviour
         parent.SetActive(true);
         //count the amount of characters
         int maxAmountOfChars = 0;
-        int charVal = text.Length;
+        int textLength = text.Length;
 
 
         //divide the amount of characters by 2, 3 or 4, depending on how many characters there are in total (short texts by 2, longer ones by 3 or 4)
-        if (charVal > 90)
+        if (textLength > 90)
         {
-            maxAmountOfChars = charVal / 4;
+            maxAmountOfChars = textLength / 4;
         }
-        else if (charVal > 60)
+        else if (textLength > 60)
         {
-            maxAmountOfChars = charVal / 3;
+            maxAmountOfChars = textLength / 3;
         }
         else
         {
-            maxAmountOfChars = charVal / 2;
+            maxAmountOfChars = textLength / 2;
         }
 
 

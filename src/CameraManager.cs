@@ -732,7 +732,7 @@ public class CameraManager : MonoBehaviour {
                 lastZoomToPosition = toZoom;
                 zoomCoRoutine = StartCoroutine(ZoomCoroutine(fromZoom, toZoom, 0.5f));
             } else {
-                // Step 1: get target z-pos
+                // Index into currentPoints: the zoom curve value times 1000, rounded up
                 int targetZpos = Mathf.CeilToInt(zoomCurve.Evaluate(currentZoomCurveValue)*1000);
 
                 if (targetZpos >= 0 && targetZpos <= currentPoints.Count-1) {

@@ -332,7 +332,7 @@ public class GameManager : MonoBehaviour {
         else if(DateTime.Compare(DateTime.UtcNow.Date.ToLocalTime(), RewardTime) < 0) {
             // The challenge window opens only while time remains and the player is below level 6.
             if(RewardTime.Subtract(DateTime.UtcNow.ToLocalTime()).TotalMinutes > 0 && PlayerManager.Level < 6) {
-                GUITimeChallenge window = WindowManager.OpenWindow<GUITimeChallenge>(true, false, true, false, false, true);
+                WindowManager.OpenWindow<GUITimeChallenge>(true, false, true, false, false, true);
                 UIMainRight.SpawnIcon(eIngameIcon.Time, delegate {
                     WindowManager.OpenWindow<GUITimeChallenge>(true, false, true, false, false, true);
                 });
@@ -345,11 +345,11 @@ public class GameManager : MonoBehaviour {
     {
         if (dailyLogIn.LastLogIn < DateTime.UtcNow.ToLocalTime().Date && !TutorialManager.tutorialRunning)
         {
-            TimeSpan tt = DateTime.UtcNow.ToLocalTime().Date.Subtract(dailyLogIn.LastLogIn);
+            TimeSpan sinceLastLogin = DateTime.UtcNow.ToLocalTime().Date.Subtract(dailyLogIn.LastLogIn);
 
             // Exactly one day since the last login continues the streak; a gap of two or more days
             // resets it to 0. The streak is only persisted when SaveLastLogin is called.
-            if ((int)tt.TotalDays == 1)
+            if ((int)sinceLastLogin.TotalDays == 1)
             {
                 dailyLogIn.DailyStreak++;
             }
@@ -357,10 +357,10 @@ public class GameManager : MonoBehaviour {
             {
                 dailyLogIn.DailyStreak = 0;
             }
-            GUIDailyLogin Window = WindowManager.OpenWindow<GUIDailyLogin>(true, false, true, false, false, true);
-            if (Window != null)
+            GUIDailyLogin window = WindowManager.OpenWindow<GUIDailyLogin>(true, false, true, false, false, true);
+            if (window != null)
             {
-                Window.SetWindow(dailyLogIn.DailyStreak, dailyLogIn.DailyRewards);
+                window.SetWindow(dailyLogIn.DailyStreak, dailyLogIn.DailyRewards);
             }
         }
     }

@@ -140,9 +140,9 @@ namespace Alvario.Modules.Translation
         public List<string> GetAvailableLanguages()
         {
             var languages = new List<string>();
-            foreach (var allLanguages in allData.content)
+            foreach (var language in allData.content)
             {
-                languages.Add(allLanguages.Key);
+                languages.Add(language.Key);
             }
             return languages;
         }
