@@ -81,7 +81,7 @@ public class ConfigManager : ConfigSchemes
             var temp = new DataBuilding();
             // Column 12 (BUILDING_TYPE) decides whether a row is a building at all. Rows where it
             // is null are skipped without logging, unlike rows that fail to parse.
-            if (rowData[12] == null)
+            if (rowData[(int)SchemeBuilding.BUILDING_TYPE] == null)
             {
                 continue;
             }
@@ -91,20 +91,20 @@ public class ConfigManager : ConfigSchemes
             // stopping the load.
             try
             {
-                temp.BUILDING_TYPE = rowData[12];
+                temp.BUILDING_TYPE = rowData[(int)SchemeBuilding.BUILDING_TYPE];
                 // Numbers go through float.Parse and then an int cast, so cells written as "3.0"
                 // are accepted. The cast truncates toward zero: "2.9" gives 2 and "-1.5" gives -1.
                 // This parse uses the current culture.
-                temp.SHOP_CATEGORY = (!string.IsNullOrEmpty(rowData[9])) ? (int) float.Parse(rowData[9]) : -1;
-                temp.EXISTS_ON_START = (int) float.Parse(rowData[4]) == 1;
-                temp.ID = (int) float.Parse(rowData[0]);
-                temp.IN_SHOP = (int) float.Parse(rowData[10]) == 1;
-                temp.MAX_PURCHASE = (int) float.Parse(rowData[11]);
-                temp.MAX_PRODUCTION_CYCLES = (!string.IsNullOrEmpty(rowData[13])) ? (int) float.Parse(rowData[13]) : 0;
-                temp.SECONDS_PER_CYCLE = (int) float.Parse(rowData[14]);
+                temp.SHOP_CATEGORY = (!string.IsNullOrEmpty(rowData[(int)SchemeBuilding.SHOP_CATEGORY])) ? (int) float.Parse(rowData[(int)SchemeBuilding.SHOP_CATEGORY]) : -1;
+                temp.EXISTS_ON_START = (int) float.Parse(rowData[(int)SchemeBuilding.EXISTS_ON_START]) == 1;
+                temp.ID = (int) float.Parse(rowData[(int)SchemeBuilding.ID]);
+                temp.IN_SHOP = (int) float.Parse(rowData[(int)SchemeBuilding.IN_SHOP]) == 1;
+                temp.MAX_PURCHASE = (int) float.Parse(rowData[(int)SchemeBuilding.MAX_PURCHASE]);
+                temp.MAX_PRODUCTION_CYCLES = (!string.IsNullOrEmpty(rowData[(int)SchemeBuilding.MAX_PRODUCTION_CYCLES])) ? (int) float.Parse(rowData[(int)SchemeBuilding.MAX_PRODUCTION_CYCLES]) : 0;
+                temp.SECONDS_PER_CYCLE = (int) float.Parse(rowData[(int)SchemeBuilding.SECONDS_PER_CYCLE]);
                 // The minimum level list accepts both ',' and '.' as separators. "3,5" and "3.5"
                 // both give {3, 5}, so this cell can never hold a decimal value.
-                string[] minLevel = rowData[8].Split(new char[] { ',', '.' });
+                string[] minLevel = rowData[(int)SchemeBuilding.MINIMUM_LEVEL].Split(new char[] { ',', '.' });
                 int[] parsedMinLevel = new int[minLevel.Length];
                 for (int j = 0; j < minLevel.Length; j++)
                 {
@@ -112,22 +112,22 @@ public class ConfigManager : ConfigSchemes
                 }
 
                 temp.MINIMUM_LEVEL = parsedMinLevel;
-                temp.MOVEABLE = (int) float.Parse(rowData[15]) == 1;
-                temp.NAME = rowData[1];
-                temp.PRICE_MONEY = (int) float.Parse(rowData[2]);
-                temp.PRICE_PREMIUM = float.Parse(rowData[3]);
-                temp.SIZE_X = (int) float.Parse(rowData[5]);
-                temp.SIZE_Y = (int) float.Parse(rowData[6]);
-                temp.CYCLE_DURATION = double.Parse(rowData[16]);
+                temp.MOVEABLE = (int) float.Parse(rowData[(int)SchemeBuilding.MOVEABLE]) == 1;
+                temp.NAME = rowData[(int)SchemeBuilding.NAME];
+                temp.PRICE_MONEY = (int) float.Parse(rowData[(int)SchemeBuilding.PRICE_MONEY]);
+                temp.PRICE_PREMIUM = float.Parse(rowData[(int)SchemeBuilding.PRICE_PREMIUM]);
+                temp.SIZE_X = (int) float.Parse(rowData[(int)SchemeBuilding.SIZE_X]);
+                temp.SIZE_Y = (int) float.Parse(rowData[(int)SchemeBuilding.SIZE_Y]);
+                temp.CYCLE_DURATION = double.Parse(rowData[(int)SchemeBuilding.CYCLE_DURATION]);
                 // Only the text "yes", in any letter case, makes a building destroyable. Any other
                 // text means false. A null cell throws, and the row is dropped.
-                temp.DESTROYABLE = rowData[17].ToLower().Equals("yes");
+                temp.DESTROYABLE = rowData[(int)SchemeBuilding.DESTROYABLE].ToLower().Equals("yes");
                 // The start position is written as "x|y", for example "4|7" gives (4, 7). A
                 // missing or malformed cell falls back to (-1, -1), which marks "no start
                 // position".
-                if (!string.IsNullOrEmpty(rowData[7]) && rowData[7].Contains("|"))
+                if (!string.IsNullOrEmpty(rowData[(int)SchemeBuilding.START_POSITION]) && rowData[(int)SchemeBuilding.START_POSITION].Contains("|"))
                 {
-                    string[] value = rowData[7].Split(new char[] { '|' });
+                    string[] value = rowData[(int)SchemeBuilding.START_POSITION].Split(new char[] { '|' });
                     temp.START_POSITION = new Vector2((int) float.Parse(value[0]), (int) float.Parse(value[1]));
                 }
                 else
@@ -163,21 +163,21 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataBuildingUpgrade();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeBuildingUpgrade.BUILDING_ID] == null)
             {
                 continue;
             }
 
             try
             {
-                temp.BUILDING_ID = (int) float.Parse(rowData[0]);
-                temp.UPGRADE_LEVEL = (int) float.Parse(rowData[1]);
+                temp.BUILDING_ID = (int) float.Parse(rowData[(int)SchemeBuildingUpgrade.BUILDING_ID]);
+                temp.UPGRADE_LEVEL = (int) float.Parse(rowData[(int)SchemeBuildingUpgrade.UPGRADE_LEVEL]);
                 // Column 4 holds an "id:amount|id:amount" list. See CreateDictionary for the
                 // format and its failure cases.
-                temp.PRICE_ITEMS = CreateDictionary(rowData[4]);
-                temp.PRICE_MONEY = (int) float.Parse(rowData[2]);
-                temp.PRICE_PREMIUM = float.Parse(rowData[3]);
-                temp.MIN_LEVEL = (int) float.Parse(rowData[5]);
+                temp.PRICE_ITEMS = CreateDictionary(rowData[(int)SchemeBuildingUpgrade.PRICE_ITEMS]);
+                temp.PRICE_MONEY = (int) float.Parse(rowData[(int)SchemeBuildingUpgrade.PRICE_MONEY]);
+                temp.PRICE_PREMIUM = float.Parse(rowData[(int)SchemeBuildingUpgrade.PRICE_PREMIUM]);
+                temp.MIN_LEVEL = (int) float.Parse(rowData[(int)SchemeBuildingUpgrade.MIN_LEVEL]);
                 configBuildingUpgrades.Add(temp);
             }
             catch
@@ -206,19 +206,19 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataCrafting();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeCrafting.ITEM_ID] == null)
             {
                 continue;
             }
 
             try
             {
-                temp.ITEM_ID = (int) float.Parse(rowData[0]);
-                temp.INGREDIENTS = CreateDictionary(rowData[1]);
-                temp.DURATION = (int) float.Parse(rowData[2]);
-                temp.OUTPUT = (int) float.Parse(rowData[3]);
-                temp.MINIMUM_LEVEL = (int) float.Parse(rowData[4]);
-                temp.ACCELERATE_PREMIUM_PRICE = float.Parse(rowData[5]);
+                temp.ITEM_ID = (int) float.Parse(rowData[(int)SchemeCrafting.ITEM_ID]);
+                temp.INGREDIENTS = CreateDictionary(rowData[(int)SchemeCrafting.INGREDIENTS]);
+                temp.DURATION = (int) float.Parse(rowData[(int)SchemeCrafting.DURATION]);
+                temp.OUTPUT = (int) float.Parse(rowData[(int)SchemeCrafting.OUTPUT]);
+                temp.MINIMUM_LEVEL = (int) float.Parse(rowData[(int)SchemeCrafting.MINIMUM_LEVEL]);
+                temp.ACCELERATE_PREMIUM_PRICE = float.Parse(rowData[(int)SchemeCrafting.ACCELERATE_PREMIUM_PRICE]);
                 configCrafting.Add(temp);
             }
             catch
@@ -241,7 +241,7 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataFelliePortals();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeFelliePortals.PORTAL_SLOT_ID] == null)
             {
                 continue;
             }
@@ -250,13 +250,13 @@ public class ConfigManager : ConfigSchemes
             {
                 // PORTAL_SLOT_ID is kept as the raw cell text because GetFelliePortal matches it
                 // as a string.
-                temp.PORTAL_SLOT_ID = rowData[0];
-                temp.FORTUNE_WHEEL_PRICE = (int) float.Parse(rowData[1]);
-                temp.BASE_CHANCE = float.Parse(rowData[2], CultureInfo.InvariantCulture);
-                temp.RAISE_CHANCE_PREMIUM_PRICE = (int) float.Parse(rowData[3]);
-                temp.RAISE_CHANCE_PER_PURCHASE_VALUE = float.Parse(rowData[4], CultureInfo.InvariantCulture);
-                temp.TIME_BETWEEN_ROUNDS = (int) float.Parse(rowData[5]);
-                temp.SKIP_TIME_PREMIUM_PRICE = (int) float.Parse(rowData[6]);
+                temp.PORTAL_SLOT_ID = rowData[(int)SchemeFelliePortals.PORTAL_SLOT_ID];
+                temp.FORTUNE_WHEEL_PRICE = (int) float.Parse(rowData[(int)SchemeFelliePortals.FORTUNE_WHEEL_PRICE]);
+                temp.BASE_CHANCE = float.Parse(rowData[(int)SchemeFelliePortals.BASE_CHANCE], CultureInfo.InvariantCulture);
+                temp.RAISE_CHANCE_PREMIUM_PRICE = (int) float.Parse(rowData[(int)SchemeFelliePortals.RAISE_CHANCE_PREMIUM_PRICE]);
+                temp.RAISE_CHANCE_PER_PURCHASE_VALUE = float.Parse(rowData[(int)SchemeFelliePortals.RAISE_CHANCE_PER_PURCHASE_VALUE], CultureInfo.InvariantCulture);
+                temp.TIME_BETWEEN_ROUNDS = (int) float.Parse(rowData[(int)SchemeFelliePortals.TIME_BETWEEN_ROUNDS]);
+                temp.SKIP_TIME_PREMIUM_PRICE = (int) float.Parse(rowData[(int)SchemeFelliePortals.SKIP_TIME_PREMIUM_PRICE]);
                 configFelliePortals.Add(temp);
             }
             catch
@@ -287,7 +287,7 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataFellies();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeFellies.FELLIE_PORTAL_ID] == null)
             {
                 continue;
             }
@@ -295,26 +295,26 @@ public class ConfigManager : ConfigSchemes
             try
             {
                 // Kept as raw text in "portal.fellie" form for GetFellie's exact string match.
-                temp.FELLIE_PORTAL_ID = rowData[0];
-                temp.TYPE = rowData[1];
-                temp.COLOR = rowData[2];
-                temp.COLOR_LAYER_1 = rowData[3];
-                temp.COLOR_LAYER_2 = rowData[4];
-                temp.COLOR_LAYER_3 = rowData[5];
-                temp.COLOR_LAYER_4 = rowData[6];
+                temp.FELLIE_PORTAL_ID = rowData[(int)SchemeFellies.FELLIE_PORTAL_ID];
+                temp.TYPE = rowData[(int)SchemeFellies.TYPE];
+                temp.COLOR = rowData[(int)SchemeFellies.COLOR];
+                temp.COLOR_LAYER_1 = rowData[(int)SchemeFellies.COLOR_LAYER_1];
+                temp.COLOR_LAYER_2 = rowData[(int)SchemeFellies.COLOR_LAYER_2];
+                temp.COLOR_LAYER_3 = rowData[(int)SchemeFellies.COLOR_LAYER_3];
+                temp.COLOR_LAYER_4 = rowData[(int)SchemeFellies.COLOR_LAYER_4];
                 // The item pool is comma separated, for example "101,102" gives {101, 102}. An
                 // empty cell makes float.Parse throw, and the row is dropped.
-                string[] itemPool = rowData[7].Split(new char[] { ',' });
+                string[] itemPool = rowData[(int)SchemeFellies.REQUESTED_ITEM_POOL].Split(new char[] { ',' });
                 int[] parsedItemPool = new int[itemPool.Length];
                 for (int j = 0; j < parsedItemPool.Length; j++)
                 {
                     parsedItemPool[j] = (int) float.Parse(itemPool[j]);
                 }
-                temp.REQUESTED_ITEM_COUNT = (int) float.Parse(rowData[8]);
+                temp.REQUESTED_ITEM_COUNT = (int) float.Parse(rowData[(int)SchemeFellies.REQUESTED_ITEM_COUNT]);
                 temp.REQUESTED_ITEM_POOL = parsedItemPool;
-                temp.PRODUCED_ITEM = (int) float.Parse(rowData[9]);
-                temp.SKIP_PRODUCTION_WAITING_TIME_PRICE = (int) float.Parse(rowData[10]);
-                temp.MIN_LEVEL = (int) float.Parse(rowData[11]);
+                temp.PRODUCED_ITEM = (int) float.Parse(rowData[(int)SchemeFellies.PRODUCED_ITEM]);
+                temp.SKIP_PRODUCTION_WAITING_TIME_PRICE = (int) float.Parse(rowData[(int)SchemeFellies.SKIP_PRODUCTION_WAITING_TIME_PRICE]);
+                temp.MIN_LEVEL = (int) float.Parse(rowData[(int)SchemeFellies.MIN_LEVEL]);
                 configFellies.Add(temp);
             }
             catch
@@ -361,8 +361,8 @@ public class ConfigManager : ConfigSchemes
             {
                 var rowData = json[i];
                 var temp = new DataGlobals();
-                temp.KEY = rowData[0];
-                temp.VALUE = rowData[1];
+                temp.KEY = rowData[(int)SchemeGlobals.KEY];
+                temp.VALUE = rowData[(int)SchemeGlobals.VALUE];
                 configGlobals.Add(temp);
             }
             catch
@@ -396,26 +396,26 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataItem();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeItem.ID] == null)
             {
                 continue;
             }
 
             try
             {
-                temp.ID = (int) float.Parse(rowData[0]);
+                temp.ID = (int) float.Parse(rowData[(int)SchemeItem.ID]);
                 // An empty building cell becomes -1, meaning the item has no producing building.
-                temp.BUILDING_ID = (!string.IsNullOrEmpty(rowData[2])) ? (int) float.Parse(rowData[2]) : -1;
-                temp.CATEGORY = rowData[5];
-                temp.DURATION = (int) float.Parse(rowData[7]);
-                temp.HARVEST_OUTPUT = (int) float.Parse(rowData[8]);
-                temp.HARVEST_XP = (int) float.Parse(rowData[9]);
-                temp.MINIMUM_LEVEL = (int) float.Parse(rowData[6]);
-                temp.NAME = rowData[1];
-                temp.PRICE_MONEY = (int) float.Parse(rowData[3]);
-                temp.PRICE_PREMIUM = float.Parse(rowData[4]);
-                temp.PRODUCTION_TYPE = rowData[10];
-                temp.MAX_WANTED = (int) float.Parse(rowData[11]);
+                temp.BUILDING_ID = (!string.IsNullOrEmpty(rowData[(int)SchemeItem.BUILDING_ID])) ? (int) float.Parse(rowData[(int)SchemeItem.BUILDING_ID]) : -1;
+                temp.CATEGORY = rowData[(int)SchemeItem.CATEGORY];
+                temp.DURATION = (int) float.Parse(rowData[(int)SchemeItem.DURATION]);
+                temp.HARVEST_OUTPUT = (int) float.Parse(rowData[(int)SchemeItem.HARVEST_OUTPUT]);
+                temp.HARVEST_XP = (int) float.Parse(rowData[(int)SchemeItem.HARVEST_XP]);
+                temp.MINIMUM_LEVEL = (int) float.Parse(rowData[(int)SchemeItem.MINIMUM_LEVEL]);
+                temp.NAME = rowData[(int)SchemeItem.NAME];
+                temp.PRICE_MONEY = (int) float.Parse(rowData[(int)SchemeItem.PRICE_MONEY]);
+                temp.PRICE_PREMIUM = float.Parse(rowData[(int)SchemeItem.PRICE_PREMIUM]);
+                temp.PRODUCTION_TYPE = rowData[(int)SchemeItem.PRODUCTION_TYPE];
+                temp.MAX_WANTED = (int) float.Parse(rowData[(int)SchemeItem.MAX_WANTED]);
                 configItems.Add(temp);
             }
             catch
@@ -443,21 +443,21 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataLevel();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeLevel.LEVEL] == null)
             {
                 continue;
             }
 
             try
             {
-                temp.LEVEL = (int) float.Parse(rowData[0]);
-                temp.REWARD_MONEY = (int) float.Parse(rowData[2]);
-                temp.EXPERIENCE = (int) float.Parse(rowData[1]);
-                temp.REWARD_PREMIUM = (int) float.Parse(rowData[3]);
-                temp.REWARD_ITEMS = CreateDictionary(rowData[4]);
+                temp.LEVEL = (int) float.Parse(rowData[(int)SchemeLevel.LEVEL]);
+                temp.REWARD_MONEY = (int) float.Parse(rowData[(int)SchemeLevel.REWARD_MONEY]);
+                temp.EXPERIENCE = (int) float.Parse(rowData[(int)SchemeLevel.EXPERIENCE]);
+                temp.REWARD_PREMIUM = (int) float.Parse(rowData[(int)SchemeLevel.REWARD_PREMIUM]);
+                temp.REWARD_ITEMS = CreateDictionary(rowData[(int)SchemeLevel.REWARD_ITEMS]);
 
                 //CUSTOMER_TYPE_CHANCES
-                var stringValues = rowData[5].Split(new char[] { '|', ' ' });
+                var stringValues = rowData[(int)SchemeLevel.CUSTOMER_TYPE_CHANCES].Split(new char[] { '|', ' ' });
                 var floatValues = new float[stringValues.Length];
                 for (int j = 0; j < stringValues.Length; j++)
                 {
@@ -468,7 +468,7 @@ public class ConfigManager : ConfigSchemes
                 temp.CUSTOMER_TYPE_CHANCES = floatValues;
                 
                 //MIN_MAX_AMOUNT
-                var stringIntValues = rowData[6].Split(new char[] { '|', ' ' });
+                var stringIntValues = rowData[(int)SchemeLevel.MIN_MAX_AMOUNT].Split(new char[] { '|', ' ' });
                 float[] floatIntValues = new float[stringIntValues.Length];
                 int[] minMaxValues = new int[stringIntValues.Length];
                 for (int j = 0; j < stringIntValues.Length; j++)
@@ -481,7 +481,7 @@ public class ConfigManager : ConfigSchemes
                 temp.MIN_MAX_AMOUNT = minMaxValues;
 
                 //PRODUCTION_HOUR_RANGE_CUSTOMER
-                var prodRangeCust = rowData[7].Split(new char[] { '|', ' ' });
+                var prodRangeCust = rowData[(int)SchemeLevel.PRODUCTION_HOUR_RANGE_CUSTOMER].Split(new char[] { '|', ' ' });
                 // Exactly the first two pieces are read as the min and max hours. Any extra pieces
                 // are ignored. Fewer than two pieces throws, and the level row is dropped.
                 float[] prodRange = new float[2];
@@ -490,24 +490,24 @@ public class ConfigManager : ConfigSchemes
                 temp.PRODUCTION_HOUR_RANGE_CUSTOMER = prodRange;
 
                 //PRODUCTION_HOUR_RANGE_QUEST
-                var prodRangeQuest = rowData[8].Split(new char[] { '|', ' ' });
+                var prodRangeQuest = rowData[(int)SchemeLevel.PRODUCTION_HOUR_RANGE_QUEST].Split(new char[] { '|', ' ' });
                 float[] prodRange2 = new float[2];
                 prodRange2[0] = float.Parse(prodRangeQuest[0], CultureInfo.GetCultureInfo("de-DE"));
                 prodRange2[1] = float.Parse(prodRangeQuest[1], CultureInfo.GetCultureInfo("de-DE"));
                 temp.PRODUCTION_HOUR_RANGE_QUEST = prodRange2;
 
-                temp.DECOS_TO_ACTIVATE = (int) float.Parse(rowData[9]);
-                temp.DECOS_TO_BUY = (int) float.Parse(rowData[10]);
-                temp.QUESTS_TO_LEVEL_UP = float.Parse(rowData[11]);
-                temp.MAX_CUSTOMER_POINTS = (int) float.Parse(rowData[12]);
-                temp.HARD_QUESTS = rowData[13];
+                temp.DECOS_TO_ACTIVATE = (int) float.Parse(rowData[(int)SchemeLevel.DECO_TO_ACTIVATE]);
+                temp.DECOS_TO_BUY = (int) float.Parse(rowData[(int)SchemeLevel.DECO_TO_BUY]);
+                temp.QUESTS_TO_LEVEL_UP = float.Parse(rowData[(int)SchemeLevel.QUESTS_TO_LEVEL_UP]);
+                temp.MAX_CUSTOMER_POINTS = (int) float.Parse(rowData[(int)SchemeLevel.MAX_CUSTOMER_POINTS]);
+                temp.HARD_QUESTS = rowData[(int)SchemeLevel.HARD_QUESTS];
 
                 // A null unlock cell becomes {-1}, meaning "no unlocks". An empty string, however,
                 // is split and gives {0}.
-                if (rowData[14] != null)
+                if (rowData[(int)SchemeLevel.FELLIE_UNLOCKS] != null)
                 {
                     //FELLIE_UNLOCKS
-                    var stringIntFellieUnlockValues = rowData[14].Split(new char[] { '&' });
+                    var stringIntFellieUnlockValues = rowData[(int)SchemeLevel.FELLIE_UNLOCKS].Split(new char[] { '&' });
                     float[] floatIntFellieUnlockValues = new float[stringIntFellieUnlockValues.Length];
                     int[] fellieUnlockValues = new int[stringIntFellieUnlockValues.Length];
                     for (int j = 0; j < stringIntFellieUnlockValues.Length; j++)
@@ -549,21 +549,21 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataQuests();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeQuests.ID] == null)
             {
                 continue;
             }
 
             try
             {
-                temp.ID = (int) float.Parse(rowData[0]);
-                temp.QUEST_PLAYER_LEVEL = (int) float.Parse(rowData[1]);
-                temp.GOAL_BUILDINGS = CreateDictionary(rowData[2]);
-                temp.GOAL_ITEMS = CreateDictionary(rowData[3]);
-                temp.REWARD_MONEY = (int) float.Parse(rowData[4]);
-                temp.REWARD_PREMIUM = (int) float.Parse(rowData[5]);
-                temp.REWARD_XP = (int) float.Parse(rowData[6]);
-                temp.REWARD_ITEMS = CreateDictionary(rowData[7]);
+                temp.ID = (int) float.Parse(rowData[(int)SchemeQuests.ID]);
+                temp.QUEST_PLAYER_LEVEL = (int) float.Parse(rowData[(int)SchemeQuests.QUEST_PLAYER_LEVEL]);
+                temp.GOAL_BUILDINGS = CreateDictionary(rowData[(int)SchemeQuests.GOAL_BUILDINGS]);
+                temp.GOAL_ITEMS = CreateDictionary(rowData[(int)SchemeQuests.GOAL_ITEMS]);
+                temp.REWARD_MONEY = (int) float.Parse(rowData[(int)SchemeQuests.REWARD_MONEY]);
+                temp.REWARD_PREMIUM = (int) float.Parse(rowData[(int)SchemeQuests.REWARD_PREMIUM]);
+                temp.REWARD_XP = (int) float.Parse(rowData[(int)SchemeQuests.REWARD_XP]);
+                temp.REWARD_ITEMS = CreateDictionary(rowData[(int)SchemeQuests.REWARD_ITEMS]);
                 configQuests.Add(temp);
             }
             catch
@@ -591,16 +591,16 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataWorldExtensions();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeWorldExtensions.EXTENSION_LEVEL] == null)
             {
                 continue;
             }
 
             try
             {
-                temp.EXTENSION_LEVEL = (int) float.Parse(rowData[0]);
-                temp.PRICE_MONEY = (int) float.Parse(rowData[1]);
-                temp.PRICE_PREMIUM = float.Parse(rowData[2]);
+                temp.EXTENSION_LEVEL = (int) float.Parse(rowData[(int)SchemeWorldExtensions.EXTENSION_LEVEL]);
+                temp.PRICE_MONEY = (int) float.Parse(rowData[(int)SchemeWorldExtensions.PRICE_MONEY]);
+                temp.PRICE_PREMIUM = float.Parse(rowData[(int)SchemeWorldExtensions.PRICE_PREMIUM]);
                 configWorldExtensions.Add(temp);
             }
             catch
@@ -628,20 +628,20 @@ public class ConfigManager : ConfigSchemes
         {
             var rowData = json[i];
             var temp = new DataFellieLevelUpgrades();
-            if (rowData[0] == null)
+            if (rowData[(int)SchemeFellieLevelUpgrade.FELLIE_LEVEL] == null)
             {
                 continue;
             }
 
             try
             {
-                temp.FELLIE_LEVEL = (int) float.Parse(rowData[0]);
-                temp.REQUESTED_ITEM_COUNT_FACTOR = float.Parse(rowData[1]);
-                temp.PRODUCTION_SPEED = float.Parse(rowData[2]);
-                temp.PRODUCTION_AMOUNT = float.Parse(rowData[3]);
-                temp.EXPERIENCE_PER_NEW_FELLIE = (int) float.Parse(rowData[4]);
-                temp.TOTAL_EXPERIENCE_FOR_LEVEL_UP = (int) float.Parse(rowData[5]);
-                temp.PRICE_TO_LEVEL = (int) float.Parse(rowData[6]);
+                temp.FELLIE_LEVEL = (int) float.Parse(rowData[(int)SchemeFellieLevelUpgrade.FELLIE_LEVEL]);
+                temp.REQUESTED_ITEM_COUNT_FACTOR = float.Parse(rowData[(int)SchemeFellieLevelUpgrade.REQUESTED_ITEM_COUNT_FACTOR]);
+                temp.PRODUCTION_SPEED = float.Parse(rowData[(int)SchemeFellieLevelUpgrade.PRODUCTION_SPEED]);
+                temp.PRODUCTION_AMOUNT = float.Parse(rowData[(int)SchemeFellieLevelUpgrade.PRODUCTION_AMOUNT]);
+                temp.EXPERIENCE_PER_NEW_FELLIE = (int) float.Parse(rowData[(int)SchemeFellieLevelUpgrade.EXPERIENCE_PER_NEW_FELLIE]);
+                temp.TOTAL_EXPERIENCE_FOR_LEVEL_UP = (int) float.Parse(rowData[(int)SchemeFellieLevelUpgrade.TOTAL_EXPERIENCE_FOR_LEVEL_UP]);
+                temp.PRICE_TO_LEVEL = (int) float.Parse(rowData[(int)SchemeFellieLevelUpgrade.PRICE_TO_LEVEL]);
                 configFellieLevelUpgrades.Add(temp);
             }
             catch
@@ -672,26 +672,26 @@ public class ConfigManager : ConfigSchemes
 
              try
              {
-                temp.PACKAGE_ID = rowData[0];
-                temp.TIER = rowData[1];
-                temp.VALUE = (int)float.Parse(rowData[2]);
-                temp.BONUS_VALUE = (int)float.Parse(rowData[3]);
+                temp.PACKAGE_ID = rowData[(int)SchemePremiumPackages.PACKAGE_ID];
+                temp.TIER = rowData[(int)SchemePremiumPackages.TIER];
+                temp.VALUE = (int)float.Parse(rowData[(int)SchemePremiumPackages.VALUE]);
+                temp.BONUS_VALUE = (int)float.Parse(rowData[(int)SchemePremiumPackages.BONUS_VALUE]);
 
                 // Any non-empty text in column 4 marks the package as a bonus offer. The value
                 // itself is never read.
-                if (string.IsNullOrEmpty(rowData[4]))
+                if (string.IsNullOrEmpty(rowData[(int)SchemePremiumPackages.IS_BONUS_OFFER]))
                     temp.IS_BONUS_OFFER = false;
                 else
                     temp.IS_BONUS_OFFER = true;
 
-                temp.PRICE_IN_EURO = float.Parse(rowData[5]);
-                temp.TRANSLATION_TAG = rowData[6];
-                temp.PACKAGE_TYPE = rowData[7];
-                temp.PRODUCT_TYPE = rowData[8];
+                temp.PRICE_IN_EURO = float.Parse(rowData[(int)SchemePremiumPackages.PRICE_IN_EURO]);
+                temp.TRANSLATION_TAG = rowData[(int)SchemePremiumPackages.TRANSLATION_TAG];
+                temp.PACKAGE_TYPE = rowData[(int)SchemePremiumPackages.PACKAGE_TYPE];
+                temp.PRODUCT_TYPE = rowData[(int)SchemePremiumPackages.PRODUCT_TYPE];
 
-                if (!string.IsNullOrEmpty(rowData[9]))
+                if (!string.IsNullOrEmpty(rowData[(int)SchemePremiumPackages.BONUS_ITEMS]))
                 {
-                    string[] itemSplit = rowData[9].Split(new char[] { ',' });
+                    string[] itemSplit = rowData[(int)SchemePremiumPackages.BONUS_ITEMS].Split(new char[] { ',' });
                     for (int j = 0; j < itemSplit.Length; j++)
                     {
                         // Bonus items are appended to the list that DataPremiumPackages creates.
@@ -699,7 +699,7 @@ public class ConfigManager : ConfigSchemes
                         temp.BONUS_ITEMS.Add((int)float.Parse(itemSplit[j]));
                     }
                 }
-                temp.INGAME_CURRENCY = (int)float.Parse(rowData[10]);
+                temp.INGAME_CURRENCY = (int)float.Parse(rowData[(int)SchemePremiumPackages.INGAME_CURRENCY]);
 
                 configPremiumPackages.Add(temp);
              }
@@ -739,15 +739,15 @@ public class ConfigManager : ConfigSchemes
 
             try
             {
-                temp.ID = (int)float.Parse(rowData[0]);
-                temp.NAME = rowData[1];
-                temp.LEVEL = (int)float.Parse(rowData[2]);
-                temp.LEVEL_NAME = rowData[3];
-                temp.TASK = rowData[4];
-                temp.AMOUNT = (int)float.Parse(rowData[5]);
-                temp.REWARD_MONEY = (int)float.Parse(rowData[6]);
-                temp.REWARD_PREMIUM = (int)float.Parse(rowData[7]);
-                temp.REWARD_EXP = (int)float.Parse(rowData[8]);
+                temp.ID = (int)float.Parse(rowData[(int)SchemeAchievements.ID]);
+                temp.NAME = rowData[(int)SchemeAchievements.NAME];
+                temp.LEVEL = (int)float.Parse(rowData[(int)SchemeAchievements.LEVEL]);
+                temp.LEVEL_NAME = rowData[(int)SchemeAchievements.LEVEL_NAME];
+                temp.TASK = rowData[(int)SchemeAchievements.TASK];
+                temp.AMOUNT = (int)float.Parse(rowData[(int)SchemeAchievements.AMOUNT]);
+                temp.REWARD_MONEY = (int)float.Parse(rowData[(int)SchemeAchievements.REWARD_MONEY]);
+                temp.REWARD_PREMIUM = (int)float.Parse(rowData[(int)SchemeAchievements.REWARD_PREMIUM]);
+                temp.REWARD_EXP = (int)float.Parse(rowData[(int)SchemeAchievements.REWARD_EXP]);
                 configAchievements.Add(temp);
             }
             catch
@@ -775,10 +775,10 @@ public class ConfigManager : ConfigSchemes
 
             try
             {
-                temp.INDEX = (int) float.Parse(rowData[0]);
-                temp.TYPE = rowData[1];
-                temp.ID = (int) float.Parse(rowData[2]);
-                temp.AMOUNT = (int) float.Parse(rowData[3]);
+                temp.INDEX = (int) float.Parse(rowData[(int)SchemeStarterPackage.INDEX]);
+                temp.TYPE = rowData[(int)SchemeStarterPackage.TYPE];
+                temp.ID = (int) float.Parse(rowData[(int)SchemeStarterPackage.ID]);
+                temp.AMOUNT = (int) float.Parse(rowData[(int)SchemeStarterPackage.AMOUNT]);
                 configStarterPackage.Add(temp);
             }
             catch
@@ -805,9 +805,9 @@ public class ConfigManager : ConfigSchemes
             var temp = new DataLoginBonus();
             try
             {
-                temp.DAY = (int) float.Parse(rowData[0]);
-                temp.TYPE = rowData[1];
-                temp.VALUE = (int) float.Parse(rowData[2]);
+                temp.DAY = (int) float.Parse(rowData[(int)SchemeLoginBonus.DAY]);
+                temp.TYPE = rowData[(int)SchemeLoginBonus.TYPE];
+                temp.VALUE = (int) float.Parse(rowData[(int)SchemeLoginBonus.VALUE]);
                 configLoginBonus.Add(temp);
             }
             catch
