@@ -138,16 +138,10 @@ public class InputManager : MonoBehaviour
     /// <summary>
     /// Called when the script instance is loaded.
     /// </summary>
-    private void Awake()
-    {
-        // Removing the handler before adding it keeps a second Awake from registering it twice on
-        // the static event.
-        Press -= AllowClicksAgain;
-        Press += AllowClicksAgain;
-    }
-
     /// <summary>
-    /// Called when the object is enabled. Registers the click reset again after OnDisable removed it.
+    /// Called when the object is enabled, first right after Awake. Registers the click reset again
+    /// after OnDisable removed it; removing the handler before adding it keeps it from being
+    /// registered twice on the static event.
     /// </summary>
     private void OnEnable()
     {

@@ -50,20 +50,15 @@ public class TreehouseEvents : MonoBehaviour
     #region Setup
     private void Awake()
     {
-        // Removing before adding keeps each handler subscribed once if Awake runs again.
-        InputManager.Click -= OnTreeClick;
-        InputManager.Click += OnTreeClick;
-
-        GameManager.OnSave -= SaveTimerData;
-        GameManager.OnSave += SaveTimerData;
-
-        PlayerManager.OnPlayerLevelChanged -= SetRewards;
-        PlayerManager.OnPlayerLevelChanged += SetRewards;
         // LoadTimerData ends by calling Initialize, so the pin and the reward table are created
         // here.
         LoadTimerData();
     }
 
+    /// <summary>
+    /// Runs right after Awake and again whenever the tree is enabled after OnDisable removed the
+    /// handlers. Removing before adding keeps each handler subscribed once.
+    /// </summary>
     private void OnEnable()
     {
         InputManager.Click -= OnTreeClick;
@@ -87,8 +82,6 @@ public class TreehouseEvents : MonoBehaviour
 
     private void Initialize()
     {
-        rewardTimer = float.Parse(ConfigManager.GetGlobalValue("tree_timer"));
-
         treePin = Instantiate(CachedResources.Load<Pin>("UI/Canvas Space/Pins/Treepin"));
         treePin.ObjectTransform = pinTransform;
         PinManager.SignPinToPinlist(treePin);
@@ -109,6 +102,8 @@ public class TreehouseEvents : MonoBehaviour
 
     private void LoadTimerData()
     {
+        // Read first, because the counter of a game with no save is calculated from it.
+        rewardTimer = float.Parse(ConfigManager.GetGlobalValue("tree_timer"));
         if (SaveManager.Module.Get<string>("treeTimer") != null)
         {
             TimerData data = JsonConvert.DeserializeObject<TimerData>(SaveManager.Module.Get<string>("treeTimer"));
@@ -119,7 +114,6 @@ public class TreehouseEvents : MonoBehaviour
         else
         {
             // With no save, the first counter uses timerIteration 0.
-            rewardTimer = float.Parse(ConfigManager.GetGlobalValue("tree_timer"));
             CalculateRewardCounter();
         }
         Initialize();
