@@ -1080,15 +1080,13 @@ public class QuestManager : MonoBehaviour
 
         newQuest.toProduce = productPool[randomResource];
 
-        for (int j = 0; j < ProductionManager.ItemData.Count; j++)
+        // The goal is scaled by the production power of the building that makes the product.
+        int producerID = ConfigManager.GetItem(newQuest.toProduce).BUILDING_ID;
+        for (int i = 0; i < productionPossibilities.Length; i++)
         {
-            for (int i = 0; i < productionPossibilities.Length; i++)
+            if (productionPossibilities[i][0] == producerID)
             {
-                if (ProductionManager.ItemData[j].ID == newQuest.toProduce
-                  && ProductionManager.ItemData[j].BUILDING_ID == productionPossibilities[i][0])
-                {
-                    randomIndex = i;
-                }
+                randomIndex = i;
             }
         }
 
