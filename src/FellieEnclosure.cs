@@ -73,7 +73,7 @@ public class FellieEnclosure : BaseBuilding
     {
         for (int i = 0; i < ActiveFellies.Count; i++)
         {
-            if (ActiveFellies[i].Data.Experience >= ConfigManager.GetFellieLevelUpgrade(ActiveFellies[i].Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP)
+            if (ActiveFellies[i].Data.Experience >= ConfigManager.GetFellieLevelUpgrade(ActiveFellies[i].Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP)
             {
                 return true;
             }

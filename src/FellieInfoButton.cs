@@ -65,9 +65,10 @@ public class FellieInfoButton : MonoBehaviour
                 infos[foundIndex].CanvasGroup.alpha = 1;
                 infos[foundIndex].LevelText.text = f.Data.Level.ToString();
                 // Example: 30 experience toward a level needing 120 gives a fill of 0.25. The cast
-                // to float avoids integer division, which would give 0.
-                infos[foundIndex].Progressbar.fillAmount = (float)f.Data.Experience / ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP;
-                infos[foundIndex].ProgressText.text = f.Data.Experience.ToString() + "/" + ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP.ToString();
+                // to float avoids integer division, which would give 0. The highest level has no
+                // next level, and its bar is full.
+                infos[foundIndex].Progressbar.fillAmount = (float)f.Data.Experience / ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP ?? 1;
+                infos[foundIndex].ProgressText.text = f.Data.Experience.ToString() + "/" + ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP.ToString();
                 // Converts the pin's world position to screen space, then into the container's
                 // local space, so the panel sits over the creature.
                 RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, RectTransformUtility.WorldToScreenPoint(Camera.main, f.PinTransform.position), null, out pinPosition);
@@ -105,7 +106,7 @@ public class FellieInfoButton : MonoBehaviour
     {
         foreach (Fellie f in FellieManager.Instance.SelectedEnclosure.ActiveFellies)
         {
-            if (f.Data.Experience >= ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP)
+            if (f.Data.Experience >= ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP)
             {
                 infos[f.Data.ID - 1].UpgradeImage.SetActive(true);
                 infos[f.Data.ID - 1].CanvasGroup.alpha = 1;
@@ -154,8 +155,8 @@ public class FellieInfoButton : MonoBehaviour
                 infos[f.Data.ID - 1].gameObject.SetActive(true);
                 infos[f.Data.ID - 1].CanvasGroup.alpha = 1;
                 infos[f.Data.ID - 1].LevelText.text = f.Data.Level.ToString();
-                infos[f.Data.ID - 1].Progressbar.fillAmount = (float)f.Data.Experience / ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP;
-                infos[f.Data.ID - 1].ProgressText.text = f.Data.Experience.ToString() + "/" + ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP.ToString();
+                infos[f.Data.ID - 1].Progressbar.fillAmount = (float)f.Data.Experience / ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP ?? 1;
+                infos[f.Data.ID - 1].ProgressText.text = f.Data.Experience.ToString() + "/" + ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP.ToString();
             }
             // Must be set before the follow loop starts, since FollowingInfo runs only while this
             // flag is true.
@@ -224,11 +225,11 @@ public class FellieInfoButton : MonoBehaviour
             infos[f.Data.ID - 1].gameObject.SetActive(true);
             infos[f.Data.ID - 1].CanvasGroup.alpha = 1;
             infos[f.Data.ID - 1].LevelText.text = f.Data.Level.ToString();
-            infos[f.Data.ID - 1].Progressbar.fillAmount = (float)f.Data.Experience / ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP;
-            infos[f.Data.ID - 1].ProgressText.text = f.Data.Experience.ToString() + "/" + ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP.ToString();
+            infos[f.Data.ID - 1].Progressbar.fillAmount = (float)f.Data.Experience / ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP ?? 1;
+            infos[f.Data.ID - 1].ProgressText.text = f.Data.Experience.ToString() + "/" + ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP.ToString();
 
             //Extra checks and prep for later level up when getting info off the bat
-            if (f.Data.Experience >= ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP)
+            if (f.Data.Experience >= ConfigManager.GetFellieLevelUpgrade(f.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP)
             {
                 infos[f.Data.ID - 1].UpgradeImage.SetActive(true);
                 infos[f.Data.ID - 1].CanvasGroup.alpha = 1;

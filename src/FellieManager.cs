@@ -360,10 +360,9 @@ public class FellieManager : MonoBehaviour
         {
             foreach (Fellie fellie in FellieEnclosures[index].ActiveFellies)
             {
-                // This reads the config for the next level. If the fellie is at the highest level
-                // and that lookup returns null, this throws. FellieAddExperience shows the lookup
-                // can return null.
-                if (fellie.Data.Experience >= ConfigManager.GetFellieLevelUpgrade(fellie.Data.Level + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP)
+                // This reads the config for the next level. At the highest level that lookup returns
+                // null (as FellieAddExperience shows), and the comparison is false.
+                if (fellie.Data.Experience >= ConfigManager.GetFellieLevelUpgrade(fellie.Data.Level + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP)
                 {
                     enclosureIndex = index;
                     return true;
@@ -636,9 +635,9 @@ public class FellieManager : MonoBehaviour
 
         // This is a dry run over copies of the experience and level, so the fellie is not changed.
         // Each level uses up its own TOTAL_EXPERIENCE_FOR_LEVEL_UP, for example 150 xp with costs
-        // of 50 and 80 gives 2 levels and 20 xp left over. The loop stops only when the experience
-        // is not enough. At the highest level the null config throws.
-        while (fellieExperience >= ConfigManager.GetFellieLevelUpgrade(fellieLevel + 1).TOTAL_EXPERIENCE_FOR_LEVEL_UP)
+        // of 50 and 80 gives 2 levels and 20 xp left over. The loop stops when the experience is
+        // not enough, or at the highest level, where the next level's config is null.
+        while (fellieExperience >= ConfigManager.GetFellieLevelUpgrade(fellieLevel + 1)?.TOTAL_EXPERIENCE_FOR_LEVEL_UP)
         {
             DataFellieLevelUpgrades fellieLevelUpgrade = ConfigManager.GetFellieLevelUpgrade(fellieLevel + 1);
 

@@ -147,6 +147,33 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ExperienceForEveryLevelIsLevelledUpToTheHighestWhereTheInfoShowsAFullBar()
+        {
+            using (TestGame game = Start())
+            {
+                // 100 experience pays for the four levels up to the highest, level 5.
+                Fellie fellie = FellieOf(1);
+                fellie.Data.Experience = 100;
+                AchievementManager.Achievements.Find(a => a.Task == AchievementManager.TaskType.levelXFellies).CurrentAmount = 1;
+                PlayerManager.AddMoney(1000);
+                game.Run("tap enclosure_9(Clone)", "wait 3", "click Info Button", "wait 1");
+                for (int level = 2; level <= 5; level++)
+                {
+                    game.Run("click LevelButton", "wait 1", "click Right Button", "wait 1");
+                    Assert.Equal(level, fellie.Data.Level);
+                }
+                Assert.Equal(0, fellie.Data.Experience);
+                Assert.True(ExceptionManager.SavingAllowed, game.Log.ToString());
+                Assert.DoesNotContain("[LevelButton]", game.Screen());
+                Assert.False(FellieManager.CheckForLevelableFellie(out int pen));
+
+                game.Run("click Info Button", "click Close Button", "wait 2", "tap enclosure_9(Clone)", "wait 3", "click Info Button", "wait 1");
+                Assert.Equal(1f, UnityEngine.Object.FindObjectsOfType<FellieInfoParts>().Single(p => p.gameObject.activeInHierarchy).Progressbar.fillAmount);
+                Assert.True(ExceptionManager.SavingAllowed, game.Log.ToString());
+            }
+        }
+
+        [Fact]
         public void ALevelShortOfMoneyCostsTheShownPremiumOnce()
         {
             using (TestGame game = Start())
