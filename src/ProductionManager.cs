@@ -848,13 +848,8 @@ public class ProductionManager : MonoBehaviour
             CurrentProductionState = BasicProduction.ProductionState.running,
             ProductionTime = generalResource.DURATION
         };
-        // Counter and building ID are set only for food. A special-goods production keeps the
-        // default counter and building ID, which affects countdown and every building lookup.
-        if (foodOrFellie)
-        {
-            production.ProductionCounter = generalResource.DURATION;
-            production.ProductionBuildingID = building.UniqueBuildingID;
-        }
+        production.ProductionCounter = generalResource.DURATION;
+        production.ProductionBuildingID = building.UniqueBuildingID;
         production.ProducedResource = productID;
         // Cast to short, so OUTPUT values above 32767 wrap.
         production.ProducedAmount = (short)generalResource.OUTPUT;
