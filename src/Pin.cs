@@ -125,6 +125,7 @@ public class Pin : MonoBehaviour
     {
         PinManager.pinRects.Remove(GetComponent<RectTransform>());
         PinManager.PinList.Remove(this);
+        PinManager.FelliePinList.Remove(this as FelliePin);
         Destroy(gameObject, time);
     }
 
