@@ -53,6 +53,7 @@ public class AdManager : MonoBehaviour
 		case ShowResult.Finished:
 			onlyOnce = true;
 			daylyWatchCount++;
+			SaveManager.Module.Set<string>("watchCount", JsonConvert.SerializeObject(new WatchCountData { Date = DateTime.Now.ToString(), WatchCount = daylyWatchCount }));
 			// Once the count reaches maxWatchCount, NoMoreVideos stays true until a reload on a
 			// later day.
 			if (daylyWatchCount < maxWatchCount)
